@@ -1,0 +1,20 @@
+using LormeDor.Biometric.External.ExternalModels;
+using LormeDor.Common.Cache;
+using Newtonsoft.Json;
+using System;
+
+namespace LormeDor.iiko.Back.Plugins.Biometric.Cache
+{
+    public class AttendanceToSendCache
+    {
+        static object _locker = new object();
+        static readonly AttendanceToSendCache _instance = new AttendanceToSendCache();
+
+        private const string fileName = "tosendcache.json";
+
+        private readonly string _cacheFilePath;
+
+        public static AttendanceToSendCache Instance => _instance;
+        public SerializablePool<Tuple<IikoAttendance, bool>> Cache { get; set; }
+    }
+}
