@@ -119,7 +119,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
                         LimitAttendanceDuration = Convert.ToBoolean(row.Cells["UseLimitAttendanceDuration"].Value.ToString()),
                         MaxAttendanceDuration = Convert.ToInt32(row.Cells["MaximumAttndanceDuration"].Value.ToString()),
                         Org = serverRole.Org,
-                        Mode = modeCell.Value.ToString() == "TimeControl" ? Mode.Control : Mode.DocFlow
+                        Mode = (Mode)Enum.Parse(typeof(Mode), modeCell.Value.ToString())
                     };
 
                     var result = _apiClient.TryPatchRole(serverRole.Id, updatedRole);
