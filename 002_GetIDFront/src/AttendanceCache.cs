@@ -20,6 +20,12 @@ namespace LormeDor.iiko.Front.Biometric.Cache
 
         private string _cacheFilePath;
 
+        private AttendanceCache()
+        {
+            _cacheFilePath = System.IO.Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), fileName);
+            Cache = new SerializableCache<Tuple<IikoAttendance, bool>>(_cacheFilePath);
+        }
+
         public static AttendanceCache Instance => _instance;
         public SerializableCache<Tuple<IikoAttendance, bool>> Cache { get; set; }
 

@@ -14,6 +14,12 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Cache
 
         private readonly string _cacheFilePath;
 
+        private AttendanceToSendCache()
+        {
+            _cacheFilePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "iiko", fileName);
+            Cache = new SerializablePool<Tuple<IikoAttendance, bool>>(_cacheFilePath);
+        }
+
         public static AttendanceToSendCache Instance => _instance;
         public SerializablePool<Tuple<IikoAttendance, bool>> Cache { get; set; }
     }

@@ -12,6 +12,12 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Cache
         const string fileName = "attendancecache.json";
         private string _cacheFilePath;
 
+        private AttendanceCache()
+        {
+            _cacheFilePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "iiko", fileName);
+            Cache = new SerializableCache<Tuple<IikoAttendance, bool>>(_cacheFilePath);
+        }
+
         public static AttendanceCache Instance => _instance;
         public SerializableCache<Tuple<IikoAttendance, bool>> Cache { get; set; }
 
