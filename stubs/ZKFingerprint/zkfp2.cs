@@ -15,7 +15,6 @@ namespace libzkfpcsharp
         public const int ZKFP_ERR_NOT_SUPPORT = -5;
         public const int ZKFP_ERR_INVALID_HANDLE = -7;
         public const int ZKFP_ERR_CAPTURE = -8;
-        public const int ZKFP_ERR_NOT_INIT = -9;
     }
 
     public class zkfp
