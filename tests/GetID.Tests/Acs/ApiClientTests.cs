@@ -121,6 +121,18 @@ namespace GetID.Tests.Acs
             Assert.True(client.GetEmployee(true).Single(e => e.Id == employee.Id).IsDeleted);
         }
 
+        [Fact]
+        public void PatchedRoleMode_IsReadBack()
+        {
+            var client = Client();
+            var role = client.GetRoles(false).First(r => r.Mode == Mode.Control);
+            role.Mode = Mode.DocFlow;
+
+            Assert.True(client.TryPatchRole(role.Id, role));
+
+            Assert.Equal(Mode.Main, client.GetRoles(false).Single(r => r.Id == role.Id).Mode);
+        }
+
         // A controller saved under one model name is found by the code that filters under the other names
         [Fact]
         public void ControllerModelNames_ThatMustMeet_AreOneValue()
