@@ -134,11 +134,12 @@ namespace AcsServer
             }
 
             var auth = request.Headers["Authorization"] ?? "";
-            if (!auth.StartsWith("Bearer ") || !_tokens.ContainsKey(auth.Substring(7)))
+            if (!auth.StartsWith("Bearer ") || !_tokens.TryGetValue(auth.Substring(7), out var username))
             {
                 answer = Detail("Authentication credentials were not provided or are invalid.");
                 return 401;
             }
+            var orgs = OrgsOf(username);
 
             if (route == "token/license" || route == "user/create" || (parts.Length == 3 && parts[0] == "license" && parts[1] == "update"))
             {
@@ -161,7 +162,7 @@ namespace AcsServer
             {
                 if (method == "GET")
                 {
-                    answer = new JArray(Filter(parts[0], items, request.QueryString).Select(Output));
+                    answer = new JArray(Filter(parts[0], Visible(parts[0], items, orgs), request.QueryString).Select(Output));
                     return 200;
                 }
                 if (method == "POST")
@@ -179,7 +180,7 @@ namespace AcsServer
 
             if (!int.TryParse(parts[1], out var id))
                 return NotFound(out answer);
-            var found = items.FirstOrDefault(i => (int)i["Id"] == id);
+            var found = Visible(parts[0], items, orgs).FirstOrDefault(i => (int)i["Id"] == id);
             if (found == null)
                 return NotFound(out answer);
 
@@ -225,6 +226,37 @@ namespace AcsServer
             _tokens[access] = (string)user["username"];
             answer = new JObject { ["access"] = access, ["refresh"] = Guid.NewGuid().ToString("N") };
             return 200;
+        }
+
+        // Organizations a user sees: staff (the service accounts) all of them (null), others those of their org access
+        private HashSet<int> OrgsOf(string username)
+        {
+            var user = _store["user"].FirstOrDefault(u => (string)u["username"] == username);
+            if ((bool?)user?["is_staff"] == true)
+                return null;
+            return new HashSet<int>(_store["orgaccess"].Where(a => (int)a["User"] == (int?)user?["Id"]).Select(a => (int)a["Org"]));
+        }
+
+        private IEnumerable<JObject> Visible(string collection, IEnumerable<JObject> items, HashSet<int> orgs)
+        {
+            if (orgs == null || collection == "user")
+                return items;
+            switch (collection)
+            {
+                case "organization":
+                    return items.Where(i => orgs.Contains((int)i["Id"]));
+                case "event":
+                    return items.Where(i => orgs.Contains((int?)i["OrganizationId"] ?? 0));
+                case "controller":
+                    var units = _store["orgunit"].Where(u => orgs.Contains((int)u["Org"])).Select(u => (int)u["Id"]).ToList();
+                    return items.Where(i => units.Contains((int?)i["OrgUnit"] ?? 0));
+                case "fingerprint":
+                case "face":
+                    var employees = _store["employee"].Where(e => orgs.Contains((int)e["Org"])).Select(e => (int)e["Id"]).ToList();
+                    return items.Where(i => employees.Contains((int?)i["Owner"] ?? 0));
+                default:
+                    return items.Where(i => orgs.Contains((int?)i["Org"] ?? 0));
+            }
         }
 
         private static IEnumerable<JObject> Filter(string collection, IEnumerable<JObject> items, System.Collections.Specialized.NameValueCollection query)
