@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.Xml.Serialization;
+using Newtonsoft.Json;
+
+namespace LormeDor.Biometric.DeviceClient.Models
+{
+    /// <summary>
+    /// Тело запроса поиска событий доступа (ISAPI AccessControl/AcsEvent)
+    /// </summary>
+    public class AcsEvent
+    {
+        [JsonProperty("AcsEventCond")]
+        public AcsEventCond AcsEventCond { get; set; }
+    }
+
+    public class AcsEventCond
+    {
+        [JsonProperty("searchID")]
+        public string SearchID { get; set; }
+
+        [JsonProperty("searchResultPosition")]
+        public int SearchResultPosition { get; set; }
+
+        [JsonProperty("maxResults")]
+        public int MaxResults { get; set; }
+
+        [JsonProperty("major")]
+        public int Major { get; set; }
+
+        [JsonProperty("minor")]
+        public int Minor { get; set; }
+
+        [JsonProperty("startTime")]
+        public string StartTime { get; set; }
+
+        [JsonProperty("endTime")]
+        public string EndTime { get; set; }
+
+        [JsonProperty("cardNo")]
+        public string CardNo { get; set; }
+    }
+
+    /// <summary>
+    /// Ответ поиска событий доступа
+    /// </summary>
+    public class AcsEventResponse
+    {
+        [JsonProperty("AcsEvent")]
+        public AcsEventResult AcsEvent { get; set; }
+    }
+
+    public class AcsEventResult
+    {
+        [JsonProperty("searchID")]
+        public string SearchID { get; set; }
+
+        [JsonProperty("responseStatusStrg")]
+        public string ResponseStatusStrg { get; set; }
+
+        [JsonProperty("numOfMatches")]
+        public int NumOfMatches { get; set; }
+
+        [JsonProperty("totalMatches")]
+        public int TotalMatches { get; set; }
+
+        [JsonProperty("InfoList")]
+        public List<AcsEventInfo> InfoList { get; set; }
+    }
+
+    public class AcsEventInfo
+    {
+        [JsonProperty("major")]
+        public int Major { get; set; }
+
+        [JsonProperty("minor")]
+        public int Minor { get; set; }
+
+        [JsonProperty("time")]
+        public string Time { get; set; }
+
+        [JsonProperty("cardNo")]
+        public string CardNo { get; set; }
+
+        [JsonProperty("employeeNoString")]
+        public string EmployeeNoString { get; set; }
+
+        [JsonProperty("attendanceStatus")]
+        public string AttendanceStatus { get; set; }
+    }
+
+    /// <summary>
+    /// Событие, присылаемое устройством на сервер уведомлений (httpHosts)
+    /// </summary>
+    public class AccessControllerEventRoot
+    {
+        [JsonProperty("ipAddress")]
+        public string IpAddress { get; set; }
+
+        [JsonProperty("portNo")]
+        public int PortNo { get; set; }
+
+        [JsonProperty("dateTime")]
+        public DateTime DateTime { get; set; }
+
+        [JsonProperty("eventType")]
+        public string EventType { get; set; }
+
+        [JsonProperty("AccessControllerEvent")]
+        public AccessControllerEvent AccessControllerEvent { get; set; }
+    }
+
+    public class AccessControllerEvent
+    {
+        [JsonProperty("majorEventType")]
+        public int MajorEventType { get; set; }
+
+        [JsonProperty("subEventType")]
+        public int SubEventType { get; set; }
+
+        [JsonProperty("cardNo")]
+        public string CardNo { get; set; }
+
+        [JsonProperty("employeeNoString")]
+        public string EmployeeNoString { get; set; }
+
+        [JsonProperty("attendanceStatus")]
+        public string AttendanceStatus { get; set; }
+    }
+
+    /// <summary>
+    /// Список серверов уведомлений (ISAPI Event/notification/httpHosts)
+    /// </summary>
+    [XmlRoot("HttpHostNotificationList", Namespace = Client.IsapiXmlNamespace)]
+    public class XmlNotificationListenerRoot
+    {
+        [XmlElement("HttpHostNotification")]
+        public XmlNotificationListener HttpHostNotification { get; set; }
+    }
+
+    /// <summary>
+    /// Сервер уведомлений, на который устройство отправляет события
+    /// </summary>
+    [XmlRoot("HttpHostNotification", Namespace = Client.IsapiXmlNamespace)]
+    public class XmlNotificationListener
+    {
+        [XmlElement("id")]
+        public int Id { get; set; }
+
+        [XmlElement("url")]
+        public string Url { get; set; }
+
+        [XmlElement("protocolType")]
+        public string ProtocolType { get; set; }
+
+        [XmlElement("parameterFormatType")]
+        public string ParameterFormatType { get; set; }
+
+        [XmlElement("addressingFormatType")]
+        public string AddressingFormatType { get; set; }
+
+        [XmlElement("ipAddress")]
+        public string IpAddress { get; set; }
+
+        [XmlElement("portNo")]
+        public int PortNo { get; set; }
+
+        [XmlElement("httpAuthenticationMethod")]
+        public string HttpAuthenticationMethod { get; set; }
+    }
+}
