@@ -187,15 +187,20 @@ namespace LormeDor.Biometric.DeviceClient
         /// </summary>
         public bool DeleteFace(DelFaceRecord delFaceRecord)
         {
-            var handler = new HttpClientHandler { Credentials = _credential };
-            using (var httpClient = new HttpClient(handler) { BaseAddress = _baseUri, Timeout = TimeSpan.FromMilliseconds(RequestTimeout) })
+            HttpStatusCode status;
+            try
             {
-                var content = new StringContent(JsonConvert.SerializeObject(delFaceRecord), Encoding.UTF8, "application/json");
-                var response = httpClient.PutAsync("ISAPI/Intelligent/FDLib/FDSearch/Delete?format=json&FDID=1&faceLibType=blackFD", content)
-                    .GetAwaiter().GetResult();
-                response.EnsureSuccessStatusCode();
-                return true;
+                status = SendJson("PUT", "ISAPI/Intelligent/FDLib/FDSearch/Delete?format=json&FDID=1&faceLibType=blackFD",
+                    JsonConvert.SerializeObject(delFaceRecord), out _);
             }
+            catch (WebException e)
+            {
+                throw new HttpRequestException(e.Message, e);
+            }
+
+            if (status != HttpStatusCode.OK)
+                throw new HttpRequestException($"Response status code does not indicate success: {(int)status} ({status}).");
+            return true;
         }
 
         /// <summary>
