@@ -14,17 +14,8 @@ namespace LormeDor.Biometric.DeviceClient.Models
         public AcsEventCond AcsEventCond { get; set; }
     }
 
-    public class AcsEventCond
+    public class AcsEventCond : SearchCondition
     {
-        [JsonProperty("searchID")]
-        public string SearchID { get; set; }
-
-        [JsonProperty("searchResultPosition")]
-        public int SearchResultPosition { get; set; }
-
-        [JsonProperty("maxResults")]
-        public int MaxResults { get; set; }
-
         [JsonProperty("major")]
         public int Major { get; set; }
 
@@ -50,20 +41,8 @@ namespace LormeDor.Biometric.DeviceClient.Models
         public AcsEventResult AcsEvent { get; set; }
     }
 
-    public class AcsEventResult
+    public class AcsEventResult : SearchResult
     {
-        [JsonProperty("searchID")]
-        public string SearchID { get; set; }
-
-        [JsonProperty("responseStatusStrg")]
-        public string ResponseStatusStrg { get; set; }
-
-        [JsonProperty("numOfMatches")]
-        public int NumOfMatches { get; set; }
-
-        [JsonProperty("totalMatches")]
-        public int TotalMatches { get; set; }
-
         [JsonProperty("InfoList")]
         public List<AcsEventInfo> InfoList { get; set; }
     }

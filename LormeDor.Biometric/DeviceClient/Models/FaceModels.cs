@@ -6,14 +6,8 @@ namespace LormeDor.Biometric.DeviceClient.Models
     /// <summary>
     /// Тело запроса поиска лиц в библиотеке (ISAPI Intelligent/FDLib/FDSearch)
     /// </summary>
-    public class Img
+    public class Img : SearchCondition
     {
-        [JsonProperty("searchResultPosition")]
-        public int SearchResultPosition { get; set; }
-
-        [JsonProperty("maxResults")]
-        public int MaxResults { get; set; }
-
         [JsonProperty("faceLibType")]
         public string FaceLibType { get; set; }
 
@@ -27,17 +21,8 @@ namespace LormeDor.Biometric.DeviceClient.Models
     /// <summary>
     /// Ответ поиска лиц
     /// </summary>
-    public class ImgResponse
+    public class ImgResponse : SearchResult
     {
-        [JsonProperty("responseStatusStrg")]
-        public string ResponseStatusStrg { get; set; }
-
-        [JsonProperty("numOfMatches")]
-        public int NumOfMatches { get; set; }
-
-        [JsonProperty("totalMatches")]
-        public int TotalMatches { get; set; }
-
         [JsonProperty("MatchList")]
         public List<FaceMatch> MatchList { get; set; }
     }

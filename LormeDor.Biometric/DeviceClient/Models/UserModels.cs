@@ -109,16 +109,8 @@ namespace LormeDor.Biometric.DeviceClient.Models
         public UserInfoSearchCond UserInfoSearchCond { get; set; }
     }
 
-    public class UserInfoSearchCond
+    public class UserInfoSearchCond : SearchCondition
     {
-        [JsonProperty("searchID")]
-        public string SearchID { get; set; }
-
-        [JsonProperty("searchResultPosition")]
-        public int SearchResultPosition { get; set; }
-
-        [JsonProperty("maxResults")]
-        public int MaxResults { get; set; }
     }
 
     /// <summary>
@@ -130,20 +122,8 @@ namespace LormeDor.Biometric.DeviceClient.Models
         public UserInfoSearch UserInfoSearch { get; set; }
     }
 
-    public class UserInfoSearch
+    public class UserInfoSearch : SearchResult
     {
-        [JsonProperty("searchID")]
-        public string SearchID { get; set; }
-
-        [JsonProperty("responseStatusStrg")]
-        public string ResponseStatusStrg { get; set; }
-
-        [JsonProperty("numOfMatches")]
-        public int NumOfMatches { get; set; }
-
-        [JsonProperty("totalMatches")]
-        public int TotalMatches { get; set; }
-
         [JsonProperty("UserInfo")]
         public List<UserInfo> UserInfo { get; set; }
     }
