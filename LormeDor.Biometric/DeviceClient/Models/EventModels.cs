@@ -47,7 +47,10 @@ namespace LormeDor.Biometric.DeviceClient.Models
         public List<AcsEventInfo> InfoList { get; set; }
     }
 
-    public class AcsEventInfo
+    /// <summary>
+    /// Запись журнала событий доступа
+    /// </summary>
+    public class AcsEventInfo : AccessControllerEvent
     {
         [JsonProperty("major")]
         public int Major { get; set; }
@@ -57,15 +60,6 @@ namespace LormeDor.Biometric.DeviceClient.Models
 
         [JsonProperty("time")]
         public string Time { get; set; }
-
-        [JsonProperty("cardNo")]
-        public string CardNo { get; set; }
-
-        [JsonProperty("employeeNoString")]
-        public string EmployeeNoString { get; set; }
-
-        [JsonProperty("attendanceStatus")]
-        public string AttendanceStatus { get; set; }
     }
 
     /// <summary>
@@ -76,27 +70,18 @@ namespace LormeDor.Biometric.DeviceClient.Models
         [JsonProperty("ipAddress")]
         public string IpAddress { get; set; }
 
-        [JsonProperty("portNo")]
-        public int PortNo { get; set; }
-
         [JsonProperty("dateTime")]
         public DateTime DateTime { get; set; }
-
-        [JsonProperty("eventType")]
-        public string EventType { get; set; }
 
         [JsonProperty("AccessControllerEvent")]
         public AccessControllerEvent AccessControllerEvent { get; set; }
     }
 
+    /// <summary>
+    /// Событие доступа: карта, сотрудник и выбранный статус (приход/уход)
+    /// </summary>
     public class AccessControllerEvent
     {
-        [JsonProperty("majorEventType")]
-        public int MajorEventType { get; set; }
-
-        [JsonProperty("subEventType")]
-        public int SubEventType { get; set; }
-
         [JsonProperty("cardNo")]
         public string CardNo { get; set; }
 
