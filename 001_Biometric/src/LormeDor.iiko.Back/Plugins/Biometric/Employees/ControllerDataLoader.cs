@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 using System.Net;
 using LormeDor.Biometric.DeviceClient.Models;
 using Image = LormeDor.Biometric.DeviceClient.Models.Img;
+using FaceHelper = LormeDor.Biometric.External.FaceHelper;
 
 namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
 {
