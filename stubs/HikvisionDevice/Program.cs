@@ -7,7 +7,7 @@ namespace HikvisionDevice
     public static class Program
     {
         /// <summary>
-        /// HikvisionDevice [--ip 127.0.0.2] [--web-port 18090] [--api-port 18000] [--login admin] [--password hik12345] [--data terminal.json]
+        /// HikvisionDevice [--ip 127.0.0.2] [--web-port 18090] [--api-port 18000] [--login admin] [--password hik#test] [--data terminal.json]
         /// Commands: recognize CARD [checkIn|checkOut], events, quit
         /// </summary>
         public static int Main(string[] args)
@@ -16,7 +16,7 @@ namespace HikvisionDevice
             var webPort = 18090;
             var apiPort = 18000;
             var login = "admin";
-            var password = "hik12345";
+            var password = "hik#test";
             string data = null;
             for (var i = 0; i + 1 < args.Length; i += 2)
             {
