@@ -195,7 +195,8 @@ namespace IikoServer
             return Xml(EmployeeXml(employee));
         }
 
-        // An attendance sent without dateTo, or with dateTo not after dateFrom, is an open one
+        // An attendance sent without dateTo, or with dateTo less than a minute after dateFrom, is an open one
+        // (the plugins open with dateTo = dateFrom, or with two readings of the clock)
         static StoredAttendance ParseAttendance(string body)
         {
             var root = XDocument.Parse(body).Root;
@@ -209,7 +210,7 @@ namespace IikoServer
                 DepartmentId = Value("departmentId"),
                 Comment = Value("comment"),
                 DateFrom = dateFrom,
-                DateTo = dateTo > dateFrom ? dateTo : null
+                DateTo = dateTo >= dateFrom.AddMinutes(1) ? dateTo : null
             };
         }
 
