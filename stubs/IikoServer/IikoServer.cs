@@ -1,4 +1,4 @@
-// Stand-in for the iiko RMS REST API (resto/api/...) as the GetID plugins' IikoApiClient classes call it:
+// Stand-in for the iiko RMS REST API (resto/api/...) as the GetID plugins' IikoApiClient classes call it, over plain HTTP/1.1:
 // auth (login + SHA1 hex of the password) and logout with tokens, the key checked on every call,
 // employees and departments from a seed data file, attendances kept in memory (409 Conflict on an
 // overlapping open attendance), and licence/info, which like a licence server always answers 0 licences.
@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -18,7 +19,9 @@ namespace IikoServer
 {
     public class IikoServer : IDisposable
     {
-        readonly HttpListener _listener = new HttpListener();
+        // A plain HTTP/1.1 server on a TcpListener: Mono's HttpListener refuses with 411 the bodiless POSTs
+        // (auth, logout) that Mono's HttpWebRequest sends without a Content-Length
+        readonly TcpListener _listener;
         readonly object _lock = new object();
         readonly SeedData _data;
         readonly HashSet<string> _tokens = new HashSet<string>();
@@ -27,7 +30,8 @@ namespace IikoServer
         public IikoServer(string prefix, string dataPath)
         {
             _data = JsonConvert.DeserializeObject<SeedData>(File.ReadAllText(dataPath));
-            _listener.Prefixes.Add(prefix);
+            var uri = new Uri(prefix);
+            _listener = new TcpListener(IPAddress.Parse(uri.Host), uri.Port);
         }
 
         public void Start()
@@ -38,63 +42,157 @@ namespace IikoServer
 
         public void Dispose()
         {
-            if (_listener.IsListening)
-                _listener.Stop();
-            _listener.Close();
+            _listener.Stop();
         }
 
         void Listen()
         {
-            while (_listener.IsListening)
+            while (true)
             {
-                HttpListenerContext context;
+                TcpClient client;
                 try
                 {
-                    context = _listener.GetContext();
+                    client = _listener.AcceptTcpClient();
                 }
                 catch (Exception)
                 {
                     return;
                 }
-                ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                new Thread(() => Handle(client)) { IsBackground = true }.Start();
             }
         }
 
-        void Handle(HttpListenerContext context)
+        void Handle(TcpClient client)
         {
-            var request = context.Request;
+            using (client)
+            using (var stream = client.GetStream())
+            {
+                try
+                {
+                    while (HandleRequest(stream))
+                    {
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[IikoServer] Connection closed: {ex.Message}");
+                }
+            }
+        }
+
+        // One request on a kept-alive connection; false when the client closed it or asked to close it
+        bool HandleRequest(Stream stream)
+        {
+            var lines = new List<string>();
+            // Empty lines before a request line are skipped (Mono's HttpWebRequest ends a bodiless POST with one)
+            var first = ReadLine(stream);
+            while (first == "")
+                first = ReadLine(stream);
+            if (first == null)
+                return false;
+            for (var line = first; line != ""; line = ReadLine(stream))
+                lines.Add(line);
+            var requestLine = lines[0].Split(' ');
+            var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var header in lines.Skip(1).Where(l => l.Contains(":")))
+                headers[header.Substring(0, header.IndexOf(':')).Trim()] = header.Substring(header.IndexOf(':') + 1).Trim();
+            if (headers.TryGetValue("Expect", out var expect) && expect.Equals("100-continue", StringComparison.OrdinalIgnoreCase))
+                Write(stream, "HTTP/1.1 100 Continue\r\n\r\n");
+            var body = ReadBody(stream, headers);
+
+            var method = requestLine[0];
+            var target = requestLine[1].Split(new[] { '?' }, 2);
+            var query = ParseForm(target.Length > 1 ? target[1] : "");
+            headers.TryGetValue("Cookie", out var cookies);
+            var cookieKey = (cookies ?? "").Split(';').Select(c => c.Trim()).Where(c => c.StartsWith("key=")).Select(c => c.Substring(4)).FirstOrDefault();
+            query.TryGetValue("key", out var key);
+
             Reply reply;
             try
             {
-                var body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
-                var key = request.QueryString["key"] ?? request.Cookies["key"]?.Value;
                 lock (_lock)
-                    reply = Route(request.HttpMethod, request.Url.AbsolutePath, request.QueryString["login"], request.QueryString["pass"],
-                        key, request.QueryString["from"], request.QueryString["to"], body);
+                    reply = Route(method, target[0], query, key ?? cookieKey, body);
             }
             catch (Exception ex)
             {
-                reply = new Reply(400, ex.Message);
+                reply = new Reply(400, ex.Message, "text/plain");
             }
-            Console.WriteLine($"[IikoServer] {request.HttpMethod} {request.Url.AbsolutePath} -> {reply.Status}");
+            Console.WriteLine($"[IikoServer] {method} {target[0]} -> {reply.Status}");
 
-            try
+            var bytes = Encoding.UTF8.GetBytes(reply.Body ?? "");
+            Write(stream, $"HTTP/1.1 {reply.Status} {Reasons[reply.Status]}\r\nContent-Type: {reply.ContentType}; charset=utf-8\r\n" +
+                $"Content-Length: {bytes.Length}\r\n\r\n");
+            stream.Write(bytes, 0, bytes.Length);
+            return !(headers.TryGetValue("Connection", out var connection) && connection.Equals("close", StringComparison.OrdinalIgnoreCase));
+        }
+
+        static readonly Dictionary<int, string> Reasons = new Dictionary<int, string>
+        {
+            { 200, "OK" }, { 400, "Bad Request" }, { 401, "Unauthorized" }, { 404, "Not Found" }, { 409, "Conflict" }
+        };
+
+        static string ReadLine(Stream stream)
+        {
+            var bytes = new List<byte>();
+            for (var b = stream.ReadByte(); b != '\n'; b = stream.ReadByte())
             {
-                var bytes = Encoding.UTF8.GetBytes(reply.Body ?? "");
-                var response = context.Response;
-                response.StatusCode = reply.Status;
-                response.ContentType = reply.ContentType;
-                response.ContentLength64 = bytes.Length;
-                response.OutputStream.Write(bytes, 0, bytes.Length);
-                response.Close();
+                if (b < 0)
+                    return bytes.Count == 0 ? null : throw new IOException("Connection closed");
+                if (b != '\r')
+                    bytes.Add((byte)b);
             }
-            catch (Exception ex)
+            return Encoding.UTF8.GetString(bytes.ToArray());
+        }
+
+        static string ReadBody(Stream stream, Dictionary<string, string> headers)
+        {
+            var body = new MemoryStream();
+            if (headers.TryGetValue("Transfer-Encoding", out var encoding) && encoding.Equals("chunked", StringComparison.OrdinalIgnoreCase))
             {
-                Console.WriteLine($"[IikoServer] Answer not sent: {ex.Message}");
+                for (var size = Convert.ToInt32(ReadLine(stream).Split(';')[0], 16); size > 0; size = Convert.ToInt32(ReadLine(stream).Split(';')[0], 16))
+                {
+                    Copy(stream, body, size);
+                    ReadLine(stream);
+                }
+                while (ReadLine(stream) != "")
+                {
+                }
+            }
+            else if (headers.TryGetValue("Content-Length", out var length))
+            {
+                Copy(stream, body, int.Parse(length));
+            }
+            return Encoding.UTF8.GetString(body.ToArray());
+        }
+
+        static void Copy(Stream from, Stream to, int count)
+        {
+            var buffer = new byte[8192];
+            while (count > 0)
+            {
+                var read = from.Read(buffer, 0, Math.Min(buffer.Length, count));
+                if (read <= 0)
+                    throw new IOException("Connection closed");
+                to.Write(buffer, 0, read);
+                count -= read;
             }
         }
 
-        Reply Route(string method, string path, string login, string pass, string key, string from, string to, string body)
+        static void Write(Stream stream, string text)
+        {
+            var bytes = Encoding.ASCII.GetBytes(text);
+            stream.Write(bytes, 0, bytes.Length);
+        }
+
+        static Dictionary<string, string> ParseForm(string form)
+        {
+            var values = new Dictionary<string, string>();
+            foreach (var pair in form.Split('&').Select(p => p.Split(new[] { '=' }, 2)).Where(p => p.Length == 2))
+                values[Uri.UnescapeDataString(pair[0])] = Uri.UnescapeDataString(pair[1].Replace('+', ' '));
+            return values;
+        }
+
+        Reply Route(string method, string path, Dictionary<string, string> query, string key, string body)
         {
             var start = path.IndexOf("/resto/api/", StringComparison.Ordinal);
             if (start < 0)
@@ -103,7 +201,7 @@ namespace IikoServer
             var route = string.Join("/", parts);
 
             if (route == "auth")
-                return Auth(login, pass);
+                return Auth(query.TryGetValue("login", out var login) ? login : null, query.TryGetValue("pass", out var pass) ? pass : null);
             if (route == "licence/info")
                 return new Reply(200, "0", "text/plain");
             if (key == null || !_tokens.Contains(key))
@@ -112,7 +210,7 @@ namespace IikoServer
             if (route == "logout")
             {
                 _tokens.Remove(key);
-                return new Reply(200, "");
+                return new Reply(200, "", "text/plain");
             }
             if (route == "employees" && method == "GET")
                 return Xml(new XElement("employees", _data.Employees.Select(EmployeeXml)));
@@ -124,7 +222,7 @@ namespace IikoServer
             if (route == "employees/attendance/update" && method == "POST")
                 return UpdateAttendance(body);
             if (parts.Length == 4 && route.StartsWith("employees/attendance/byEmployee/") && method == "GET")
-                return AttendancesByEmployee(parts[3], from, to);
+                return AttendancesByEmployee(parts[3], query["from"], query["to"]);
             if (parts.Length == 4 && route.StartsWith("employees/attendance/byId/") && method == "DELETE")
                 return _attendances.RemoveAll(a => a.Id == parts[3]) > 0 ? new Reply(200, "") : new Reply(404, "Attendance not found");
             if (parts.Length == 3 && route.StartsWith("employees/byId/") && method == "POST")
@@ -187,11 +285,8 @@ namespace IikoServer
             var employee = _data.Employees.FirstOrDefault(e => e.Id == employeeId);
             if (employee == null)
                 return new Reply(404, $"Employee {employeeId} not found", "text/plain");
-            foreach (var pair in body.Split('&').Select(p => p.Split(new[] { '=' }, 2)).Where(p => p.Length == 2))
-            {
-                if (pair[0] == "cardNumber")
-                    employee.CardNumber = Uri.UnescapeDataString(pair[1].Replace('+', ' '));
-            }
+            if (ParseForm(body).TryGetValue("cardNumber", out var cardNumber))
+                employee.CardNumber = cardNumber;
             return Xml(EmployeeXml(employee));
         }
 

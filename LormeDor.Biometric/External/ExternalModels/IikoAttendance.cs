@@ -27,11 +27,17 @@ namespace LormeDor.Biometric.External.ExternalModels
         public string Comment { get; set; }
     }
 
-    // Answer of resto/api/employees/attendance/byEmployee/{id}/ read as full attendances
+    // Answer of resto/api/employees/attendance/byEmployee/{id}/?from=&to= (ConflictRequest looks for still open ones in it)
     [XmlRoot("attendances")]
-    public class IikoAttendanceList
+    public class Attendances
     {
         [XmlElement("attendance")]
-        public List<IikoAttendance> Attendances { get; set; } = new List<IikoAttendance>();
+        public List<IikoAttendance> Attendance { get; set; } = new List<IikoAttendance>();
+    }
+
+    // The same answer as GetAttendancesByUserId reads it
+    [XmlRoot("attendances")]
+    public class IikoAttendanceList : Attendances
+    {
     }
 }

@@ -53,7 +53,7 @@ namespace GetID.Tests.Iiko
 
             // An open attendance reads as lasting past now, which ConflictRequest looks for
             var listed = Read<Attendances>(Send("GET", ByEmployee(key)).Body).Attendance.Single();
-            Assert.Equal(attendance.Id, listed.Id.ToString());
+            Assert.Equal(attendance.Id, listed.Id);
             Assert.Equal(attendance.DateFrom, listed.DateFrom);
             Assert.True(listed.DateTo > DateTime.Now);
 
@@ -61,7 +61,7 @@ namespace GetID.Tests.Iiko
             attendance.Comment = "Closed with Biometric";
             Assert.Equal(200, Send("POST", $"{_chain}resto/api/employees/attendance/update/?key={key}", Write(attendance)).Status);
 
-            var closed = Read<IikoAttendanceList>(Send("GET", ByEmployee(key) + "&withPaymentDetails=false").Body).Attendances.Single();
+            var closed = Read<IikoAttendanceList>(Send("GET", ByEmployee(key) + "&withPaymentDetails=false").Body).Attendance.Single();
             Assert.Equal(attendance.DateTo, closed.DateTo);
             Assert.Equal("Closed with Biometric", closed.Comment);
             Assert.Equal(200, Create(key, new IikoAttendance { EmployeeId = EmployeeId, DateFrom = DateTime.Now, DateTo = DateTime.Now }).Status);
@@ -85,12 +85,12 @@ namespace GetID.Tests.Iiko
         [Fact]
         public void KeyComesFromAuthWithSha1OfPasswordAndEndsWithLogout()
         {
-            Assert.Equal(401, Send("POST", $"{_chain}resto/api/auth?login=admin&pass={Sha1("wrong")}", "").Status);
+            Assert.Equal(401, Send("POST", $"{_chain}resto/api/auth?login=admin&pass={Sha1("wrong")}").Status);
             Assert.Equal(401, Send("GET", $"{_chain}resto/api/employees/").Status);
 
             var key = Auth("resto#test");
             Assert.Equal(200, Send("GET", $"{_chain}resto/api/employees/?key={key}").Status);
-            Assert.Equal(200, Send("POST", $"{_chain}resto/api/logout?key={key}", "").Status);
+            Assert.Equal(200, Send("POST", $"{_chain}resto/api/logout?key={key}").Status);
             Assert.Equal(401, Send("GET", $"{_chain}resto/api/employees/?key={key}").Status);
         }
 
@@ -111,9 +111,10 @@ namespace GetID.Tests.Iiko
         string ByEmployee(string key) =>
             $"{_chain}resto/api/employees/attendance/byEmployee/{EmployeeId}/?from={DateTime.Now:yyyy-MM-dd}&to={DateTime.Now:yyyy-MM-dd}&key={key}";
 
+        // As the clients call it: a POST with no body (under Mono it goes without Content-Length)
         string Auth(string password)
         {
-            var answer = Send("POST", $"{_chain}resto/api/auth?login=admin&pass={Sha1(password)}", "");
+            var answer = Send("POST", $"{_chain}resto/api/auth?login=admin&pass={Sha1(password)}");
             Assert.Equal(200, answer.Status);
             return answer.Body;
         }
@@ -146,7 +147,7 @@ namespace GetID.Tests.Iiko
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
-            request.ContentType = body == "" ? "application/x-www-form-urlencoded" : "application/xml";
+            request.ContentType = body == null ? "application/x-www-form-urlencoded" : "application/xml";
             request.Timeout = 10000;
             if (body != null)
             {
