@@ -115,7 +115,7 @@ namespace IikoServer
             }
             catch (Exception ex)
             {
-                reply = new Reply(400, ex.Message, "text/plain");
+                reply = new Reply(400, ex.Message);
             }
             Console.WriteLine($"[IikoServer] {method} {target[0]} -> {reply.Status}");
 
@@ -203,14 +203,14 @@ namespace IikoServer
             if (route == "auth")
                 return Auth(query.TryGetValue("login", out var login) ? login : null, query.TryGetValue("pass", out var pass) ? pass : null);
             if (route == "licence/info")
-                return new Reply(200, "0", "text/plain");
+                return new Reply(200, "0");
             if (key == null || !_tokens.Contains(key))
                 return new Reply(401, "Token is expired or invalid");
 
             if (route == "logout")
             {
                 _tokens.Remove(key);
-                return new Reply(200, "", "text/plain");
+                return new Reply(200, "");
             }
             if (route == "employees" && method == "GET")
                 return Xml(new XElement("employees", _data.Employees.Select(EmployeeXml)));
@@ -235,21 +235,21 @@ namespace IikoServer
         {
             var user = _data.Users.FirstOrDefault(u => u.Login == login && string.Equals(Sha1Hex(u.Password), pass, StringComparison.OrdinalIgnoreCase));
             if (user == null)
-                return new Reply(401, "Wrong login or password", "text/plain");
+                return new Reply(401, "Wrong login or password");
             var token = Guid.NewGuid().ToString();
             _tokens.Add(token);
-            return new Reply(200, token, "text/plain");
+            return new Reply(200, token);
         }
 
         Reply CreateAttendance(string body)
         {
             var attendance = ParseAttendance(body);
             if (!_data.Employees.Any(e => e.Id == attendance.EmployeeId))
-                return new Reply(400, $"Employee {attendance.EmployeeId} not found", "text/plain");
+                return new Reply(400, $"Employee {attendance.EmployeeId} not found");
             var open = _attendances.FirstOrDefault(a => a.EmployeeId == attendance.EmployeeId && a.DateTo == null
                 && (attendance.DateTo == null || attendance.DateTo > a.DateFrom));
             if (open != null)
-                return new Reply(409, $"Attendance overlaps the open attendance {open.Id} of employee {open.EmployeeId}", "text/plain");
+                return new Reply(409, $"Attendance overlaps the open attendance {open.Id} of employee {open.EmployeeId}");
 
             attendance.Id = Guid.NewGuid().ToString();
             _attendances.Add(attendance);
@@ -261,7 +261,7 @@ namespace IikoServer
             var changes = ParseAttendance(body);
             var attendance = _attendances.FirstOrDefault(a => a.Id == changes.Id);
             if (attendance == null)
-                return new Reply(404, $"Attendance {changes.Id} not found", "text/plain");
+                return new Reply(404, $"Attendance {changes.Id} not found");
 
             attendance.DateFrom = changes.DateFrom;
             attendance.DateTo = changes.DateTo;
@@ -284,7 +284,7 @@ namespace IikoServer
         {
             var employee = _data.Employees.FirstOrDefault(e => e.Id == employeeId);
             if (employee == null)
-                return new Reply(404, $"Employee {employeeId} not found", "text/plain");
+                return new Reply(404, $"Employee {employeeId} not found");
             if (ParseForm(body).TryGetValue("cardNumber", out var cardNumber))
                 employee.CardNumber = cardNumber;
             return Xml(EmployeeXml(employee));
@@ -327,7 +327,7 @@ namespace IikoServer
             new XElement("deleted", "false"));
 
         static Reply Xml(XElement element) =>
-            new Reply(200, "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" + element.ToString(SaveOptions.DisableFormatting));
+            new Reply(200, "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" + element.ToString(SaveOptions.DisableFormatting), "application/xml");
 
         static string Sha1Hex(string password)
         {
@@ -337,7 +337,7 @@ namespace IikoServer
 
         class Reply
         {
-            public Reply(int status, string body, string contentType = "application/xml")
+            public Reply(int status, string body, string contentType = "text/plain")
             {
                 Status = status;
                 Body = body;
