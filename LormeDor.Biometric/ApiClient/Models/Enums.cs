@@ -44,11 +44,8 @@ namespace LormeDor.Biometric.ApiClient.Models
         FailedToSend = 3
     }
 
-    // iiko licence module ids (the plugins cast them to License)
+    // iiko licence module id: the plugins cast their module ids to License
     public enum License
     {
-        GetID = 21016318,
-        Face = 36029701,
-        Vein = 36050118
     }
 }
