@@ -50,6 +50,8 @@ namespace LormeDor.Biometric.ApiClient
 
         public bool TryPostServer(Server server) => TrySend("POST", "server/", server);
 
+        public bool TryPutServer(int id, Server server) => TrySend("PUT", $"server/{id}/", server);
+
         public List<Zone> GetZone() => Get<List<Zone>>("zone/");
 
         public bool TryPostZone(Zone zone) => TrySend("POST", "zone/", zone);
