@@ -204,7 +204,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
                     DataGridViewComboBoxCell modeComboCell = (DataGridViewComboBoxCell)row.Cells["Mode"];
 
                     row.Cells["Role"].Value = role.NameLocal;
-                    modeComboCell.Value = modeComboCell.Items[(int)serverRole.Mode - 1];
+                    modeComboCell.Value = Enum.GetNames(typeof(Mode))[(int)serverRole.Mode - 1];
                     row.Cells["UseLimitAttendanceDuration"].Value = serverRole.LimitAttendanceDuration;
                     row.Cells["MaximumAttndanceDuration"].Value = serverRole.MaxAttendanceDuration;
 
