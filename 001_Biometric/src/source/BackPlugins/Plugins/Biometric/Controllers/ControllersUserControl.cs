@@ -78,7 +78,6 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
             {
                 EditMode = DataGridViewEditMode.EditOnKeystroke,
                 Dock = DockStyle.Fill,
-                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells,
                 BackgroundColor = SystemColors.Control,
                 ColumnHeadersHeightSizeMode =
                     DataGridViewColumnHeadersHeightSizeMode.AutoSize,
@@ -99,6 +98,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
             _grid.Columns.Add(new DataGridViewButtonColumn() { Name = "SaveBtn", HeaderText = Properties.Resources.Save, Text = "💾", UseColumnTextForButtonValue = true});
             _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "Online", HeaderText ="Online" , ReadOnly = true});
             _grid.CellContentClick += ClickOnControllerGrid;
+            _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
             FillGrid();
             Controls.Add(_grid);
             Controls.Add(_panel);
