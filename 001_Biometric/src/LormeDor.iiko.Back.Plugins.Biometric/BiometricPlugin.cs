@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using LormeDor.Biometric.ApiClient;
 using LormeDor.Biometric.ApiClient.Models;
 using LormeDor.iiko.Back.Plugins.Biometric.Cache;
@@ -46,6 +47,9 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
         public BiometricPlugin()
         {
             NLogger.Log.Info($"[BiometricPlugin] Starting version {Assembly.GetExecutingAssembly().GetName().Version}");
+
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 
             CancelTokenSource = new CancellationTokenSource();
             NotificationService = new NotificationService();
@@ -121,8 +125,23 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
             }
         }
 
+        private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
+        {
+            NLogger.Log.Error($"[BiometricPlugin] Unhandled exception in app domain: {e.ExceptionObject}");
+            SentryProvider.Capture((Exception)e.ExceptionObject);
+        }
+
+        private static void TaskScheduler_UnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
+        {
+            NLogger.Log.Error($"[BiometricPlugin] Unobserved exception in task scheduler: {e.Exception}");
+            SentryProvider.Capture(e.Exception);
+        }
+
         public void Dispose()
         {
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
+
             CancelTokenSource.Cancel();
 
             if (ScanerWorker != null)
