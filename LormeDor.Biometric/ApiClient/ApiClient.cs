@@ -126,6 +126,8 @@ namespace LormeDor.Biometric.ApiClient
 
         public TokenLicenseResponse TokenByLicense(TokenLicense tokenLicense) => Send<TokenLicenseResponse>("POST", "token/license/", tokenLicense);
 
+        public TokenObtainPair GetToken(string login, string password) => Deserialize<TokenObtainPair>(Request("POST", "token/", new { username = login, password = password }, null, false));
+
         // Creates a user under a licence token; null when the server refuses
         public UserModel PostСreateUser(CreateUser createUser, string licenseToken)
         {

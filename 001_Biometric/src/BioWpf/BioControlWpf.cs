@@ -107,26 +107,26 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
                     else
                     {
                         zkfp2.Terminate();
-                        Device.Content = Resources.DeviceNo;
+                        Device.Content = Properties.Resources.DeviceNo;
                         Device.Foreground = System.Windows.Media.Brushes.Red;
                     }
                 }
                 else
                 {
-                    Device.Content = Resources.DeviceNo;
+                    Device.Content = Properties.Resources.DeviceNo;
                     Device.Foreground = System.Windows.Media.Brushes.Red;
                 }
 
                 if (IntPtr.Zero == (mDevHandle = zkfp2.OpenDevice(0)))
                 {
-                    Device.Content = Resources.DeviceNo;
+                    Device.Content = Properties.Resources.DeviceNo;
                     Device.Foreground = System.Windows.Media.Brushes.Red;
                     return;
                 }
 
                 if (IntPtr.Zero == (mDBHandle = zkfp2.DBInit()))
                 {
-                    Device.Content = Resources.DeviceNo;
+                    Device.Content = Properties.Resources.DeviceNo;
                     Device.Foreground = System.Windows.Media.Brushes.Red;
                     zkfp2.CloseDevice(mDevHandle);
                     mDevHandle = IntPtr.Zero;
@@ -193,24 +193,24 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
                     else
                     {
                         zkfp2.Terminate();
-                        Device.Content = Resources.DeviceNo;
+                        Device.Content = Properties.Resources.DeviceNo;
                         Device.Foreground = System.Windows.Media.Brushes.Red;
                     }
                 }
                 else
                 {
-                    Device.Content = Resources.DeviceNo;
+                    Device.Content = Properties.Resources.DeviceNo;
                     Device.Foreground = System.Windows.Media.Brushes.Red;
                 }
                 if (IntPtr.Zero == (mDevHandle = zkfp2.OpenDevice(0)))
                 {
-                    Device.Content = Resources.DeviceNo;
+                    Device.Content = Properties.Resources.DeviceNo;
                     Device.Foreground = System.Windows.Media.Brushes.Red;
                     return;
                 }
                 if (IntPtr.Zero == (mDBHandle = zkfp2.DBInit()))
                 {
-                    Device.Content = Resources.DeviceNo;
+                    Device.Content = Properties.Resources.DeviceNo;
                     Device.Foreground = System.Windows.Media.Brushes.Red;
                     zkfp2.CloseDevice(mDevHandle);
                     mDevHandle = IntPtr.Zero;
@@ -330,7 +330,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
                 IsRegister = true;
                 RegisterCount = 0;
                 cbRegTmp = 0;
-                Info.Text = Resources.Press3;
+                Info.Text = Properties.Resources.Press3;
             }
         }
 
@@ -390,14 +390,14 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
 
                     if (!flag)
                     {
-                        Info.Text = Resources.ErrorRegister;
+                        Info.Text = Properties.Resources.ErrorRegister;
                     }
                 }
             }
             catch (Exception ex)
             {
                 NLogger.Log.Error($"{ex}");
-                Info.Text = Resources.ErrorRegister;
+                Info.Text = Properties.Resources.ErrorRegister;
             }
         }
 
@@ -514,7 +514,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
                         RegisterCount = 0;
                         iFid++;
 
-                        Info.Text = Resources.EnrollSuc;
+                        Info.Text = Properties.Resources.EnrollSuc;
                         NLogger.Log.Info("enroll success");
 
                         Button1.Visibility = Visibility.Visible;
@@ -533,7 +533,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
                     }
                     else
                     {
-                        Info.Text = Resources.Press1 + $" {REGISTER_FINGER_COUNT - RegisterCount} " + Resources.Press2;
+                        Info.Text = Properties.Resources.Press1 + $" {REGISTER_FINGER_COUNT - RegisterCount} " + Properties.Resources.Press2;
                         NLogger.Log.Info($"You need to press the {REGISTER_FINGER_COUNT - RegisterCount} times fingerprint");
 
                      
@@ -563,7 +563,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
                         ret = zkfp2.DBIdentify(mDBHandle, CapTmp, ref fid, ref score);
                         if (zkfp.ZKFP_ERR_OK == ret)
                         {
-                            Info.Text = Resources.Enrolled;
+                            Info.Text = Properties.Resources.Enrolled;
                         }
                     }
                     else
@@ -572,11 +572,11 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
                         if (0 < ret)
                         {
                             
-                            Info.Text = Resources.Enrolled;
+                            Info.Text = Properties.Resources.Enrolled;
                         }
                         else
                         {
-                            Info.Text = Resources.Enrolled;
+                            Info.Text = Properties.Resources.Enrolled;
                         }
                     }
                 }

@@ -8,6 +8,7 @@ using LormeDor.Biometric.ApiClient;
 using LormeDor.Biometric.ApiClient.Models;
 using LormeDor.iiko.Back.Plugins.Biometric.Cache;
 using LormeDor.iiko.Back.Plugins.Biometric.Controllers;
+using LormeDor.iiko.Back.Plugins.Biometric.Employees;
 using LormeDor.iiko.Back.Plugins.Biometric.Mods;
 using LormeDor.iiko.Back.Plugins.Biometric.Services;
 using LormeDor.iiko.Back.Plugins.Biometric.Settings;
@@ -64,9 +65,12 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
 
             _tabPages = new List<PluginTabPageBase>
             {
+                new EmployeesTabPage(),
                 new ControllersTabPage(),
                 new ModsTabPage(),
                 new MonitoringTabPage(),
+                new TimeControlTabPage(),
+                new CoreSettingsTabPage(),
             };
 
             NLogger.Log.Info("[BiometricPlugin] Started");
