@@ -134,7 +134,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
             {
                 var config = new ChainData
                 {
-                    ServerAddressReg = serverAddress.Host,
+                    ServerAddressReg = $"{serverAddress.Scheme}://{serverAddress.Host}",
                     PortReg = serverAddress.Port,
                     OrgNameReg = OrgNameBox.Text,
                     Company = CompanyBox.Text,

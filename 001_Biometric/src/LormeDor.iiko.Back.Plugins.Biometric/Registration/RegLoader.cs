@@ -25,6 +25,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
                 var serverName = Helper.GetServerName();
                 var iikoServerAddress = Helper.GetIikoServerAddress();
                 var iikoServerUri = new Uri(iikoServerAddress);
+                var iikoServerAddr = $"{iikoServerUri.Scheme}://{iikoServerUri.Host}";
 
                 var org = apiClient.PostOrganizationBody(new Organization
                 {
@@ -38,7 +39,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
 
                 apiClient.TryPostServer(new Server
                 {
-                    Addr = iikoServerUri.Host,
+                    Addr = iikoServerAddr,
                     Port = iikoServerUri.Port,
                     Title = serverName,
                     Login = login,
@@ -49,7 +50,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
 
                 var tokenResponse = apiClient.TokenByLicense(new TokenLicense
                 {
-                    Address = iikoServerUri.Host,
+                    Address = iikoServerAddr,
                     Port = iikoServerUri.Port,
                     Codes = new string[] { Convert.ToString(36029602) }
                 });
