@@ -20,7 +20,7 @@ namespace GetID.Tests.Back
         [Fact]
         public void StartHandsTabPagesAndStartsSavedTerminal()
         {
-            Assert.Equal(new[] { "Devices", "Modes", "Monitoring" }, _back.Plugin.GetTabPages().Select(p => p.Title));
+            Assert.Equal(new[] { "Employees", "Devices", "Modes", "Monitoring", "Time control", "Server registration" }, _back.Plugin.GetTabPages().Select(p => p.Title));
             Assert.NotNull(BiometricPlugin.ScanerWorker);
             Assert.NotNull(BiometricPlugin.ScanerWorker.CardRolled);
         }
