@@ -334,7 +334,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees {
     public class NewEmployee {
         private static ApiClient _apiClient;
 
-        public static BioControlWpf dialog { get; set; }
+        public static dynamic dialog { get; set; } // dynamic: NewEmployee stays loadable where WPF is missing (Mono)
 
         protected DataGridView _grid;
 
