@@ -183,7 +183,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl {
                 Location = new System.Drawing.Point(3, 240),
                 Name = "OpenedAttendances",
                 TabIndex = 0,
-                ReadOnly = true
+                ReadOnly = true,
+                AllowUserToAddRows = false // a read-only grid has no new row (Mono's would break the columns' auto size)
             };
 
             _openedAttendancesGrid.Columns.Add(new DataGridViewTextBoxColumn()
