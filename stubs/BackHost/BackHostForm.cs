@@ -48,8 +48,17 @@ namespace BackHost
         /// <summary>Creates the plugin class of the plugin assembly, as iikoOffice does for its plugin folder.</summary>
         private static IBackPlugin CreatePlugin(string assemblyName)
         {
-            var assembly = Assembly.Load(assemblyName);
-            var type = assembly.GetTypes().First(t => typeof(IBackPlugin).IsAssignableFrom(t) && !t.IsAbstract);
+            Type[] types;
+            try
+            {
+                types = Assembly.Load(assemblyName).GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                // types resting on what this runtime lacks (WPF under Mono) are left out
+                types = ex.Types.Where(t => t != null).ToArray();
+            }
+            var type = types.First(t => typeof(IBackPlugin).IsAssignableFrom(t) && !t.IsAbstract);
             Console.WriteLine($"[BackHost] Starting plugin {type.FullName}");
             return (IBackPlugin)Activator.CreateInstance(type);
         }

@@ -63,7 +63,7 @@ namespace GetID.Tests.Back
 
             HostData.Load(Path.Combine(dir, "BackHost.data.json"));
             ServerSession.CurrentSession.ServerUrl = IikoUrl + "resto";
-            LormeDor.iiko.Back.Plugins.Biometric.Properties.Settings.Default.BiometricServerAddress = Acs.BaseAddress.ToString();
+            LormeDor.iiko.Back.Plugins.Biometric.Properties.Settings.Default["BiometricServerAddress"] = Acs.BaseAddress.ToString();
 
             // the organization's settings and terminal on the ACS point at this run's servers
             var settings = SettingsLoader.Instance.Settings;

@@ -13,15 +13,12 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://acs.example/api/0/")]
         public string BiometricServerAddress {
             get {
                 return ((string)(this["BiometricServerAddress"]));
-            }
-            set {
-                this["BiometricServerAddress"] = value;
             }
         }
     }
