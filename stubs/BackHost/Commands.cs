@@ -112,7 +112,9 @@ namespace BackHost
         private static string Dump(Control parent, string indent)
         {
             var sb = new StringBuilder();
-            foreach (Control c in parent.Controls.Cast<Control>().Reverse())
+            // docked controls stack in reverse order of adding, flowing ones in order
+            var controls = parent.Controls.Cast<Control>();
+            foreach (var c in parent is FlowLayoutPanel ? controls : controls.Reverse())
             {
                 if (!c.Visible && parent.Visible)
                     continue;
