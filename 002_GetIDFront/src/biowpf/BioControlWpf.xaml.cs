@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
-using LormeDor.iiko.Front.Biometric.Enums;
 using LormeDor.Biometric.ApiClient.Models;
 using LormeDor.iiko.Front.Biometric.Properties;
 using LormeDor.iiko.Front.Biometric.Settings;
@@ -72,6 +71,37 @@ namespace LormeDor.iiko.Front.Biometric.BioWpf
                     GreenButton(fingerprint.Number);
                 }
             }
+        }
+
+        private void InitScaner()
+        {
+            _ZK = new ZKFPEngXControl.ZKFPEngX();
+            _ZK.FPEngineVersion = "10";
+            _ZK.Threshold = SettingsLoader.Instance.Settings.Threshold;
+            if (_ZK.InitEngine() != 0)
+            {
+                PluginContext.Log.Error($"[{typeof(BioControlWpf).Name}:{nameof(InitScaner)}] Can't initiate FP engine!");
+                Info.Text = Properties.Resources.ScannerOffline;
+                _ZK = null;
+                return;
+            }
+            _ZK.OnCapture += DoCapture;
+            _ZK.BeginCapture();
+            Info.Text = Properties.Resources.PutFingerTitle;
+            PluginContext.Log.Info($"[{typeof(BioControlWpf).Name}:{nameof(InitScaner)}] FP engine initiated. Sensor SN: {_ZK.SensorSN}");
+        }
+
+        private void Close(object sender, RoutedEventArgs e)
+        {
+            if (_ZK != null)
+            {
+                _ZK.OnCapture -= DoCapture;
+                _ZK.CancelCapture();
+                _ZK.EndEngine();
+                _ZK = null;
+            }
+            CloseWpf = true;
+            Close();
         }
 
         [DllImport("user32.dll", EntryPoint = "SendMessageA")]

@@ -14,6 +14,7 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
     {
         private DataCache _dataCache;
         private ZKController _controller;
+        private ZKFPEngXControl.ZKFPEngX _zk;
 
         public ZKControllerListener(ZKController controller, DataCache cache)
         {
@@ -84,6 +85,25 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
                     }
                 });
             }
+        }
+
+        public override void Reconnect()
+        {
+            if (_zk != null)
+                _zk.OnCapture -= OnCapture;
+            _zk = _controller.ZK;
+            if (_zk != null)
+                _zk.OnCapture += OnCapture;
+            PluginContext.Log.Info($"[ZKControllerListener:Reconnect] Listener connected: {_zk != null}");
+        }
+
+        public override void Dispose()
+        {
+            if (_zk != null)
+                _zk.OnCapture -= OnCapture;
+            _zk = null;
+            EmployeeCardRolled = null;
+            PluginContext.Log.Info("[ZKControllerListener] Disposed");
         }
     }
 }
