@@ -1,5 +1,5 @@
 // FrontHost (stand-in for iikoFront): loads users, roles and restaurant from a data file, runs the Front plugin
-// (GetID.Front) with its own GetID.Front.dll.config, and takes typed commands for what a cashier would do.
+// (GetID.Front, which reads the GetID.Front.dll.config put beside it by this project's build), and takes typed commands for what a cashier would do.
 using System;
 using System.IO;
 using System.Linq;
@@ -25,19 +25,6 @@ namespace FrontHost
 
         public static int Main(string[] args)
         {
-            if (AppDomain.CurrentDomain.IsDefaultAppDomain())
-            {
-                // iikoFront runs a plugin with the plugin's own configuration file
-                var baseDir = AppDomain.CurrentDomain.BaseDirectory;
-                var setup = new AppDomainSetup
-                {
-                    ApplicationBase = baseDir,
-                    ConfigurationFile = Path.Combine(baseDir, "GetID.Front.dll.config")
-                };
-                var domain = AppDomain.CreateDomain("GetID.Front", null, setup);
-                return domain.ExecuteAssembly(Assembly.GetExecutingAssembly().Location, args);
-            }
-
             var dataPath = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "frontdata.json");
             var data = HostData.Load(dataPath);
             var operations = new HostOperations(data);
