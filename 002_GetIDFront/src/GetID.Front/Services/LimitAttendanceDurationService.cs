@@ -10,8 +10,7 @@ using Resto.Front.Api;
 namespace LormeDor.iiko.Front.Biometric.Services
 {
     /// <summary>
-    /// Ограничение длительности явок рабочими часами: явки, не закрытые к WorkHoursEndTime, закрываются
-    /// (CloseAttendancesAsOpened — с временем открытия, иначе — временем окончания рабочего дня)
+    /// Ограничение длительности явок рабочими часами: явки, не закрытые к WorkHoursEndTime, закрываются временем окончания рабочего дня
     /// </summary>
     public class LimitAttendanceDurationService : IDisposable
     {
@@ -56,12 +55,13 @@ namespace LormeDor.iiko.Front.Biometric.Services
                         EmployeeId = cached.Item1.EmployeeId,
                         DepartmentId = cached.Item1.DepartmentId,
                         DateFrom = cached.Item1.DateFrom,
-                        DateTo = settings.CloseAttendancesAsOpened ? cached.Item1.DateFrom : workHoursEnd,
+                        DateTo = workHoursEnd,
                         Comment = "Closed by work hours limit"
                     };
                     PluginContext.Log.Info($"[LimitAttendanceDurationService:ProcessLimit] Closing attendance {attendance.Id} of employee {attendance.EmployeeId} (card {employee?.Card}) opened at {attendance.DateFrom} with {attendance.DateTo}");
 
-                    bool result = cached.Item2
+                    // открытую в iiko явку закрываем, иначе создаём закрытую; CloseAttendancesAsOpened — все как открытые
+                    bool result = settings.CloseAttendancesAsOpened || cached.Item2
                         ? IikoApiClient.Instance.CloseAttendance(attendance)
                         : IikoApiClient.Instance.CreateAttendanceFinal(attendance);
                     if (!result)
