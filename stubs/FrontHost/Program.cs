@@ -25,6 +25,8 @@ namespace FrontHost
 
         public static int Main(string[] args)
         {
+            // Mono keeps the connection of every response the plugin leaves open: more than the default two
+            System.Net.ServicePointManager.DefaultConnectionLimit = 100;
             var dataPath = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "frontdata.json");
             var data = HostData.Load(dataPath);
             var operations = new HostOperations(data);
@@ -87,9 +89,9 @@ namespace FrontHost
                             break;
                         case "log":
                             var count = arg.Length > 0 ? int.Parse(arg) : 20;
-                            if (File.Exists(logPath))
-                                foreach (var l in File.ReadAllLines(logPath).Reverse().Take(count).Reverse())
-                                    Console.WriteLine(l);
+                            var lines = File.Exists(logPath) ? File.ReadAllLines(logPath) : new string[0];
+                            foreach (var l in lines.Skip(Math.Max(0, lines.Length - count)))
+                                Console.WriteLine(l);
                             break;
                         case "wait":
                             System.Threading.Thread.Sleep(TimeSpan.FromSeconds(double.Parse(arg, System.Globalization.CultureInfo.InvariantCulture)));

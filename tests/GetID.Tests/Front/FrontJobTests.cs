@@ -51,7 +51,7 @@ namespace GetID.Tests.Front
         }
 
         private static List<IikoAttendance> Attendances(Guid userId) =>
-            IikoApiClient.Instance.GetAttendancesByUserId(userId, DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), DateTime.Today.ToString("yyyy-MM-dd")).Attendances;
+            IikoApiClient.Instance.GetAttendancesByUserId(userId, DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), DateTime.Today.ToString("yyyy-MM-dd")).Attendance;
 
         private static IikoAttendance Cached(Guid userId)
         {

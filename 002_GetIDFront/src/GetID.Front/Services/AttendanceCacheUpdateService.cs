@@ -31,7 +31,7 @@ namespace LormeDor.iiko.Front.Biometric.Services
                 {
                     var attendancesFromIiko = IikoApiClient.Instance.GetAttendancesByUserId(new Guid(attendance.EmployeeId),
                         attendance.DateFrom.ToString("yyyy-MM-dd"), DateTime.Now.ToString("yyyy-MM-dd"));
-                    var attendanceFromIiko = attendancesFromIiko?.Attendances?.FirstOrDefault(a => a.Id == attendance.Id);
+                    var attendanceFromIiko = attendancesFromIiko?.Attendance?.FirstOrDefault(a => a.Id == attendance.Id);
                     // открытая явка в iiko длится до конца дня: её DateTo ещё не наступило
                     if (attendanceFromIiko == null || attendanceFromIiko.DateTo > DateTime.Now)
                     {

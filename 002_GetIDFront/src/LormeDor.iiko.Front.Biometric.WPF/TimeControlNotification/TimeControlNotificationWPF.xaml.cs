@@ -60,7 +60,7 @@ namespace LormeDor.iiko.Front.Biometric.WPF
 
             MainBorder.Background = new SolidColorBrush(statusColor);
 
-            var hardcoreInCsSettings = TimeSpan.FromSeconds(Settings.Default.TimeOutTimeControl);
+            var hardcoreInCsSettings = TimeSpan.FromSeconds(Properties.Settings.Default.TimeOutTimeControl);
 
             _dispatcherTimer = new DispatcherTimer(
                TimeSpan.FromSeconds(1),
