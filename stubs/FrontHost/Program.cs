@@ -26,7 +26,7 @@ namespace FrontHost
         public static int Main(string[] args)
         {
             // Mono keeps the connection of every response the plugin leaves open: more than the default two
-            System.Net.ServicePointManager.DefaultConnectionLimit = 100;
+            System.Net.ServicePointManager.DefaultConnectionLimit = int.MaxValue;
             var dataPath = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "frontdata.json");
             var data = HostData.Load(dataPath);
             var operations = new HostOperations(data);

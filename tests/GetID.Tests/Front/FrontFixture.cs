@@ -37,7 +37,7 @@ namespace GetID.Tests.Front
         public FrontFixture()
         {
             var baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            ServicePointManager.DefaultConnectionLimit = 100;
+            ServicePointManager.DefaultConnectionLimit = int.MaxValue;
             Environment.SetEnvironmentVariable("ZKFP_SENSOR_DIR", Path.Combine(Folder, "sensor"));
             var acsPrefix = $"http://127.0.0.1:{FreePort("127.0.0.1")}/";
             var iikoPrefix = $"http://127.0.0.1:{FreePort("127.0.0.1")}/";

@@ -83,6 +83,7 @@ namespace GetID.Tests.Front
         [Fact]
         public void FaceCheckInAndCheckOut_OpenAndCloseTheAttendanceInIiko_WithNotificationsAndAcsEvents()
         {
+            var events = _f.AcsEvents().Count;
             _f.Terminal.Recognize("1002", "checkIn");
             FrontFixture.WaitFor(() => AttendanceCache.Instance.Cache.Contains(Petrov), "attendance opened");
             var opened = Cached(Petrov);
@@ -100,9 +101,9 @@ namespace GetID.Tests.Front
             Assert.True(Attendances(Petrov).Single(a => a.Id == opened.Id).DateTo <= DateTime.Now);
             WaitForMessage("notification", "Petrov Petr: Attendance closed");
 
-            FrontFixture.WaitFor(() => _f.AcsEvents().Count(e => (int)e["OwnerId"] == 2) == 2, "events on the ACS");
-            Assert.Equal(new[] { (int)BiometricEventType.OpenAttendance, (int)BiometricEventType.CloseAttendance },
-                _f.AcsEvents().Where(e => (int)e["OwnerId"] == 2).Select(e => (int)e["EventType"]));
+            FrontFixture.WaitFor(() => _f.AcsEvents().Count == events + 2, "events on the ACS");
+            Assert.Equal(new[] { "2 OpenAttendance", "2 CloseAttendance" },
+                _f.AcsEvents().Skip(events).Select(e => $"{e["OwnerId"]} {(BiometricEventType)(int)e["EventType"]}"));
         }
 
         [Fact]
