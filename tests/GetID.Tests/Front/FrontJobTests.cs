@@ -40,6 +40,7 @@ namespace GetID.Tests.Front
             _settings.FingerMain = false;
             _settings.TimeControl = false;
             _settings.FaceScannerMain = false;
+            _settings.MultiControl = false;
             _settings.FaceScannerTimeControl = true;
             _f.Host.SignInByCard("1001");
             foreach (var id in new[] { Ivanov, Petrov, Sidorova })
@@ -156,16 +157,32 @@ namespace GetID.Tests.Front
             }
         }
 
-        [Fact]
-        public void FaceScannerMain_RecognizedFaceSignsTheEmployeeIn()
+        // The finger or face signs the employee in where the mode makes it the sign-in (MultiControl: role mode Main);
+        // elsewhere it is time control
+        [Theory]
+        [InlineData("FaceScannerMain", "1003", "1001", true)]
+        [InlineData("MultiControl", "1001", "1002", true)]   // Manager: mode Main
+        [InlineData("MultiControl", "1002", "1003", false)]  // Cook: mode Control
+        public void RecognizedEmployee_IsSignedIn_WhereTheModeMakesItTheSignIn(string mode, string card, string signedInBefore, bool signsIn)
         {
+            _f.Host.SignInByCard(signedInBefore);
             _settings.FaceScannerTimeControl = false;
-            _settings.FaceScannerMain = true;
-            Assert.Equal("1001", _f.Host.GetCurrentUser().Card);
+            _settings.FaceScannerMain = mode == "FaceScannerMain";
+            _settings.MultiControl = mode == "MultiControl";
+            var userId = _f.Host.GetUsers().Single(u => u.Card == card).Id;
 
-            _f.Terminal.Recognize("1003", "checkIn");
+            _f.Terminal.Recognize(card, "checkIn");
 
-            FrontFixture.WaitFor(() => _f.Host.GetCurrentUser().Card == "1003", "sign-in");
+            if (signsIn)
+            {
+                FrontFixture.WaitFor(() => _f.Host.GetCurrentUser().Card == card, "sign-in");
+                Assert.False(AttendanceCache.Instance.Cache.Contains(userId));
+            }
+            else
+            {
+                FrontFixture.WaitFor(() => AttendanceCache.Instance.Cache.Contains(userId), "attendance opened");
+                Assert.Equal(signedInBefore, _f.Host.GetCurrentUser().Card);
+            }
         }
 
         [Fact]
