@@ -220,6 +220,7 @@ namespace GetID.Tests.Front
             AttendanceCache.Instance.Cache.AddOrUpdate(Sidorova, Tuple.Create(attendance, openedInIiko));
             var settings = SettingsLoader.Instance.Settings;
             settings.UseAttendanceDurationLimitByWorkHours = true;
+            settings.CloseAttendancesAsOpened = false;
             settings.WorkHoursEndTime = new DateTime(2026, 1, 1) + from.AddHours(2).TimeOfDay;
             try
             {

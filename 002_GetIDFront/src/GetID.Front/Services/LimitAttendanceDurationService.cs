@@ -10,7 +10,8 @@ using Resto.Front.Api;
 namespace LormeDor.iiko.Front.Biometric.Services
 {
     /// <summary>
-    /// Ограничение длительности явок рабочими часами: явки, не закрытые к WorkHoursEndTime, закрываются временем окончания рабочего дня
+    /// Ограничение длительности явок рабочими часами: явки, не закрытые к WorkHoursEndTime, закрываются
+    /// временем открытия (CloseAttendancesAsOpened) или временем окончания рабочего дня
     /// </summary>
     public class LimitAttendanceDurationService : IDisposable
     {
@@ -55,13 +56,13 @@ namespace LormeDor.iiko.Front.Biometric.Services
                         EmployeeId = cached.Item1.EmployeeId,
                         DepartmentId = cached.Item1.DepartmentId,
                         DateFrom = cached.Item1.DateFrom,
-                        DateTo = workHoursEnd,
+                        DateTo = settings.CloseAttendancesAsOpened ? cached.Item1.DateFrom : workHoursEnd,
                         Comment = "Closed by work hours limit"
                     };
                     PluginContext.Log.Info($"[LimitAttendanceDurationService:ProcessLimit] Closing attendance {attendance.Id} of employee {attendance.EmployeeId} (card {employee?.Card}) opened at {attendance.DateFrom} with {attendance.DateTo}");
 
-                    // открытую в iiko явку закрываем, иначе создаём закрытую; CloseAttendancesAsOpened — все как открытые
-                    bool result = settings.CloseAttendancesAsOpened || cached.Item2
+                    // открытую в iiko явку закрываем, иначе создаём закрытую
+                    bool result = cached.Item2
                         ? IikoApiClient.Instance.CloseAttendance(attendance)
                         : IikoApiClient.Instance.CreateAttendanceFinal(attendance);
                     if (!result)
