@@ -78,6 +78,10 @@ namespace GetID.Tests.BackTabs
                 var reopened = new ExtraSettingsBox();
                 Assert.True(Ui.Field<CheckBox>(reopened, "UseAuthUserByFP").Checked);
                 Assert.True(Ui.Field<CheckBox>(reopened, "IsAdmin").Checked);
+
+                // saving the core settings keeps them
+                Assert.Empty(Ui.Messages(() => Ui.Call(new CoreSettingsUserControl(), "CheckApplyData")));
+                Assert.True(SettingsOnAcs().UseAuthUserByFP && SettingsOnAcs().IsAdmin);
             }
             finally
             {
