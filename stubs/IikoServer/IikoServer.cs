@@ -290,7 +290,7 @@ namespace IikoServer
             return Xml(EmployeeXml(employee));
         }
 
-        // An attendance sent without dateTo, or with dateTo less than a minute after dateFrom, is an open one
+        // An attendance sent without dateTo, or with dateTo less than a second after dateFrom, is an open one
         // (the plugins open with dateTo = dateFrom, or with two readings of the clock)
         static StoredAttendance ParseAttendance(string body)
         {
@@ -305,7 +305,7 @@ namespace IikoServer
                 DepartmentId = Value("departmentId"),
                 Comment = Value("comment"),
                 DateFrom = dateFrom,
-                DateTo = dateTo >= dateFrom.AddMinutes(1) ? dateTo : null
+                DateTo = dateTo >= dateFrom.AddSeconds(1) ? dateTo : null
             };
         }
 
