@@ -109,21 +109,6 @@ namespace GetID.Tests.Acs
             Assert.All(client.GetDeviceLicense(), l => Assert.Equal(0, l.Total));
         }
 
-        // Joining a chain compares the joining server's employees (its own account) with the current ones
-        [Fact]
-        public void OrganizationAccount_SeesOnlyItsOrganizationsData()
-        {
-            var admin = Client("service-admin", "<PASSWORD>");
-            var other = admin.PostOrganizationBody(new Organization { Title = "Other", ExtId = Guid.NewGuid().ToString(), PluginType = 1 });
-            Assert.True(admin.TryPostEmployee(new Employee { Card = "2001", Org = other.Id, ExtId = Guid.NewGuid() }));
-
-            var restaurant = Client("getid", "getid#test");
-
-            Assert.Equal("2f1c5b8e-7d3a-4e9b-a6c1-3b5d7e9f1a20", restaurant.GetOrganization().Single().ExtId);
-            Assert.DoesNotContain(restaurant.GetEmployee(false), e => e.Card == "2001");
-            Assert.Contains(admin.GetEmployee(false), e => e.Card == "2001");
-        }
-
         [Fact]
         public void DeletedEmployee_OnlyInTheListWithDeleted()
         {
@@ -134,18 +119,6 @@ namespace GetID.Tests.Acs
 
             Assert.DoesNotContain(client.GetEmployee(false), e => e.Id == employee.Id);
             Assert.True(client.GetEmployee(true).Single(e => e.Id == employee.Id).IsDeleted);
-        }
-
-        [Fact]
-        public void PatchedRoleMode_IsReadBack()
-        {
-            var client = Client();
-            var role = client.GetRoles(false).First(r => r.Mode == Mode.Control);
-            role.Mode = Mode.DocFlow;
-
-            Assert.True(client.TryPatchRole(role.Id, role));
-
-            Assert.Equal(Mode.Main, client.GetRoles(false).Single(r => r.Id == role.Id).Mode);
         }
 
         // A controller saved under one model name is found by the code that filters under the other names

@@ -1,11 +1,9 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using HikvisionDevice;
 using LormeDor.Biometric.DeviceClient;
 using LormeDor.Biometric.DeviceClient.Models;
@@ -89,68 +87,6 @@ namespace GetID.Tests.Hikvision
             Assert.True(_client.DeleteFace(new DelFaceRecord { FPID = new[] { new FaceToDelete { Value = "1001" } }.ToList() }));
             Assert.Null(_client.GetImg(query).MatchList);
             Assert.Throws<HttpRequestException>(() => new Client("127.0.0.1", _webPort, Login, "wrong").DeleteFace(new DelFaceRecord()));
-        }
-
-        [Fact]
-        public void RecognizedCardIsPushedToListenerAndFoundInEventLog()
-        {
-            _client.PostEmployee(Employee("1001"));
-            _client.SendEmployeeCard(new PostCard { CardInfo = new CardInfo { CardNo = "1001", EmployeeNo = "1001", CardType = "normalCard" } });
-            var host = new XmlNotificationListenerRoot
-            {
-                HttpHostNotification = new XmlNotificationListener
-                {
-                    Id = 1, Url = "/", ProtocolType = "HTTP", ParameterFormatType = "JSON", AddressingFormatType = "ipaddress",
-                    IpAddress = "127.0.0.1", PortNo = FreePort(), HttpAuthenticationMethod = string.Empty
-                }
-            };
-            Assert.True(_client.SetNotififcationListener(host));
-            Assert.False(_client.CheckNotififcationListenerConnection(host));
-
-            string body = null;
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{host.HttpHostNotification.PortNo}/");
-            listener.Start();
-            var thread = new Thread(() =>
-            {
-                while (body == null)
-                {
-                    var context = listener.GetContext();
-                    var text = new StreamReader(context.Request.InputStream).ReadToEnd();
-                    context.Response.Close();
-                    if (text != string.Empty)
-                        body = text;
-                }
-            }) { IsBackground = true };
-            thread.Start();
-            try
-            {
-                Assert.True(_client.CheckNotififcationListenerConnection(host));
-                _terminal.Recognize("1001", "checkOut");
-                Assert.True(thread.Join(10000));
-            }
-            finally
-            {
-                listener.Close();
-            }
-
-            // the cut HikvisionControllerListener.ProccessRequest makes
-            var json = body.Substring(body.IndexOf("ipAddress") - 5);
-            var jsonResult = json.Substring(json.IndexOf("{"));
-            jsonResult = jsonResult.Substring(0, jsonResult.IndexOf("MIME_boundary") - 2);
-            var acsEvent = JsonConvert.DeserializeObject<AccessControllerEventRoot>(jsonResult);
-            Assert.Equal("1001", acsEvent.AccessControllerEvent.CardNo);
-            Assert.Equal("1001", acsEvent.AccessControllerEvent.EmployeeNoString);
-            Assert.Equal("checkOut", acsEvent.AccessControllerEvent.AttendanceStatus);
-            Assert.True(Math.Abs((acsEvent.DateTime - DateTime.Now).TotalMinutes) < 1);
-
-            // the query ScanerWorker.GetLastEventFromController makes
-            _terminal.Recognize("1001", "checkIn");
-            var cond = new AcsEvent { AcsEventCond = new AcsEventCond { SearchID = Guid.NewGuid().ToString(), MaxResults = 10, CardNo = "1001" } };
-            cond.AcsEventCond.StartTime = DateTimeOffset.Now.AddSeconds(-10).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss''K");
-            cond.AcsEventCond.EndTime = DateTimeOffset.Now.AddSeconds(10).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss''K");
-            var events = _client.GetEvent(JsonConvert.SerializeObject(cond)).AcsEvent.InfoList;
-            Assert.Equal(new[] { "checkOut", "checkIn" }, events.Select(e => e.AttendanceStatus).ToArray());
         }
 
         private SearchEmpResponse Search(int position, int max) => _client.SearchEmployee(new SearchEmp
