@@ -120,7 +120,6 @@ namespace LormeDor.Biometric.ApiClient.Models
         public int ControllerId { get; set; }
         public BiometricEventType EventType { get; set; }
         public BiometricType BiometricType { get; set; }
-        public DateTime Date { get; set; }
     }
 
     public class DeviceLicense
