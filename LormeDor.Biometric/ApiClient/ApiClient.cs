@@ -185,8 +185,7 @@ namespace LormeDor.Biometric.ApiClient
 
         private void SignIn()
         {
-            var response = Request("POST", "token/", new { username = _login, password = _password }, null, false);
-            var tokens = Deserialize<TokenObtainPair>(response);
+            var tokens = GetToken(_login, _password);
             if (string.IsNullOrEmpty(tokens?.Access))
                 throw new InvalidOperationException("Sign in answer holds no access token");
             _accessToken = tokens.Access;
