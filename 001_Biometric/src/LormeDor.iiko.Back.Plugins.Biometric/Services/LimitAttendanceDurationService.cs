@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading;
 using LormeDor.iiko.Back.Plugins.Biometric.Cache;
 using LormeDor.iiko.Back.Plugins.Biometric.iikoApi;
@@ -45,7 +44,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Services
             try
             {
                 var client = new IikoApiClient();
-                foreach (var cached in AttendanceCache.Instance.Cache.Items.ToList())
+                foreach (var cached in AttendanceCache.Instance.Cache.Items)
                 {
                     var attendance = cached.Item1;
                     var workHoursEnd = NextWorkHoursEnd(attendance.DateFrom, workHoursEndTime);

@@ -22,7 +22,7 @@ namespace LormeDor.iiko.Front.Biometric.Services
 
         public void UpdateClosedAttendanceInCache()
         {
-            var cachedAttendances = AttendanceCache.Instance.Cache.Items.ToList();
+            var cachedAttendances = AttendanceCache.Instance.Cache.Items;
             PluginContext.Log.Info($"[AttendanceCacheUpdateService:UpdateClosedAttendanceInCache] Checking {cachedAttendances.Count} opened attendances in iiko");
             foreach (var cached in cachedAttendances)
             {

@@ -43,7 +43,7 @@ namespace LormeDor.iiko.Front.Biometric.Services
             var settings = SettingsLoader.Instance.Settings;
             try
             {
-                foreach (var cached in AttendanceCache.Instance.Cache.Items.ToList())
+                foreach (var cached in AttendanceCache.Instance.Cache.Items)
                 {
                     var workHoursEnd = GetWorkHoursEnd(cached.Item1.DateFrom, settings.WorkHoursEndTime);
                     if (workHoursEnd > DateTime.Now)
