@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using LormeDor.Biometric.ApiClient;
 using LormeDor.Biometric.ApiClient.Models;
 using Xunit;
+using static GetID.Tests.Ports;
 
 namespace GetID.Tests.Acs
 {
@@ -35,15 +36,6 @@ namespace GetID.Tests.Acs
         {
             lock (_messages)
                 _messages.Add(Tuple.Create(message, type));
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         private ApiClient Client(string login = "<login>", string password = "<password>") =>

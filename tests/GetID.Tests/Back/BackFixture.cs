@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -23,6 +22,7 @@ using Resto.Common;
 using Resto.Data;
 using Resto.Framework.Data;
 using Xunit;
+using static GetID.Tests.Ports;
 
 namespace GetID.Tests.Back
 {
@@ -48,14 +48,13 @@ namespace GetID.Tests.Back
         {
             ServicePointManager.DefaultConnectionLimit = 100;
             var dir = AppDomain.CurrentDomain.BaseDirectory;
-            Acs = new AcsServer.AcsServer($"http://127.0.0.1:{FreePort(IPAddress.Loopback)}/", Path.Combine(dir, "acs-data.json"));
+            Acs = new AcsServer.AcsServer($"http://127.0.0.1:{FreePort()}/", Path.Combine(dir, "acs-data.json"));
             Acs.Start();
-            IikoUrl = $"http://127.0.0.1:{FreePort(IPAddress.Loopback)}/";
+            IikoUrl = $"http://127.0.0.1:{FreePort()}/";
             Iiko = new IikoServer.IikoServer(IikoUrl, Path.Combine(dir, "IikoServer.data.json"));
             Iiko.Start();
-            var terminalIp = IPAddress.Parse("127.0.0.2");
             var connection = new HikvisonControllerConnectionProperties
-                { Ip = "127.0.0.2", WebPort = FreePort(terminalIp), ApiPort = FreePort(terminalIp), Login = "admin", Pass = "hik#test" };
+                { Ip = "127.0.0.2", WebPort = FreePort("127.0.0.2"), ApiPort = FreePort("127.0.0.2"), Login = "admin", Pass = "hik#test" };
             Terminal = new FaceTerminal(connection.Ip, connection.WebPort, connection.ApiPort, connection.Login, connection.Pass);
             Terminal.LoadData("{\"users\":[{\"employeeNo\":\"1001\",\"name\":\"Ivanov Ivan\",\"cardNo\":\"1001\"}," +
                               "{\"employeeNo\":\"1002\",\"name\":\"Petrov Petr\",\"cardNo\":\"1002\",\"faceImage\":\"" + Convert.ToBase64String(Encoding.UTF8.GetBytes("face of 1002")) + "\"}]}");
@@ -140,15 +139,6 @@ namespace GetID.Tests.Back
             }) { IsBackground = true };
             thread.Start();
             return thread;
-        }
-
-        static int FreePort(IPAddress address)
-        {
-            var listener = new TcpListener(address, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public void Dispose()

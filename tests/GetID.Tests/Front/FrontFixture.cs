@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using FrontHost;
@@ -14,6 +13,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api;
 using Xunit;
+using static GetID.Tests.Ports;
 
 namespace GetID.Tests.Front
 {
@@ -95,34 +95,6 @@ namespace GetID.Tests.Front
                 var token = JObject.Parse(http.PostAsync(new Uri(Acs.BaseAddress, "token/"), body).Result.Content.ReadAsStringAsync().Result)["access"];
                 http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", (string)token);
                 return JArray.Parse(http.GetStringAsync(new Uri(Acs.BaseAddress, "event/")).Result).Cast<JObject>().ToList();
-            }
-        }
-
-        private static int FreePort(params string[] addresses)
-        {
-            while (true)
-            {
-                var listener = new TcpListener(IPAddress.Parse(addresses[0]), 0);
-                listener.Start();
-                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                if (addresses.Skip(1).All(a => IsFree(a, port)))
-                    return port;
-            }
-        }
-
-        private static bool IsFree(string address, int port)
-        {
-            try
-            {
-                var listener = new TcpListener(IPAddress.Parse(address), port);
-                listener.Start();
-                listener.Stop();
-                return true;
-            }
-            catch (SocketException)
-            {
-                return false;
             }
         }
 

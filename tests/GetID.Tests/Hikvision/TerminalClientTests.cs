@@ -2,13 +2,13 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using HikvisionDevice;
 using LormeDor.Biometric.DeviceClient;
 using LormeDor.Biometric.DeviceClient.Models;
 using Newtonsoft.Json;
 using Xunit;
+using static GetID.Tests.Ports;
 
 namespace GetID.Tests.Hikvision
 {
@@ -103,14 +103,5 @@ namespace GetID.Tests.Hikvision
                 DoorRight = "1", RightPlan = new[] { new RightPlan { DoorNo = 1, PlanTemplateNo = "1" } }, UserVerifyMode = ""
             }
         };
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 }
