@@ -46,7 +46,7 @@ namespace GetID.Tests.Back
 
         public BackFixture()
         {
-            ServicePointManager.DefaultConnectionLimit = 100;
+            ServicePointManager.DefaultConnectionLimit = int.MaxValue;
             var dir = AppDomain.CurrentDomain.BaseDirectory;
             Acs = new AcsServer.AcsServer($"http://127.0.0.1:{FreePort()}/", Path.Combine(dir, "acs-data.json"));
             Acs.Start();
