@@ -488,6 +488,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl {
                 if (BiometricPlugin.ScanerWorker == null)
                     BiometricPlugin.ScanerWorker = new ScanerWorker(connectionData);
 
+                BiometricPlugin.ScanerWorker.CardRolled -= BiometricPlugin.TimeControlService.OnCardRolled;
                 BiometricPlugin.ScanerWorker.CardRolled += BiometricPlugin.TimeControlService.OnCardRolled;
             }
             catch (Exception error)

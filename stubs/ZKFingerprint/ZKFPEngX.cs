@@ -2,6 +2,8 @@
 // in Sensor.cs. After BeginCapture the folder is polled every 200 ms; a placed finger raises OnCapture(true, template)
 // with the template as byte[] (also kept for GetTemplateAsString / GetFingerImage). The fingerprint cache DBs
 // identify with the engine's Threshold: below it IdentificationInFPCacheDB returns -1 (the best score still given).
+// Like the ActiveX engine, OnCapture is raised on the thread that created the engine: posted to the
+// SynchronizationContext current then (a WPF or Windows Forms window), else raised on the polling thread.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -21,6 +23,7 @@ namespace ZKFPEngXControl
         private byte[] _lastTemplate;
         private byte[] _lastImage;
         private int _nextCacheDb = 1;
+        private readonly SynchronizationContext _context = SynchronizationContext.Current;
 
         public event OnCaptureEventHandler OnCapture;
 
@@ -94,7 +97,10 @@ namespace ZKFPEngXControl
                     _lastTemplate = finger;
                     _lastImage = sensor.Image(finger);
                 }
-                OnCapture?.Invoke(true, finger);
+                if (_context == null)
+                    OnCapture?.Invoke(true, finger);
+                else
+                    _context.Post(_ => OnCapture?.Invoke(true, finger), null);
             }
             finally
             {

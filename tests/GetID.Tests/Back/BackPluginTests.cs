@@ -1,7 +1,10 @@
 using System;
 using System.Linq;
+using System.Windows.Forms;
+using GetID.Tests.BackTabs;
 using LormeDor.iiko.Back.Plugins.Biometric;
 using LormeDor.iiko.Back.Plugins.Biometric.Cache;
+using LormeDor.iiko.Back.Plugins.Biometric.TimeControl;
 using Xunit;
 
 namespace GetID.Tests.Back
@@ -28,6 +31,13 @@ namespace GetID.Tests.Back
         [Fact]
         public void CardRecognizedOnTerminalOpensThenClosesAttendance()
         {
+            // the terminal saved again on the Time control tab, twice, still handles each event once
+            var tab = new TimeControlUserControl();
+            Ui.Field<ComboBox>(tab, "_controllerSelectionBox").SelectedItem = BackFixture.TerminalTitle + "; 127.0.0.2";
+            Ui.Call(tab, "ClickOnSaveButton");
+            Ui.Call(tab, "ClickOnSaveButton");
+            Assert.Single(BiometricPlugin.ScanerWorker.CardRolled.GetInvocationList());
+
             var user = BackFixture.User("1001");
             var start = DateTime.Now.AddSeconds(-1);
 

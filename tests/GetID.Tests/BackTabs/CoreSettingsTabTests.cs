@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using GetID.Tests.Back;
 using LormeDor.iiko.Back.Plugins.Biometric;
@@ -45,6 +46,15 @@ namespace GetID.Tests.BackTabs
             Assert.Equal("7", Ui.Field<TextBox>(control, "RetryCount").Text);
             var monitoring = new MonitoringUserControl().Controls.OfType<DataGridView>().Single();
             Assert.Contains($"'RetryCount' from '{previous}' to '7'", (string)monitoring.Rows[7].Cells["Status"].Value);
+
+            // the first save, when no settings were loaded yet, stores them as well
+            var first = new CoreSettingsUserControl();
+            typeof(CoreSettingsUserControl).GetField("_prevSettings", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(first, null);
+            Ui.Field<CheckBox>(first, "passIgnore").Checked = false;
+            Ui.Field<TextBox>(first, "Password").Text = "resto#test";
+            Ui.Field<TextBox>(first, "RetryCount").Text = "6";
+            Assert.Empty(Ui.Messages(() => Ui.Call(first, "CheckApplyData")));
+            Assert.Equal(6, SettingsOnAcs().RetryCount);
         }
 
         [Fact]

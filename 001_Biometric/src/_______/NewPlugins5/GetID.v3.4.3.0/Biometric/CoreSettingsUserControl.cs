@@ -983,8 +983,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
                 DataForSave.UseAttendanceDurationLimitByWorkHours = UseAttendanceDurationLimitByWorkHours.Checked;
                 DataForSave.WorkHoursEndTime = WorkHoursEndTime.Value;
                 DataForSave.CloseAttendancesAsOpened = CloseAttendancesAsOpened.Checked;
-                DataForSave.UseAuthUserByFP = _prevSettings.UseAuthUserByFP; // set by ExtraSettingsBox, kept
-                DataForSave.IsAdmin = _prevSettings.IsAdmin;
+                DataForSave.UseAuthUserByFP = _prevSettings?.UseAuthUserByFP ?? false; // set by ExtraSettingsBox, kept (none before the first save)
+                DataForSave.IsAdmin = _prevSettings?.IsAdmin ?? false;
 
                 if (!passIgnore.Checked)
                 {
