@@ -60,10 +60,25 @@ namespace BackHost
                     UiAsync(() => ClickCell(Grid(args[1]), int.Parse(args[2]), args[3]));
                     break;
                 case "press":
-                    UiAsync(() => Buttons().First(b => b.Text == args[1]).PerformClick());
+                    var button = Ui(() => Buttons().Where(b => b.Text == args[1]).ElementAt(args.Length > 2 ? int.Parse(args[2]) : 0));
+                    UiAsync(button.PerformClick);
+                    break;
+                // the box is found first, then filled without waiting: its handlers may open a modal message box too
+                case "type":
+                    var textBox = Ui(() => Input(args[1], args[2]));
+                    UiAsync(() => Type(textBox, string.Join(" ", args.Skip(3))));
+                    break;
+                case "tick":
+                    var checkBox = Ui(() => (CheckBox)Input(args[1], args[2]));
+                    UiAsync(() => checkBox.Checked = args.ElementAtOrDefault(3) != "off");
+                    break;
+                case "choose":
+                    var comboBox = Ui(() => (ComboBox)Input(args[1], args[2]));
+                    var item = Ui(() => comboBox.Items.Cast<object>().First(i => Convert.ToString(i).StartsWith(string.Join(" ", args.Skip(3)), StringComparison.OrdinalIgnoreCase)));
+                    UiAsync(() => comboBox.SelectedItem = item);
                     break;
                 case "forms":
-                    Ui(() => { foreach (Form f in Application.OpenForms) if (f != _form) Console.Write($"form '{f.Text}'\n{Dump(f, "  ")}"); });
+                    Ui(() => { foreach (Form f in Application.OpenForms) if (f != _form) Console.Write($"form '{f.Text}'\n{Message(f)}{Dump(f, "  ")}"); });
                     break;
                 case "sleep":
                     Thread.Sleep(int.Parse(args[1]));
@@ -72,13 +87,16 @@ namespace BackHost
                     Ui(() => _form.Close());
                     return false;
                 default:
-                    Console.WriteLine("! commands: tabs, show TAB, set TAB ROW COLUMN VALUE, click TAB ROW COLUMN, press TEXT, forms, sleep MS, quit");
+                    Console.WriteLine("! commands: tabs, show TAB, set TAB ROW COLUMN VALUE, click TAB ROW COLUMN, press TEXT [N], " +
+                                      "type WHERE INPUT TEXT, tick WHERE INPUT [off], choose WHERE INPUT ITEM, forms, sleep MS, quit");
                     break;
             }
             return true;
         }
 
         private void Ui(Action action) => _form.Invoke(action);
+
+        private T Ui<T>(Func<T> get) => (T)_form.Invoke(get);
 
         private void UiAsync(Action action) => _form.BeginInvoke(action);
 
@@ -87,8 +105,32 @@ namespace BackHost
 
         private DataGridView Grid(string tab) => Descendants(Tab(tab)).OfType<DataGridView>().First();
 
+        /// <summary>The buttons of the open windows, the last opened first, each window's in the order they are listed.</summary>
         private static IEnumerable<Button> Buttons() =>
-            Application.OpenForms.Cast<Form>().Reverse().SelectMany(Descendants).OfType<Button>().Where(b => b.Visible && b.Enabled);
+            Application.OpenForms.Cast<Form>().Reverse().SelectMany(Shown).OfType<Button>().Where(b => b.Visible && b.Enabled);
+
+        /// <summary>The input box of that index (as `show` and `forms` number them) on a tab page, or on the last opened window for "form".</summary>
+        private Control Input(string where, string index)
+        {
+            var parent = where == "form" ? Application.OpenForms.Cast<Form>().Last(f => f != _form) : (Control)Tab(where);
+            return Shown(parent).Where(IsInput).ElementAt(int.Parse(index));
+        }
+
+        private static bool IsInput(Control c) => c is TextBoxBase || c is CheckBox || c is ComboBox || c is DateTimePicker;
+
+        private static void Type(Control input, string text)
+        {
+            if (input is DateTimePicker picker)
+                picker.Value = DateTime.Parse(text);
+            else
+                input.Text = text;
+        }
+
+        /// <summary>The text of a message box, which draws it without a label.</summary>
+        private static string Message(Form form) =>
+            form.GetType().Name == "MessageBoxForm"
+                ? $"  message: {form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form)}\n"
+                : "";
 
         private static IEnumerable<Control> Descendants(Control control) =>
             control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
@@ -109,15 +151,31 @@ namespace BackHost
             onClick.Invoke(grid, new object[] { new DataGridViewCellEventArgs(Column(grid, column).Index, row) });
         }
 
-        private static string Dump(Control parent, string indent)
+        /// <summary>The grids, labels, buttons and input boxes a user sees, in the order they are listed.</summary>
+        private static IEnumerable<Control> Shown(Control parent)
         {
-            var sb = new StringBuilder();
             // docked controls stack in reverse order of adding, flowing ones in order
             var controls = parent.Controls.Cast<Control>();
             foreach (var c in parent is FlowLayoutPanel ? controls : controls.Reverse())
             {
                 if (!c.Visible && parent.Visible)
                     continue;
+                if (c is DataGridView || c is Label || c is Button || IsInput(c))
+                    yield return c;
+                else
+                    foreach (var child in Shown(c))
+                        yield return child;
+            }
+        }
+
+        private static string Dump(Control parent, string indent)
+        {
+            var sb = new StringBuilder();
+            var inputs = 0;
+            foreach (var c in Shown(parent))
+            {
+                // an input box shows its index and its name, which tells what it holds
+                var input = IsInput(c) ? $"[{inputs++}] {c.Name}".TrimEnd() + " " : "";
                 switch (c)
                 {
                     case DataGridView grid:
@@ -126,18 +184,13 @@ namespace BackHost
                             sb.AppendLine(indent + $"  {row.Index}: " + string.Join(" | ", row.Cells.Cast<DataGridViewCell>().Select(CellText)));
                         break;
                     case CheckBox box:
-                        sb.AppendLine(indent + $"checkbox [{(box.Checked ? "x" : " ")}] {box.Text}");
+                        sb.AppendLine(indent + input + $"checkbox [{(box.Checked ? "x" : " ")}] {box.Text}");
                         break;
                     case ComboBox combo:
-                        sb.AppendLine(indent + $"combo: {combo.Text} ({string.Join(", ", combo.Items.Cast<object>())})");
-                        break;
-                    case Label _:
-                    case Button _:
-                    case TextBoxBase _:
-                        sb.AppendLine(indent + $"{c.GetType().Name.ToLower()}: {c.Text}");
+                        sb.AppendLine(indent + input + $"combo: {combo.Text} ({string.Join(", ", combo.Items.Cast<object>())})");
                         break;
                     default:
-                        sb.Append(Dump(c, indent));
+                        sb.AppendLine(indent + input + $"{c.GetType().Name.ToLower()}: {c.Text}");
                         break;
                 }
             }

@@ -16,7 +16,8 @@ namespace BackHost
 
             Application.EnableVisualStyles();
             var form = new BackHostForm();
-            form.Shown += (s, e) => new Thread(() => new Commands(form).Run(Console.In)) { IsBackground = true }.Start();
+            // commands are read from the start of loading: a tab page may open a message box while it loads
+            form.Load += (s, e) => new Thread(() => new Commands(form).Run(Console.In)) { IsBackground = true }.Start();
             Application.Run(form);
         }
     }
