@@ -112,8 +112,11 @@ namespace BackHost
         /// <summary>The input box of that index (as `show` and `forms` number them) on a tab page, or on the last opened window for "form".</summary>
         private Control Input(string where, string index)
         {
-            var parent = where == "form" ? Application.OpenForms.Cast<Form>().Last(f => f != _form) : (Control)Tab(where);
-            return Shown(parent).Where(IsInput).ElementAt(int.Parse(index));
+            if (where == "form")
+                return Shown(Application.OpenForms.Cast<Form>().Last(f => f != _form)).Where(IsInput).ElementAt(int.Parse(index));
+            // the tab is brought up first, as `show` does, so that its hidden boxes are left out of the count
+            _form.Tabs.SelectedTab = Tab(where);
+            return Shown(Tab(where)).Where(IsInput).ElementAt(int.Parse(index));
         }
 
         private static bool IsInput(Control c) => c is TextBoxBase || c is CheckBox || c is ComboBox || c is DateTimePicker;
