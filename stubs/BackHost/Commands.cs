@@ -50,7 +50,7 @@ namespace BackHost
                     Ui(() => { foreach (TabPage p in _form.Tabs.TabPages) Console.WriteLine(p.Text); });
                     break;
                 case "show":
-                    Ui(() => { _form.Tabs.SelectedTab = Tab(args[1]); Console.Write(Dump(Tab(args[1]), "")); });
+                    Ui(() => Console.Write(Dump(Select(args[1]), "")));
                     break;
                 case "set":
                     Ui(() => SetCell(Grid(args[1]), int.Parse(args[2]), args[3], string.Join(" ", args.Skip(4))));
@@ -103,6 +103,14 @@ namespace BackHost
         private TabPage Tab(string title) =>
             _form.Tabs.TabPages.Cast<TabPage>().First(p => p.Text.StartsWith(title, StringComparison.OrdinalIgnoreCase));
 
+        /// <summary>Brings the tab up, as a user clicks its title.</summary>
+        private TabPage Select(string title)
+        {
+            var tab = Tab(title);
+            _form.Tabs.SelectedTab = tab;
+            return tab;
+        }
+
         private DataGridView Grid(string tab) => Descendants(Tab(tab)).OfType<DataGridView>().First();
 
         /// <summary>The buttons of the open windows, the last opened first, each window's in the order they are listed.</summary>
@@ -112,11 +120,9 @@ namespace BackHost
         /// <summary>The input box of that index (as `show` and `forms` number them) on a tab page, or on the last opened window for "form".</summary>
         private Control Input(string where, string index)
         {
-            if (where == "form")
-                return Shown(Application.OpenForms.Cast<Form>().Last(f => f != _form)).Where(IsInput).ElementAt(int.Parse(index));
-            // the tab is brought up first, as `show` does, so that its hidden boxes are left out of the count
-            _form.Tabs.SelectedTab = Tab(where);
-            return Shown(Tab(where)).Where(IsInput).ElementAt(int.Parse(index));
+            // a tab is brought up first, as `show` does, so that its hidden boxes are left out of the count
+            var parent = where == "form" ? Application.OpenForms.Cast<Form>().Last(f => f != _form) : (Control)Select(where);
+            return Shown(parent).Where(IsInput).ElementAt(int.Parse(index));
         }
 
         private static bool IsInput(Control c) => c is TextBoxBase || c is CheckBox || c is ComboBox || c is DateTimePicker;
