@@ -217,8 +217,8 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 			catch (WebException ex)
 			{
 				var statusCode = (ex.Response as HttpWebResponse)?.StatusCode;
-				var responseBody = ex.Response.GetResponseStream();
-				var reason = ((HttpWebResponse)ex.Response).StatusDescription;
+				var responseBody = ex.Response?.GetResponseStream();
+				var reason = (ex.Response as HttpWebResponse)?.StatusDescription;
 				if (responseBody != null)
 				{
 					var body = new StreamReader(responseBody).ReadToEnd();
@@ -269,8 +269,8 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 			catch (WebException ex)
 			{
 				var statusCode = (ex.Response as HttpWebResponse)?.StatusCode;
-				var responseBody = ex.Response.GetResponseStream();
-				var reason = ((HttpWebResponse)ex.Response).StatusDescription;
+				var responseBody = ex.Response?.GetResponseStream();
+				var reason = (ex.Response as HttpWebResponse)?.StatusDescription;
 				if (responseBody != null)
 				{
 					var body = new StreamReader(responseBody).ReadToEnd();
@@ -332,8 +332,8 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 			{
 				result = attendance;
 				var statusCode = (ex.Response as HttpWebResponse)?.StatusCode;
-				var errorResponse = ex.Response.GetResponseStream();
-				var reason = ((HttpWebResponse)ex.Response).StatusDescription;
+				var errorResponse = ex.Response?.GetResponseStream();
+				var reason = (ex.Response as HttpWebResponse)?.StatusDescription;
 				string responseBody = null;
 				if (errorResponse != null)
 				{
@@ -394,13 +394,20 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				
 				if(deserAttendances.Attendance.Count != 0)
 				{
+					var removed = false;
 					foreach (var attendanceDubbling in deserAttendances.Attendance)
 					{
 						if (attendanceDubbling.DateTo > dateTimeNow)
 						{
 							var dubblingAttendance = new IikoAttendance() { Id = attendanceDubbling.Id.ToString(), EmployeeId = attendanceDubbling.EmployeeId, DepartmentId = attendanceDubbling.DepartmentId, DateFrom = attendanceDubbling.DateFrom, DateTo = attendanceDubbling.DateTo };
 							var removingStatus = DeleteAttendance(dubblingAttendance);
+							removed |= removingStatus;
 						}
+					}
+					if (!removed)
+					{
+						resultOpening = null;
+						return false;
 					}
 					var openingStatus = OpenAttendance(attendance, out IikoAttendance opResult);
                     resultOpening = opResult;
@@ -451,9 +458,9 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 			catch (WebException ex)
 			{
 				var statusCode = (ex.Response as HttpWebResponse)?.StatusCode;
-				var errorResponse = ex.Response.GetResponseStream();
+				var errorResponse = ex.Response?.GetResponseStream();
 
-				var reason = ((HttpWebResponse)ex.Response).StatusDescription;
+				var reason = (ex.Response as HttpWebResponse)?.StatusDescription;
 				if (errorResponse != null)
 				{
 					var responseBody = new StreamReader(errorResponse).ReadToEnd();
@@ -518,8 +525,8 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 			catch (WebException ex)
 			{
 				var statusCode = (ex.Response as HttpWebResponse)?.StatusCode;
-				var errorResponse = ex.Response.GetResponseStream();
-				var reason = ((HttpWebResponse)ex.Response).StatusDescription;
+				var errorResponse = ex.Response?.GetResponseStream();
+				var reason = (ex.Response as HttpWebResponse)?.StatusDescription;
 				if (errorResponse != null)
 				{
 					var responseBody = new StreamReader(errorResponse).ReadToEnd();
@@ -582,8 +589,8 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 			catch (WebException ex)
 			{
 				var statusCode = (ex.Response as HttpWebResponse)?.StatusCode;
-				var errorResponse = ex.Response.GetResponseStream();
-				var reason = ((HttpWebResponse)ex.Response).StatusDescription;
+				var errorResponse = ex.Response?.GetResponseStream();
+				var reason = (ex.Response as HttpWebResponse)?.StatusDescription;
 				if (errorResponse != null)
 				{
 					var responseBody = new StreamReader(errorResponse).ReadToEnd();
@@ -638,8 +645,8 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 			catch (WebException ex)
 			{
 				var statusCode = (ex.Response as HttpWebResponse)?.StatusCode;
-				var errorResponse = ex.Response.GetResponseStream();
-				var reason = ((HttpWebResponse) ex.Response).StatusDescription;
+				var errorResponse = ex.Response?.GetResponseStream();
+				var reason = (ex.Response as HttpWebResponse)?.StatusDescription;
 				if (errorResponse != null)
 				{
 					var responseBody = new StreamReader(errorResponse).ReadToEnd();
