@@ -32,6 +32,7 @@ namespace LormeDor.iiko.Front.Biometric.Services
         {
             if (!Properties.Settings.Default.TimeControl && !Properties.Settings.Default.FaceScannerTimeControl && !Properties.Settings.Default.MultiControl)
                 return;
+            bool isInUseTaken = false;
             try
             {
                 if(!Properties.Settings.Default.FaceScannerTimeControl && _alredyInUse)
@@ -39,7 +40,7 @@ namespace LormeDor.iiko.Front.Biometric.Services
                     PluginContext.Log.Warn("[TimeControlService:OnCardRolled] TimeControl alredy in use!");
                     return;
                 }
-                _alredyInUse = true;
+                _alredyInUse = isInUseTaken = true;
                 IUser user = PluginContext.Operations.TryGetUserById(biometricEvent.Employee.ExtId);
                 if (user == null)
                 {
@@ -86,7 +87,8 @@ namespace LormeDor.iiko.Front.Biometric.Services
             }
             finally
             {
-                _alredyInUse = false;
+                if (isInUseTaken)
+                    _alredyInUse = false;
             }
         }
 
@@ -126,7 +128,7 @@ namespace LormeDor.iiko.Front.Biometric.Services
                 else if (isNeedToOpenAttendance & isAttendanceInCache)
                 {
                     type = BiometricEventType.CloseAttendance;
-                    BiometricEventDTO preBiometicEvent = biometricEvent;
+                    BiometricEventDTO preBiometicEvent = new BiometricEventDTO { Employee = biometricEvent.Employee, DateTime = biometricEvent.DateTime, BiometricType = biometricEvent.BiometricType, RoleMode = biometricEvent.RoleMode, Controller = biometricEvent.Controller };
                     preBiometicEvent.IsOpenAction = false;
                     preBiometicEvent.DateTime = preBiometicEvent.DateTime - TimeSpan.FromMinutes(1);
                     attendance = PrepareAttendance(preBiometicEvent, attendanceFromCache.Item1);
