@@ -26,7 +26,7 @@ namespace LormeDor.iiko.Front.Biometric
                 SettingsLoader.Instance.Settings.Timeout,
                 SettingsLoader.Instance.Settings.Login,
                 SettingsLoader.Instance.Settings.Pas);
-            OrganizationId = _apiClient.GetOrganization().FirstOrDefault(o => o.ExtId == SettingsLoader.Instance.Settings.GuidOrg).Id;
+            OrganizationId = _apiClient.GetOrganization().FirstOrDefault(o => o.ExtId == SettingsLoader.Instance.Settings.GuidOrg)?.Id ?? 0;
             Log.Info($"[BiometricApiClient] Created");
         }
 
