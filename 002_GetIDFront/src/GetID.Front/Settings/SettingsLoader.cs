@@ -109,7 +109,11 @@ namespace LormeDor.iiko.Front.Biometric.Settings
                 LormeDor.Biometric.ApiClient.Models.Organization org = client.GetOrganization().FirstOrDefault(o => o.ExtId == PluginContext.Operations.GetHostRestaurant().DepartmentId.ToString());
                 LormeDor.Biometric.ApiClient.Models.Server server = client.GetServer().FirstOrDefault(s => s.Org == org.Id);
 
-                PluginContext.Log.Info(String.Format("[SettingsLoader:LoadSettingsFromAcs] PluginSettings loaded from biometric server: {0}", server.PluginSettings));
+                var loggedSettings = Newtonsoft.Json.Linq.JObject.Parse(server.PluginSettings);
+                foreach (var secret in new[] { "BiometricServerToken", "BiometricPassword", "IikoPassword" })
+                    if (!String.IsNullOrEmpty((string)loggedSettings[secret]))
+                        loggedSettings[secret] = "***";
+                PluginContext.Log.Info(String.Format("[SettingsLoader:LoadSettingsFromAcs] PluginSettings loaded from biometric server: {0}", loggedSettings.ToString(Formatting.None)));
 
                 dynamic jsonSettings = JsonConvert.DeserializeObject<SettingsDTO>(server.PluginSettings);
 
