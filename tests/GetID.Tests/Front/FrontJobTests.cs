@@ -237,5 +237,95 @@ namespace GetID.Tests.Front
             Assert.Equal(from, closed.DateFrom, TimeSpan.FromSeconds(1));
             Assert.Equal(from.AddHours(2), closed.DateTo, TimeSpan.FromSeconds(1));
         }
+
+        [Fact]
+        public void IikoUnreachable_AttendanceCallsFailWithNullOrFalse()
+        {
+            _f.Iiko.Dispose();
+            System.Net.ServicePointManager.FindServicePoint(new Uri(SettingsLoader.Instance.Settings.Chain)).CloseConnectionGroup(null);
+            try
+            {
+                var attendance = new IikoAttendance { Id = Guid.NewGuid().ToString(), EmployeeId = Petrov.ToString(), DepartmentId = Department, DateFrom = DateTime.Now, DateTo = DateTime.Now };
+                Assert.Null(IikoApiClient.Instance.GetEmployees());
+                Assert.Null(IikoApiClient.Instance.GetDepartments());
+                Assert.False(IikoApiClient.Instance.OpenAttendance(attendance, out _));
+                Assert.False(IikoApiClient.Instance.DeleteAttendance(attendance));
+                Assert.False(IikoApiClient.Instance.CreateAttendanceFinal(attendance));
+                Assert.False(IikoApiClient.Instance.CloseAttendance(attendance));
+                Assert.Null(IikoApiClient.Instance.GetAttendancesByUserId(Petrov, DateTime.Today.ToString("yyyy-MM-dd"), DateTime.Today.ToString("yyyy-MM-dd")));
+            }
+            finally
+            {
+                _f.Iiko.Start();
+            }
+        }
+
+        [Fact]
+        public void CheckIn_WhenTheConflictIsWithNoAttendanceOfToday_FailsInsteadOfRetryingEndlessly()
+        {
+            // closed earlier today, and opened for tomorrow: iiko answers 409 Conflict, and today's list has nothing to remove
+            Assert.True(IikoApiClient.Instance.CreateAttendanceFinal(new IikoAttendance { EmployeeId = Sidorova.ToString(), DepartmentId = Department, DateFrom = DateTime.Today, DateTo = DateTime.Today.AddSeconds(1) }));
+            var tomorrow = new IikoAttendance { EmployeeId = Sidorova.ToString(), DepartmentId = Department, DateFrom = DateTime.Today.AddDays(1).AddHours(8), DateTo = DateTime.Today.AddDays(1).AddHours(8) };
+            Assert.True(IikoApiClient.Instance.OpenAttendance(tomorrow, out tomorrow));
+            try
+            {
+                var events = _f.AcsEvents().Count;
+                _f.Terminal.Recognize("1003", "checkIn");
+                FrontFixture.WaitFor(() => _f.AcsEvents().Skip(events).Any(e => (string)e["OwnerId"] == "3" && (BiometricEventType)(int)e["EventType"] == BiometricEventType.FailedToSend), "failed event on the ACS");
+                Assert.False(AttendanceCache.Instance.Cache.Contains(Sidorova));
+            }
+            finally
+            {
+                IikoApiClient.Instance.DeleteAttendance(tomorrow);
+            }
+        }
+
+        [Fact]
+        public void CheckInWhileTheAttendanceIsOpen_ClosesItAndOpensANewOneAtTheEventTime()
+        {
+            _f.Terminal.Recognize("1002", "checkIn");
+            FrontFixture.WaitFor(() => AttendanceCache.Instance.Cache.Contains(Petrov), "attendance opened");
+            var opened = Cached(Petrov);
+            AttendanceCache.Instance.Cache.AddOrUpdate(Petrov, Tuple.Create(new IikoAttendance
+            {
+                Id = opened.Id, EmployeeId = opened.EmployeeId, DepartmentId = opened.DepartmentId, DateFrom = opened.DateFrom.AddHours(-2), DateTo = opened.DateTo
+            }, true));
+
+            _f.Terminal.Recognize("1002", "checkIn");
+            FrontFixture.WaitFor(() => Cached(Petrov)?.Id != opened.Id && Cached(Petrov) != null, "attendance re-opened");
+            Assert.Equal(DateTime.Now, Cached(Petrov).DateFrom, TimeSpan.FromSeconds(30));
+            Assert.Equal(DateTime.Now.AddMinutes(-1), Attendances(Petrov).Single(a => a.Id == opened.Id).DateTo, TimeSpan.FromSeconds(30));
+        }
+
+        [Fact]
+        public void Synchronization_WhenNoOrganizationMatches_StillRefreshesTheRest()
+        {
+            var sync = new SynchronizationService();
+            var settings = SettingsLoader.Instance.Settings;
+            var guidOrg = settings.GuidOrg;
+            settings.GuidOrg = Guid.NewGuid().ToString();
+            try
+            {
+                var messages = _f.Host.Messages.Count;
+                sync.StartSynchronization();
+                FrontFixture.WaitFor(() => _f.Host.Messages.Skip(messages).Any(m => m.Text.StartsWith("Synchronization completed")), "synchronization");
+                Assert.Contains(_f.Host.Messages.Skip(messages), m => m.Text == "Synchronization completed!");
+            }
+            finally
+            {
+                sync.Dispose();
+                settings.GuidOrg = guidOrg;
+            }
+        }
+
+        [Fact]
+        public void SettingsFromTheAcs_AreLoggedWithoutPasswords()
+        {
+            var log = File.ReadAllText(Path.Combine(_f.Folder, "GetID.Front.log"));
+            var settings = SettingsLoader.Instance.Settings;
+            Assert.Contains("PluginSettings loaded from biometric server", log);
+            Assert.DoesNotContain(settings.Pas, log);
+            Assert.DoesNotContain(settings.Password, log);
+        }
     }
 }
