@@ -269,9 +269,8 @@ namespace GetID.Tests.Front
             Assert.True(IikoApiClient.Instance.OpenAttendance(tomorrow, out tomorrow));
             try
             {
-                var events = _f.AcsEvents().Count;
                 _f.Terminal.Recognize("1003", "checkIn");
-                FrontFixture.WaitFor(() => _f.AcsEvents().Skip(events).Any(e => (string)e["OwnerId"] == "3" && (BiometricEventType)(int)e["EventType"] == BiometricEventType.FailedToSend), "failed event on the ACS");
+                WaitForMessage("error", "Sidorova Anna: Could not send the attendance to iiko");
                 Assert.False(AttendanceCache.Instance.Cache.Contains(Sidorova));
             }
             finally

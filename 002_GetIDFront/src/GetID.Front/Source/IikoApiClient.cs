@@ -348,7 +348,7 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				if (statusCode == HttpStatusCode.Conflict && SettingsLoader.Instance.Settings.TimeControlCheck)
 				{
 					var conflictStatus = ConflictRequest(attendance.EmployeeId, responseBody, attendance, out IikoAttendance resultOpening);
-					result = resultOpening;
+					result = resultOpening ?? attendance;
 					return conflictStatus;
 				}
                 return false;
