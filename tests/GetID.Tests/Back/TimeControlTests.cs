@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Net;
 using LormeDor.Biometric.ApiClient.Models;
 using LormeDor.Biometric.External.ExternalModels;
 using LormeDor.iiko.Back.Plugins.Biometric;
@@ -8,6 +10,7 @@ using LormeDor.iiko.Back.Plugins.Biometric.iikoApi;
 using LormeDor.iiko.Back.Plugins.Biometric.Settings;
 using Resto.Data;
 using Xunit;
+using static GetID.Tests.Ports;
 
 namespace GetID.Tests.Back
 {
@@ -115,6 +118,51 @@ namespace GetID.Tests.Back
             finally
             {
                 settings.TimeControlCheck = true;
+            }
+        }
+
+        [Fact]
+        public void OpeningFailsWhenTheConflictingAttendanceIsNotAmongTodaysOnes()
+        {
+            var user = BackFixture.User("1002");
+            var earlier = DateTime.Now.AddHours(-3);
+            Close(Open(user, earlier), earlier);
+            var planned = Open(user, DateTime.Today.AddDays(1).AddHours(9));
+            try
+            {
+                // today's attendances have ended, so none is removed and iiko keeps answering conflict
+                var now = DateTime.Now;
+                Assert.False(new IikoApiClient().OpenAttendance(new IikoAttendance
+                    { EmployeeId = user.Id.ToString(), DepartmentId = Department, DateFrom = now, DateTo = now }, out _, true));
+            }
+            finally
+            {
+                planned.DateTo = planned.DateFrom.AddHours(8);
+                Assert.True(new IikoApiClient().CloseAttendance(planned, false));
+            }
+        }
+
+        [Fact]
+        public void OpeningAndClosingNeedNoMoreThanTheDefaultTwoConnectionsToIiko()
+        {
+            var settings = SettingsLoader.Instance.Settings;
+            var chain = settings.Chain;
+            var url = $"http://127.0.0.1:{FreePort()}/";
+            using (var iiko = new IikoServer.IikoServer(url, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IikoServer.data.json")))
+            {
+                iiko.Start();
+                ServicePointManager.FindServicePoint(new Uri(url)).ConnectionLimit = 2;
+                settings.Chain = url;
+                try
+                {
+                    var user = BackFixture.User("1003");
+                    for (var i = 0; i < 3; i++)
+                        Close(Open(user, DateTime.Now.AddHours(-1)), DateTime.Now.AddHours(-1));
+                }
+                finally
+                {
+                    settings.Chain = chain;
+                }
             }
         }
 

@@ -57,9 +57,11 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 NLogger.Log.Info("ContentType: " + req.ContentType);
                 NLogger.Log.Info("========================================");
 
-                var response = (HttpWebResponse)req.GetResponse();
-                var responseStream = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                _token = responseStream;
+                using (var response = (HttpWebResponse)req.GetResponse())
+                {
+                    var responseStream = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    _token = responseStream;
+                }
             }
             catch (WebException ex)
             {
@@ -76,6 +78,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 {
                     NLogger.Log.Error($"iikoApiClient::Auth {code}, \n there is no response stream", ex);
                 }
+                ex.Response?.Close();
 
                 if (isThrowingExceptions)
                     throw ex;
@@ -110,13 +113,16 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 NLogger.Log.Info("ContentType: " + req.ContentType);
                 NLogger.Log.Info("========================================");
 
-                var response = (HttpWebResponse)req.GetResponse();
-                var responseStream = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                _token = null; NLogger.Log.Info(responseStream ?? "");
+                using (var response = (HttpWebResponse)req.GetResponse())
+                {
+                    var responseStream = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    _token = null; NLogger.Log.Info(responseStream ?? "");
+                }
             }
             catch (WebException ex)
             {
                 var code = (ex.Response as HttpWebResponse)?.StatusCode;
+                ex.Response?.Close();
 
                 NLogger.Log.Error(ex.Message);
                 NLogger.Log.Error(ex.StackTrace);
@@ -168,10 +174,12 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 NLogger.Log.Info("Request body: " + requestBody);
                 NLogger.Log.Info("========================================");
 
-                var response = (HttpWebResponse) req.GetResponse();
-                var responseStream = response.GetResponseStream();
+                using (var response = (HttpWebResponse) req.GetResponse())
+                {
+                    var responseStream = response.GetResponseStream();
 
-                result = (IikoAttendance) serializer.Deserialize(responseStream);
+                    result = (IikoAttendance) serializer.Deserialize(responseStream);
+                }
                 NLogger.Log.Info("Got result: " + result.Id);
 
                 Logout(false);
@@ -197,6 +205,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 {
                     NLogger.Log.Error($"iikoApiClient::OpenAttendance {code}, \n there is no response stream", ex);
                 }
+                ex.Response?.Close();
 
                 if (code == HttpStatusCode.Conflict && SettingsLoader.Instance.TimeControlCheck)
                 {
@@ -231,6 +240,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
 
                 NLogger.Log.Info($"{request.RequestUri.GetLeftPart(UriPartial.Path)}");
 
+                using (httpClient)
                 using (var response = httpClient.SendAsync(request).Result)
                 {
                     response.EnsureSuccessStatusCode();
@@ -249,6 +259,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                     res = (Attendances) serializer.Deserialize(reader);
                 }
 
+                var deleted = false;
                 if (res.Attendance.Count != 0)
                 {
                     foreach (var r in res.Attendance)
@@ -263,10 +274,14 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                                 DateFrom = r.DateFrom,
                                 DateTo = r.DateTo
                             };
-                            var deleted = DeleteAttendance(a);
+                            deleted |= DeleteAttendance(a);
                         }
                     }
+                }
 
+                // open again only when a conflicting attendance was removed, else the server answers conflict again
+                if (deleted)
+                {
                     var res2 = OpenAttendance(attendance, out var b, _token == null);
                     resultOpening = b;
                     return res2;
@@ -308,8 +323,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 NLogger.Log.Info("ContentType: " + req.ContentType);
                 NLogger.Log.Info("========================================");
 
-                var response = (HttpWebResponse) req.GetResponse();
-                var responseStream = response.GetResponseStream();
+                using (var response = (HttpWebResponse) req.GetResponse())
+                {
+                    var responseStream = response.GetResponseStream();
+                }
 
                 return true;
             }
@@ -328,6 +345,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 {
                     NLogger.Log.Error($"iikoApiClient::DeleteAttendance {code}, \n there is no response stream", ex);
                 }
+                ex.Response?.Close();
 
                 return false;
             }
@@ -374,8 +392,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 NLogger.Log.Info("RequestBody: " + requestBody);
                 NLogger.Log.Info("========================================");
 
-                var response = (HttpWebResponse)req.GetResponse();
-                var result = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                using (var response = (HttpWebResponse)req.GetResponse())
+                {
+                    var result = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                }
 
                 Logout(false);
 
@@ -396,6 +416,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 {
                     NLogger.Log.Error($"iikoApiClient::CreateAttendanceFinal {code}, \n there is no response stream", ex);
                 }
+                ex.Response?.Close();
 
                 return false;
             }
@@ -442,8 +463,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 NLogger.Log.Info("RequestBody: " + requestBody);
                 NLogger.Log.Info("========================================");
 
-                var response = (HttpWebResponse)req.GetResponse();
-                var result = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                using (var response = (HttpWebResponse)req.GetResponse())
+                {
+                    var result = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                }
 
                 if (checkCache)
                     CheckCache();
@@ -467,6 +490,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 {
                     NLogger.Log.Error($"iikoApiClient::CloseAttendance {code}, \n there is no response stream", ex);
                 }
+                ex.Response?.Close();
 
                 return false;
             }
@@ -533,13 +557,15 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 NLogger.Log.Info($"Timeout: {req.Timeout}");
                 NLogger.Log.Info("ContentType: " + req.ContentType);
                 NLogger.Log.Info("========================================");
-                var responseReq = (HttpWebResponse)req.GetResponse();
-                response = new StreamReader(responseReq.GetResponseStream()).ReadToEnd();
-                httpStatusCode = responseReq.StatusCode;
-                NLogger.Log.Info("==============RESPONSE INFO:=============");
-                NLogger.Log.Info($"StatusCode: {responseReq.StatusCode}");
-                NLogger.Log.Info("ContentType: " + responseReq.ContentType);
-                NLogger.Log.Info("========================================");
+                using (var responseReq = (HttpWebResponse)req.GetResponse())
+                {
+                    response = new StreamReader(responseReq.GetResponseStream()).ReadToEnd();
+                    httpStatusCode = responseReq.StatusCode;
+                    NLogger.Log.Info("==============RESPONSE INFO:=============");
+                    NLogger.Log.Info($"StatusCode: {responseReq.StatusCode}");
+                    NLogger.Log.Info("ContentType: " + responseReq.ContentType);
+                    NLogger.Log.Info("========================================");
+                }
             }
             catch (WebException ex)
             {
@@ -554,6 +580,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 NLogger.Log.Info("ContentType: " + responseReq?.ContentType);
                 NLogger.Log.Info("Body: " + response);
                 NLogger.Log.Info("========================================");
+                responseReq?.Close();
             }
             finally
             {
@@ -576,13 +603,15 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 NLogger.Log.Info("ContentType: " + req.ContentType);
                 NLogger.Log.Info("========================================");
 
-                var res = (HttpWebResponse)req.GetResponse();
-                var responseReq = new StreamReader(res.GetResponseStream()).ReadToEnd();
-                NLogger.Log.Info("==============RESPONSE INFO:=============");
-                NLogger.Log.Info($"StatusCode: {res.StatusCode}");
-                NLogger.Log.Info("ContentType: " + res.ContentType);
-                NLogger.Log.Info("Body: " + responseReq);
-                NLogger.Log.Info("========================================");
+                using (var res = (HttpWebResponse)req.GetResponse())
+                {
+                    var responseReq = new StreamReader(res.GetResponseStream()).ReadToEnd();
+                    NLogger.Log.Info("==============RESPONSE INFO:=============");
+                    NLogger.Log.Info($"StatusCode: {res.StatusCode}");
+                    NLogger.Log.Info("ContentType: " + res.ContentType);
+                    NLogger.Log.Info("Body: " + responseReq);
+                    NLogger.Log.Info("========================================");
+                }
             }
             return httpStatusCode;
         }
