@@ -325,7 +325,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl {
 
                 UpdateOpenedAttendancesGrid();
 
-                _controllers = GetControllersForCurrentOrganization();
+                _controllers = GetControllersForCurrentOrganization() ?? new List<Controller>();
 
                 foreach (var controller in _controllers)
                 {
@@ -485,8 +485,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl {
                 string connectionStringJson = Convert.ToString(selectedController.ConnectionProperties);
                 var connectionData = JsonConvert.DeserializeObject<HikvisonControllerConnectionProperties>(connectionStringJson);
 
-                if (BiometricPlugin.ScanerWorker == null)
-                    BiometricPlugin.ScanerWorker = new ScanerWorker(connectionData);
+                BiometricPlugin.ScanerWorker?.Dispose();
+                BiometricPlugin.ScanerWorker = new ScanerWorker(connectionData);
 
                 BiometricPlugin.ScanerWorker.CardRolled -= BiometricPlugin.TimeControlService.OnCardRolled;
                 BiometricPlugin.ScanerWorker.CardRolled += BiometricPlugin.TimeControlService.OnCardRolled;
@@ -522,7 +522,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl {
                 agentWindow.ShowDialog();
             });
 
-            UpdateOpenedAttendancesGrid();
+            Invoke((Action)UpdateOpenedAttendancesGrid);
         }
 
         /// <summary>
@@ -550,7 +550,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl {
                 agentWindow.ShowDialog();
             });
 
-            UpdateOpenedAttendancesGrid();
+            Invoke((Action)UpdateOpenedAttendancesGrid);
         }
     
 } // класс TimeControlUserControl

@@ -1,5 +1,5 @@
 // Managed stand-in for the Hikvision device network SDK (HCNetSDK) as called by ScanerWorker: login to the
-// terminal's SDK port, alarm channel, message callback. It speaks the line protocol of the HikvisionDevice
+// terminal's SDK port, alarm channel, message callback, and their release (close alarm channel, logout, cleanup). It speaks the line protocol of the HikvisionDevice
 // stand-in (stubs/HikvisionDevice/SdkChannel.cs) and hands each access event to the callback as a marshalled
 // NET_DVR_ACS_ALARM_INFO.
 using System;
@@ -147,10 +147,12 @@ namespace LormeDor.Biometric.External.FaceHelper
             public string Ip;
             public int Port;
             public byte[] Serial;
+            public bool Alarm;
         }
 
         private static readonly object Lock = new object();
         private static readonly Dictionary<int, Session> Sessions = new Dictionary<int, Session>();
+        private static readonly Dictionary<int, Session> Alarms = new Dictionary<int, Session>();
         private static readonly MSGCallBack[] Callbacks = new MSGCallBack[16];
         private static readonly IntPtr[] CallbackUsers = new IntPtr[16];
         private static bool _initialized;
@@ -230,9 +232,48 @@ namespace LormeDor.Biometric.External.FaceHelper
                 return Fail(NET_DVR_NETWORK_FAIL_CONNECT);
             }
 
+            var alarmHandle = Interlocked.Increment(ref _nextAlarmHandle) - 1;
+            lock (Lock)
+                Alarms[alarmHandle] = session;
+            session.Alarm = true;
             new Thread(() => ReadAlarms(lUserID, session)) { IsBackground = true, Name = "CHCNetSDK alarm " + lUserID }.Start();
             _lastError = NET_DVR_NOERROR;
-            return Interlocked.Increment(ref _nextAlarmHandle) - 1;
+            return alarmHandle;
+        }
+
+        /// <summary>Закрывает канал тревог: события сессии больше не передаются в функции обратного вызова</summary>
+        public static bool NET_DVR_CloseAlarmChan_V30(int lAlarmHandle)
+        {
+            lock (Lock)
+            {
+                if (!Alarms.TryGetValue(lAlarmHandle, out var session))
+                    return Fail(NET_DVR_PARAMETER_ERROR) == 0;
+                Alarms.Remove(lAlarmHandle);
+                session.Alarm = false;
+            }
+            _lastError = NET_DVR_NOERROR;
+            return true;
+        }
+
+        /// <summary>Завершает сессию на устройстве (закрывает соединение с его портом SDK)</summary>
+        public static bool NET_DVR_Logout(int lUserID)
+        {
+            Session session;
+            lock (Lock)
+            {
+                if (!Sessions.TryGetValue(lUserID, out session))
+                    return Fail(NET_DVR_PARAMETER_ERROR) == 0;
+                Sessions.Remove(lUserID);
+            }
+            session.Tcp.Close();
+            _lastError = NET_DVR_NOERROR;
+            return true;
+        }
+
+        public static bool NET_DVR_Cleanup()
+        {
+            _initialized = false;
+            return true;
         }
 
         public static bool NET_DVR_SetDVRMessageCallBack_V50(int iIndex, MSGCallBack fMessageCallBack, IntPtr pUser)
@@ -258,7 +299,7 @@ namespace LormeDor.Biometric.External.FaceHelper
                 while ((line = session.Reader.ReadLine()) != null)
                 {
                     var parts = line.Split('\t');
-                    if (parts[0] == "ACS" && parts.Length >= 5)
+                    if (parts[0] == "ACS" && parts.Length >= 5 && session.Alarm)
                         Dispatch(userId, session, parts);
                 }
             }

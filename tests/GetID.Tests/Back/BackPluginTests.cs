@@ -2,10 +2,15 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using GetID.Tests.BackTabs;
+using HikvisionDevice;
+using LormeDor.Biometric.ApiClient.Models;
 using LormeDor.iiko.Back.Plugins.Biometric;
 using LormeDor.iiko.Back.Plugins.Biometric.Cache;
+using LormeDor.iiko.Back.Plugins.Biometric.iikoApi;
 using LormeDor.iiko.Back.Plugins.Biometric.TimeControl;
+using Newtonsoft.Json;
 using Xunit;
+using static GetID.Tests.Ports;
 
 namespace GetID.Tests.Back
 {
@@ -55,6 +60,54 @@ namespace GetID.Tests.Back
             Assert.True(BackFixture.WaitFor(() => !AttendanceCache.Instance.Cache.Contains(user.Id)));
             var closed = _back.IikoAttendances(user).Single(a => a.Id == opened.Id);
             Assert.InRange(closed.DateTo, DateTime.Now.AddMinutes(-1), DateTime.Now);
+        }
+
+        [Fact]
+        public void SavingAnotherTerminalMovesCardEventsToIt()
+        {
+            // a second terminal of the restaurant on the ACS
+            var connection = new HikvisonControllerConnectionProperties
+                { Ip = "127.0.0.2", WebPort = FreePort("127.0.0.2"), ApiPort = FreePort("127.0.0.2"), Login = "admin", Pass = "hik#test" };
+            var api = BackFixture.Api();
+            var first = api.GetControllers().Single(c => c.Title == BackFixture.TerminalTitle);
+            Assert.True(api.TryPostControllers(new Controller { Title = "Second terminal", Zone = first.Zone, OrgUnit = first.OrgUnit,
+                ControllerModel = first.ControllerModel, WorkingMode = first.WorkingMode, ConnectionProperties = JsonConvert.SerializeObject(connection) }));
+            var second = api.GetControllers().Single(c => c.Title == "Second terminal");
+            var user = BackFixture.User("1002");
+
+            using (var terminal = new FaceTerminal(connection.Ip, connection.WebPort, connection.ApiPort, connection.Login, connection.Pass))
+            {
+                terminal.LoadData("{\"users\":[{\"employeeNo\":\"1002\",\"name\":\"Petrov Petr\",\"cardNo\":\"1002\"}]}");
+                terminal.Start();
+                var tab = new TimeControlUserControl();
+                var box = Ui.Field<ComboBox>(tab, "_controllerSelectionBox");
+                try
+                {
+                    box.SelectedItem = "Second terminal; 127.0.0.2";
+                    Ui.Call(tab, "ClickOnSaveButton");
+
+                    var start = DateTime.Now.AddSeconds(-1);
+                    terminal.Recognize("1002", "checkIn");
+                    Tuple<LormeDor.Biometric.External.ExternalModels.IikoAttendance, bool> opened = null;
+                    Assert.True(BackFixture.WaitFor(() => AttendanceCache.Instance.Cache.TryGetById(user.Id, out opened) && opened.Item1.DateFrom > start));
+
+                    // the terminal chosen before no longer opens or closes attendances
+                    _back.Terminal.Recognize("1002", "checkOut");
+                    Assert.False(BackFixture.WaitFor(() => !AttendanceCache.Instance.Cache.TryGetById(user.Id, out var cached) || cached.Item1.Id != opened.Item1.Id, 3));
+                }
+                finally
+                {
+                    box.SelectedItem = BackFixture.TerminalTitle + "; 127.0.0.2";
+                    Ui.Call(tab, "ClickOnSaveButton");
+                    api.TryDeleteControllers(second.Id);
+                    if (AttendanceCache.Instance.Cache.TryGetById(user.Id, out var left))
+                    {
+                        left.Item1.DateTo = DateTime.Now;
+                        new IikoApiClient().CloseAttendance(left.Item1, false);
+                        AttendanceCache.Instance.Cache.Delete(user.Id);
+                    }
+                }
+            }
         }
     }
 }

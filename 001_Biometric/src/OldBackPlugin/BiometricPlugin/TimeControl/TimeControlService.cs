@@ -72,7 +72,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
             }
             catch (Exception e)
             {
-                NLogger.Log.Info($"[TimeControlService:OnCardRolled] Error: {e}");
+                NLogger.Log.Error($"[TimeControlService:OnCardRolled] Error: {e}");
+                BiometricPlugin.NotificationService.Notify(isOpenAction ? Resources.FailOpenedAttendanceText : Resources.FailClosedAttendanceText);
             }
         }
 

@@ -15,6 +15,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
     public class ScanerWorker : IDisposable
     {
         private int m_lUserID = -1;
+        private int m_lAlarmHandle = -1;
         private MSGCallBack _reference;
         private HikvisonControllerConnectionProperties _deviceSetting;
         public Action<string, bool> CardRolled;
@@ -60,7 +61,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
                 struAlarmParam.byAlarmInfoType = 1;//智能交通设备有效，新报警信息类型
                 struAlarmParam.byDeployType = 1;//智能交通设备有效，布防类型(0:客户端布防,1:实时布防)
                 //Ctrl alarm: 0x130000 (without picture) and 0x13FFFF (with controller/user pic)
-                if (NET_DVR_SetupAlarmChan_V41(m_lUserID, ref struAlarmParam) < 0)
+                if ((m_lAlarmHandle = NET_DVR_SetupAlarmChan_V41(m_lUserID, ref struAlarmParam)) < 0)
                 {
                     NLogger.Log.Error($"[ScannerWorker:ConnectListener] Setup alarm chan error: {NET_DVR_GetLastError()}");
                     return;
@@ -150,6 +151,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
             catch (Exception ex)
             {
                 NLogger.Log.Error($"[ScannerWorker:ProcessCommAlarmACS] Error: {ex}");
+                BiometricPlugin.NotificationService.Notify(Properties.Resources.ErrorSend);
             }
         }
 
@@ -191,6 +193,12 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
 
         public void Dispose()
         {
+            // Releasing the alarm channel, the login and the SDK taken in Login
+            if (m_lAlarmHandle >= 0)
+                NET_DVR_CloseAlarmChan_V30(m_lAlarmHandle);
+            if (m_lUserID >= 0)
+                NET_DVR_Logout(m_lUserID);
+            NET_DVR_Cleanup();
             NLogger.Log.Info("[ScannerWorker] Disposed");
         }
     }
