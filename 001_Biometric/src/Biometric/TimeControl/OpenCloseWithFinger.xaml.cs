@@ -157,17 +157,17 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
                 bIsTimeToDie = false;
 
                 NLogger.Log.Info("Open succ");
+
+                List<FingerprintModel> GetFin = _apiClient.GetFingerprint(false);
+                foreach (FingerprintModel fp in GetFin)
+                {
+                    byte[] list = Convert.FromBase64String(fp.Fingerprint);
+                    libzkfpcsharp.zkfp2.DBAdd(mDBHandle, fp.Id, list);
+                }
             }
             catch (Exception ex)
             {
                 NLogger.Log.Error($"[TimeControlUserControl:OpenCloseWithFinger] Error: {ex}");
-            }
-
-            List<FingerprintModel> GetFin = _apiClient.GetFingerprint(false);
-            foreach (FingerprintModel fp in GetFin)
-            {
-                byte[] list = Convert.FromBase64String(fp.Fingerprint);
-                libzkfpcsharp.zkfp2.DBAdd(mDBHandle, fp.Id, list);
             }
         }
 
@@ -372,10 +372,17 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
 
                 Thread captureThread = new Thread(new ThreadStart(DoCapture));
                 captureThread.IsBackground = true;
-                captureThread.Start();
                 bIsTimeToDie = false;
+                captureThread.Start();
 
                 NLogger.Log.Info("Open succ");
+
+                List<FingerprintModel> GetFin = _apiClient.GetFingerprint(false);
+                foreach (FingerprintModel fp in GetFin)
+                {
+                    byte[] list = Convert.FromBase64String(fp.Fingerprint);
+                    libzkfpcsharp.zkfp2.DBAdd(mDBHandle, fp.Id, list);
+                }
             }
             catch (Exception ex)
             {
@@ -505,7 +512,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
                     External.ExternalModels.IikoAttendance iikoAttendance = attendance.Item1;
                     iikoAttendance.DateTo = DateTime.Now;
                     iikoAttendance.Comment = "Closeed with Biometric";
-                    var roles = _apiClient.GetRoles(false).FirstOrDefault(rm => rm.ExtId == user.Roles.FirstOrDefault(r => r.NameLocal != "ACS").Id);
+                    var roles = _apiClient.GetRoles(false).FirstOrDefault(rm => rm.ExtId == user.Roles.FirstOrDefault(r => r.NameLocal != "ACS")?.Id);
                     if (roles != null && roles.IsDeleted == false && roles.LimitAttendanceDuration == true
                         && roles.MaxAttendanceDuration != 0)
                     {

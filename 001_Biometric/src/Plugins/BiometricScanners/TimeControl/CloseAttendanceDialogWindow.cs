@@ -104,6 +104,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
             catch (Exception ex)
             {
                 NLogger.Log.Error($"[CloseAttendanceDialogWindow:CloseAttendance] Error: {ex}");
+                MessageBox.Show(Resources.FailClosedAttendanceText, Resources.ProductName);
             }
             finally
             {
