@@ -77,6 +77,30 @@ namespace GetID.Tests.BackTabs
         }
 
         [Fact]
+        public void FilterAndFingerprintButtonWorkTheGridOnItsOwnThread()
+        {
+            var user = new User { Id = Guid.NewGuid(), Name = new LocalizableName("Smirnov Oleg"), Code = "6", Employee = true };
+            EntityManager.INSTANCE.Put(user);
+            var (form, control, grid) = Open("Smirnov Oleg");
+            Control.CheckForIllegalCrossThreadCalls = true;
+            try
+            {
+                var panel = control.Controls.OfType<FlowLayoutPanel>().Single();
+                panel.Controls.OfType<TextBox>().Single().Text = "smirnov";
+                typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(panel.Controls.OfType<Button>().Single(b => b.Text == "🔍"), new object[] { System.EventArgs.Empty });
+                Assert.True(Wait(() => Shows(grid, "Smirnov Oleg")), "filtered");
+
+                Click(grid, 0, "FPBtn");
+                Assert.True(Wait(() => user.AuthCard != null && (string)grid.Rows[0].Cells["Card"].Value == user.AuthCard.Slip), "card given");
+            }
+            finally
+            {
+                Control.CheckForIllegalCrossThreadCalls = false;
+                form.Close();
+            }
+        }
+
+        [Fact]
         public void FingerprintButtonGivesCardThenRegisteredFingerprintIsShown()
         {
             var api = BackFixture.Api();

@@ -136,8 +136,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees {
 
             await Task.Run(() => FillGrid(), BiometricPlugin.CancelTokenSource.Token);
 
-            _grid.CellContentClick += (s, e) => Task.Run(() => grid_CellContentClick(s, e), BiometricPlugin.CancelTokenSource.Token);
-            filterButton.Click += (s, e) => Task.Run(() => UpdateRowsVisibility(), BiometricPlugin.CancelTokenSource.Token);
+            _grid.CellContentClick += (s, e) => grid_CellContentClick(s, e);
+            filterButton.Click += (s, e) => UpdateRowsVisibility();
             refreshButton.Click += (s, e) => {
                 FillGrid();
             };
@@ -291,7 +291,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees {
 
                     NLogger.Log.Info(departmentEmployeesLog);
 
-                } catch (Exception) {
+                } catch (Exception err) {
+                    NLogger.Log.Error($"[EmployeeTabControl:UpdateRowsVisibility] Error: {err}");
                 } finally {
                     UnlockTab();
                 }
@@ -302,7 +303,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees {
             bool isFPBtn = e.ColumnIndex == _grid.Columns["FPBtn"].Index;
             bool isDeleteBtn = e.ColumnIndex == _grid.Columns["DeleteBtn"].Index;
 
-            if (isFPBtn | isDeleteBtn) {
+            if ((isFPBtn | isDeleteBtn) && e.RowIndex >= 0) {
                 var employee = _grid.Rows[e.RowIndex].Cells["Employee"].Value as NewEmployee;
                 object card = _grid.Rows[e.RowIndex].Cells["Card"].Value;
                 try {
