@@ -16,11 +16,11 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
 {
     public class ModsUserControl : UserControl
     {
-        protected static DataGridView _grid;
+        protected DataGridView _grid;
         protected static FlowLayoutPanel _panel;
         protected static TextBox _searchBox;
         protected static ComboBox _departmentCombo;
-        private Dictionary<int, Guid> _rolesMap;
+        private Dictionary<DataGridViewRow, Guid> _rolesMap;
         private ApiClient _apiClient;
 
         public ModsUserControl()
@@ -40,8 +40,16 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
                     SettingsLoader.Instance.Login,
                     SettingsLoader.Instance.Pas
                 );
-                _rolesMap = new Dictionary<int, Guid>();
-                UpdateRolesOnBiometricServer();
+                _rolesMap = new Dictionary<DataGridViewRow, Guid>();
+                try
+                {
+                    UpdateRolesOnBiometricServer();
+                }
+                catch (Exception ex)
+                {
+                    NLogger.Log.Error($"[ModsUserControl:UpdateRolesOnBiometricServer] Error: {ex}");
+                    MessageBox.Show(ex.Message);
+                }
                 FillRoleModes();
                 NLogger.Log.Info("[ModsUserControl] Created!");
             }
@@ -107,7 +115,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
                 while (rowIkndex < _grid.Rows.Count)
                 {
                     var row = _grid.Rows[rowIkndex];
-                    var roleId = _rolesMap[rowIkndex];
+                    var roleId = _rolesMap[row];
                     var serverRole = serverApiRoles.FirstOrDefault(r => r.ExtId == roleId);
                     var modeCell = (DataGridViewComboBoxCell)row.Cells["Mode"];
 
@@ -198,6 +206,11 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
                 foreach (var role in roles)
                 {
                    var serverRole = serverApiRoles.FirstOrDefault(r => r.ExtId == role.Id);
+                    if (serverRole == null)
+                    {
+                        NLogger.Log.Error($"[ModsUserControl:FillRoleModes] Role with id {role.Id} is not on biometric server");
+                        continue;
+                    }
                    
                     int i = _grid.Rows.Add();
                     DataGridViewRow row = _grid.Rows[i];
@@ -208,7 +221,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
                     row.Cells["UseLimitAttendanceDuration"].Value = serverRole.LimitAttendanceDuration;
                     row.Cells["MaximumAttndanceDuration"].Value = serverRole.MaxAttendanceDuration;
 
-                    _rolesMap.Add(i, role.Id);
+                    _rolesMap.Add(row, role.Id);
                 }
             }
             catch (Exception ex)
