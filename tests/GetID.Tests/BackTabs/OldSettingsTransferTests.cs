@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using GetID.Back;
 using GetID.Tests.Back;
+using LormeDor.Biometric.ApiClient.Models;
 using LormeDor.iiko.Back.Plugins.Biometric.Properties;
 using LormeDor.iiko.Back.Plugins.Biometric.Settings;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace GetID.Tests.BackTabs
@@ -45,6 +49,51 @@ namespace GetID.Tests.BackTabs
                 api.GetFingerprint(false).Where(f => !fingersBefore.Contains(f.Id)).ToList().ForEach(f => api.TryDeleteFingerprint(f.Id));
                 api.GetEmployee(false).Where(e => !employeesBefore.Contains(e.Id)).ToList().ForEach(e => api.TryDeleteEmployee(e.Id));
             }
+        }
+
+        /// <summary>Transfer from an old server holding these users and fingerprints; gives the messages and what was created on the ACS.</summary>
+        static (string[], List<Employee>, List<FingerprintModel>) TransferFrom(object users, object fingers)
+        {
+            var api = BackFixture.Api();
+            var employeesBefore = api.GetEmployee(false).Select(e => e.Id).ToList();
+            var fingersBefore = api.GetFingerprint(false).Select(f => f.Id).ToList();
+            var data = Path.GetTempFileName();
+            File.WriteAllText(data, JsonConvert.SerializeObject(new { oldServer = new { token = "123", users, fingers } }));
+            var old = new AcsServer.AcsServer($"http://127.0.0.1:{Ports.FreePort()}/", data);
+            old.Start();
+            try
+            {
+                var messages = Transfer(old.BaseAddress.ToString());
+                return (messages, api.GetEmployee(false).Where(e => !employeesBefore.Contains(e.Id)).ToList(), api.GetFingerprint(false).Where(f => !fingersBefore.Contains(f.Id)).ToList());
+            }
+            finally
+            {
+                old.Dispose();
+                File.Delete(data);
+                api.GetFingerprint(false).Where(f => !fingersBefore.Contains(f.Id)).ToList().ForEach(f => api.TryDeleteFingerprint(f.Id));
+                api.GetEmployee(false).Where(e => !employeesBefore.Contains(e.Id)).ToList().ForEach(e => api.TryDeleteEmployee(e.Id));
+            }
+        }
+
+        [Fact]
+        public void OldEmployeeWithoutCardIsSkipped()
+        {
+            var (messages, created, _) = TransferFrom(new[] { new { EmployeeId = Guid.NewGuid(), Card = (string)null }, new { EmployeeId = Guid.NewGuid(), Card = "1004" } }, new object[0]);
+
+            Assert.Equal(new[] { Resources.SettingsApplied }, messages);
+            Assert.Equal(new[] { "1004" }, created.Select(e => e.Card));
+        }
+
+        [Fact]
+        public void FingerprintOfUntransferredEmployeeGivesNoOwnerToOthers()
+        {
+            Guid transferred = Guid.NewGuid(), skipped = Guid.NewGuid();
+            var (messages, created, fingers) = TransferFrom(
+                new[] { new { EmployeeId = transferred, Card = "1004" }, new { EmployeeId = skipped, Card = "none" } },
+                new[] { new { Id = 1, EmployeeId = skipped, Number = 1, Fingerprint = "c2tpcHBlZA==" }, new { Id = 2, EmployeeId = transferred, Number = 2, Fingerprint = "dHJhbnNmZXJyZWQ=" } });
+
+            Assert.Equal(new[] { Resources.SettingsApplied }, messages);
+            Assert.Equal(new[] { (created.Single().Id, 2, "dHJhbnNmZXJyZWQ=") }, fingers.Select(f => (f.Owner, f.Number, f.Fingerprint)));
         }
 
         [Fact]

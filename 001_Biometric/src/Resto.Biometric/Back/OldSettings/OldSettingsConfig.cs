@@ -127,8 +127,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
             var updClient = new ApiClient(ServerAddress, 10000, SettingsLoader.Instance.Login, SettingsLoader.Instance.Pas);
             var emplNew = updClient.GetEmployee(false);
             var finger = gettingClient.GetFingerprints();
-            var fingerTemplates = finger.Select(info => info.Fingerprint).ToList();
-            var fingerNumbers = finger.Select(info => info.Number).ToList();
+            var fingerTemplates = new List<string>();
+            var fingerNumbers = new List<int>();
             var CarIdnew = emplNew.Select(info => info.Card).ToList();
             var EmpIdnew = new List<int>();
             try
@@ -146,6 +146,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
                             if (fin.EmployeeId == IdEmpl[i])
                             {
                                 EmpIdnew.Add(Zon[i]);
+                                fingerTemplates.Add(fin.Fingerprint);
+                                fingerNumbers.Add(fin.Number);
                                 break;
                             }
                         }
@@ -156,7 +158,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
             {
                 NLogger.Log.Info(string.Format("{0}", ex));
             }
-            for (int i = 0; i < finger.Count; i++)
+            for (int i = 0; i < EmpIdnew.Count; i++)
             {
                 var la = new LormeDor.Biometric.ApiClient.Models.FingerprintModel()
                 {
@@ -190,7 +192,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
                     {
                         data = JsonConvert.DeserializeObject<OldSettingsData>(resp);
                     }
-                    catch (InvalidOperationException)
+                    catch (JsonException)
                     {
                         resp = resp.Substring(1, resp.Length - 2).Replace("\\", "");
                         data = JsonConvert.DeserializeObject<OldSettingsData>(resp);

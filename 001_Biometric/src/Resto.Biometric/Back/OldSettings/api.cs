@@ -160,7 +160,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
             if (int.TryParse(card, out result) && result >= 0)
                 return true;
 
-            var regex = System.Text.RegularExpressions.Regex.Matches(card, @"^(\d{3}),(\d{5})$");
+            var regex = System.Text.RegularExpressions.Regex.Matches(card ?? string.Empty, @"^(\d{3}),(\d{5})$");
             if (regex.Count == 1 && regex[0].Groups.Count == 3)
             {
                 var org = int.Parse(regex[0].Groups[1].Value);
