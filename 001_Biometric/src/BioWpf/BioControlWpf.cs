@@ -178,10 +178,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
             try
             {
                 bIsTimeToDie = true;
-                zkfp2.Terminate();
                 cbRegTmp = 0;
                 Thread.Sleep(1000);
                 zkfp2.CloseDevice(mDevHandle);
+                zkfp2.Terminate();
                 var ret = zkfperrdef.ZKFP_ERR_OK; 
                 if ((ret = zkfp2.Init()) == zkfperrdef.ZKFP_ERR_OK) {
                     var nCount = zkfp2.GetDeviceCount();
@@ -244,8 +244,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
                 Thread captureThread = new Thread(DoCapture);
 
                 captureThread.IsBackground = true;
-                captureThread.Start();
                 bIsTimeToDie = false;
+                captureThread.Start();
                 NLogger.Log.Info("Open succ");
             }
             catch (Exception ex)
@@ -287,11 +287,11 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
             try
             {
                 bIsTimeToDie = true;
-                zkfp2.Terminate();
                 cbRegTmp = 0;
                 RegisterCount = 0;
                 Thread.Sleep(1000);
                 zkfp2.CloseDevice(mDevHandle);
+                zkfp2.Terminate();
             }
             catch (Exception ex)
             {
@@ -492,6 +492,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
                 BitmapFormat.GetBitmap(FPBuffer, mfpWidth, mfpHeight, ref ms);
                 var bmp = new Bitmap(ms);
                 FingerPrintImage.Source = BitmapToImageSource(bmp);
+                bmp.Dispose();
+                ms.Dispose();
 
                 var strBase64 = zkfp2.BlobToBase64(CapTmp, cbCapTmp);
                 NLogger.Log.Info("capture template data length:" + strBase64.Length);
