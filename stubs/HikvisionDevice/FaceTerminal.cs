@@ -45,6 +45,10 @@ namespace HikvisionDevice
 
         public Action<string> Log = _ => { };
 
+        // как отвечают иные прошивки: пустая страница поиска с пустым списком, в totalMatches и записи, которых поиск не отдаёт
+        public bool EmptyListsInSearch;
+        public int UnlistedUsers;
+
         public FaceTerminal(string ip, int webPort, int apiPort, string login, string password)
         {
             _ip = ip;
@@ -299,8 +303,9 @@ namespace HikvisionDevice
             {
                 var cond = JObject.Parse(text)["UserInfoSearchCond"];
                 var page = Page(_users, cond, out var search);
-                if (page.Count > 0)
+                if (page.Count > 0 || EmptyListsInSearch)
                     search["UserInfo"] = new JArray(page);
+                search["totalMatches"] = _users.Count + UnlistedUsers;
                 ReplyOk(response, new JObject { ["UserInfoSearch"] = search });
             }
             else if (key == "PUT /ISAPI/AccessControl/UserInfo/Delete")
@@ -360,7 +365,7 @@ namespace HikvisionDevice
                 var page = Page(matches, cond, out var search);
                 search["statusCode"] = 1;
                 search["statusString"] = "OK";
-                if (page.Count > 0)
+                if (page.Count > 0 || EmptyListsInSearch)
                     search["MatchList"] = new JArray(page);
                 ReplyOk(response, search);
             }

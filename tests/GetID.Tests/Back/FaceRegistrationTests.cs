@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using LormeDor.iiko.Back.Plugins.Biometric.Employees;
 using Resto.Data;
 using Resto.Framework.Data;
@@ -11,6 +13,13 @@ namespace GetID.Tests.Back
     [Collection("Back")]
     public class FaceRegistrationTests
     {
+        private readonly BackFixture _fixture;
+
+        public FaceRegistrationTests(BackFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
         [Fact]
         public void EmployeeWithoutCardIsRegisteredOnTerminalAndAcsThenDeleted()
         {
@@ -51,6 +60,47 @@ namespace GetID.Tests.Back
             System.Threading.Thread.Sleep(1000);
             Assert.Equal(1, sent);
             Assert.Single(api.GetFace(employee.Id, false));
+        }
+
+        [Fact]
+        public void FacesAreSentWhenTerminalAnswersEmptyMatchListForEmployeesWithoutFace()
+        {
+            var api = BackFixture.Api();
+            var employee = api.GetEmployee(false).Single(e => e.Card == "1002");
+            var loader = new ControllerDataLoader(api.GetOrgUnit().Single());
+            var sent = 0;
+            api.GetFace(employee.Id, false).ForEach(f => api.TryDeleteFace(f.Id));
+            _fixture.Terminal.EmptyListsInSearch = true;
+            try
+            {
+                loader.SendFacesFromAllControllersToAcs((e, ok) => { if (e.Id == employee.Id && ok) sent++; });
+                Assert.True(BackFixture.WaitFor(() => sent == 1));
+            }
+            finally
+            {
+                _fixture.Terminal.EmptyListsInSearch = false;
+                api.GetFace(employee.Id, false).ForEach(f => api.TryDeleteFace(f.Id));
+            }
+        }
+
+        [Fact]
+        public void CardsAreCollectedWhenTerminalCountsUsersItDoesNotList()
+        {
+            var loader = new ControllerDataLoader(BackFixture.Api().GetOrgUnit().Single());
+            _fixture.Terminal.EmptyListsInSearch = true;
+            _fixture.Terminal.UnlistedUsers = 1;
+            try
+            {
+                List<string> cards = null;
+                Task.Run(() => cards = loader.GetEmployeesFromControllers().ToList());
+                Assert.True(BackFixture.WaitFor(() => cards != null));
+                Assert.Contains("1002", cards);
+            }
+            finally
+            {
+                _fixture.Terminal.EmptyListsInSearch = false;
+                _fixture.Terminal.UnlistedUsers = 0;
+            }
         }
     }
 }

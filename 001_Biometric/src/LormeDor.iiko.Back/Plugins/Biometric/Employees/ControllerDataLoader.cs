@@ -99,7 +99,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
                     action.Invoke(EmployeeDataLoader.Instance.Employees.FirstOrDefault(e => e.Id == face.Owner), true);
                     NLogger.Log.Info($"[HikvisionController:SendFacesFromControllerToAcs] Face of employee with Id {face.Owner} was successfully sent to acs!");
                 }
-                catch (WebException ex)
+                catch (Exception ex)
                 {
                     NLogger.Log.Error($"[HikvisionController:SendFacesFromControllerToAcs] Error on sending face to acs: {ex}");
                 }
@@ -121,7 +121,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
                     FPID = employee.Card
                 };
                 var imgRez = client.GetImg(img);
-                if (imgRez == null || imgRez.MatchList == null)
+                if (imgRez == null || imgRez.MatchList == null || imgRez.MatchList.Count == 0)
                     continue;
                 NLogger.Log.Info("[ControllerDataLoader:GetFacesFromController] Found image for employee with card " + employee.Card);
                 var imgBase64 = client.DownloadImg(imgRez.MatchList[0].FaceURL);
@@ -188,7 +188,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
                     }
                 };
                 var result = client.SearchEmployee(searchEmp);
-                if (result == null || result.UserInfoSearch == null || result.UserInfoSearch.UserInfo == null)
+                if (result == null || result.UserInfoSearch == null || result.UserInfoSearch.UserInfo == null || result.UserInfoSearch.NumOfMatches == 0)
                     break;
 
                 searchResultPosition += result.UserInfoSearch.NumOfMatches;
