@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using LormeDor.Biometric.ApiClient;
 using LormeDor.Biometric.ApiClient.Models;
@@ -27,6 +28,9 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
 
         private IEnumerable<Models.Controller> _controllers;
         private Dictionary<int, int> _controllerIndexMap;
+
+        private SynchronizationContext _uiContext;
+        private static readonly Font OnlineFont = new Font("Arial", 17.5f, GraphicsUnit.Pixel);
 
         #endregion
 
@@ -62,6 +66,9 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
                 NLogger.Log.Error($"[ControllersUserControl:Initialize] Error on initialize api client");
                 return;
             }
+
+            // состояние устройств выставляется в UI-потоке, в котором создан пульт
+            _uiContext = SynchronizationContext.Current;
 
             _panel = new FlowLayoutPanel
             {
@@ -110,10 +117,13 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
             var client = new Client(ip, port, login, pass);
             var isAvailable = client.PingScanner();
 
-            cells["Online"].Value = "◉";
-            cells["Online"].Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
-            cells["Online"].Style.ForeColor = isAvailable ? Color.Green : Color.Red;
-            cells["Online"].Style.Font = new Font("Arial", 17.5f, GraphicsUnit.Pixel);
+            _uiContext.Post(state =>
+            {
+                cells["Online"].Value = "◉";
+                cells["Online"].Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
+                cells["Online"].Style.ForeColor = isAvailable ? Color.Green : Color.Red;
+                cells["Online"].Style.Font = OnlineFont;
+            }, null);
         }
 
         /// <summary>
@@ -150,8 +160,9 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
                     if (controller.ControllerModel == Models.ControllerModelEnum.VirtualController)
                         _grid.Rows[index].ReadOnly = true;
 
+                    var cells = _grid.Rows[index].Cells;
                     Task.Run(() => 
-                        UpdateDiveceStatus(_grid.Rows[index].Cells, connection.Ip, connection.WebPort, connection.Login, connection.Pass));
+                        UpdateDiveceStatus(cells, connection.Ip, connection.WebPort, connection.Login, connection.Pass));
                 }
 
                 NLogger.Log.Info($"[ControllersUserControl:FillGrid] Grid filled with {_controllers.Count()} controllers");
@@ -159,6 +170,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
             catch (Exception e)
             {
                 NLogger.Log.Error($"[ControllersUserControl:FillGrid] Error: {e}");
+                MessageBox.Show(e.Message, "Biometric");
             }
         }
 
@@ -287,6 +299,13 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
 
                     if (dialogResult != DialogResult.Yes)
                     {
+                        return;
+                    }
+
+                    // несохранённая строка: на сервере удалять нечего, грид перезаполняется без неё
+                    if (existingController == null)
+                    {
+                        FillGrid();
                         return;
                     }
 
