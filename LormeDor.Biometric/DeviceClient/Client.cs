@@ -208,7 +208,9 @@ namespace LormeDor.Biometric.DeviceClient
         /// <param name="json">Условие поиска (AcsEvent)</param>
         public AcsEventResponse GetEvent(string json)
         {
-            SendJson("POST", "ISAPI/AccessControl/AcsEvent?format=json", json, out var answer);
+            var status = SendJson("POST", "ISAPI/AccessControl/AcsEvent?format=json", json, out var answer);
+            if (status != HttpStatusCode.OK)
+                throw new HttpRequestException($"Response status code does not indicate success: {(int)status} ({status}).");
             return JsonConvert.DeserializeObject<AcsEventResponse>(answer);
         }
 
