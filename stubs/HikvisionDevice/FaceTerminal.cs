@@ -177,6 +177,8 @@ namespace HikvisionDevice
                 request.Timeout = 5000;
                 request.ContentType = contentType;
                 request.ContentLength = body.Length;
+                // a terminal sends from its own address
+                request.ServicePoint.BindIPEndPointDelegate = (point, remote, retries) => new IPEndPoint(IPAddress.Parse(_ip), 0);
                 using (var stream = request.GetRequestStream())
                     stream.Write(body, 0, body.Length);
                 using (var response = (HttpWebResponse)request.GetResponse())

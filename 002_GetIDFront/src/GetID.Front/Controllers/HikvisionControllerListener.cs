@@ -74,6 +74,12 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
                 try
                 {
                     HttpListenerRequest request = context.Request;
+                    if (request.RemoteEndPoint.Address.ToString() != _connection.Ip)
+                    {
+                        statusCode = HttpStatusCode.Forbidden;
+                        PluginContext.Log.Warn($"[HikvisionControllerListener:Listen] Request from {request.RemoteEndPoint.Address} is not from controller {_connection.Ip}, ignored");
+                        continue;
+                    }
                     requestBody = new StreamReader(request.InputStream).ReadToEnd();
                     statusCode = HttpStatusCode.OK;
                 }
