@@ -157,6 +157,63 @@ namespace GetID.Tests.Front
             }
         }
 
+        [Fact]
+        public void SynchronizationWithoutTheFingerprintScanner_Completes()
+        {
+            WithoutScannerAtStart(sensor =>
+            {
+                var syncs = _f.Host.Messages.Count(m => m.Text.StartsWith("Synchronization completed"));
+                BiometricPlugin.SynchronizationService.StartSynchronization();
+                FrontFixture.WaitFor(() => _f.Host.Messages.Count(m => m.Text.StartsWith("Synchronization completed")) > syncs, "synchronization");
+                Assert.Equal("Synchronization completed!", _f.Host.Messages.Last(m => m.Text.StartsWith("Synchronization completed")).Text);
+            });
+        }
+
+        [Fact]
+        public void ScannerPluggedInAfterStart_FingerEventReachesTheAcsWithTheControllerRegisteredThere()
+        {
+            WithoutScannerAtStart(sensor =>
+            {
+                Directory.CreateDirectory(sensor);
+                File.WriteAllText(Path.Combine(sensor, "sensor.ini"), "serial=ZKSTANDIN0002");
+                var syncs = _f.Host.Messages.Count(m => m.Text == "Synchronization completed!");
+                BiometricPlugin.SynchronizationService.StartSynchronization();
+                FrontFixture.WaitFor(() => _f.Host.Messages.Count(m => m.Text == "Synchronization completed!") > syncs, "synchronization");
+
+                var settings = SettingsLoader.Instance.Settings;
+                var acs = new ApiClient(new Uri(settings.ServerAddress), settings.Timeout, settings.Login, settings.Pas);
+                var controller = acs.GetControllers().Single(c => Convert.ToString(c.ConnectionProperties).Contains("ZKSTANDIN0002"));
+                var events = _f.AcsEvents().Count;
+                File.WriteAllText(Path.Combine(sensor, "finger.tpl"), acs.GetFingerprint(false).Single(f => f.Owner == 1).Fingerprint);
+                FrontFixture.WaitFor(() => _f.AcsEvents().Count == events + 1, "event on the ACS");
+                Assert.Equal(controller.Id, (int)_f.AcsEvents().Last()["ControllerId"]);
+            });
+        }
+
+        // Fingerprint time control whose scanner is not plugged in when the controllers are created
+        private void WithoutScannerAtStart(Action<string> test)
+        {
+            var sensor = Environment.GetEnvironmentVariable("ZKFP_SENSOR_DIR");
+            if (Directory.Exists(sensor))
+                Directory.Delete(sensor, true);
+            _settings.FaceScannerTimeControl = false;
+            _settings.TimeControl = true;
+            var faceControllers = BiometricPlugin.ControllerManagementService;
+            var controllers = new ControllerManagementService(BiometricPlugin.CacheProvider);
+            BiometricPlugin.ControllerManagementService = controllers;
+            try
+            {
+                test(sensor);
+            }
+            finally
+            {
+                controllers.Dispose();
+                BiometricPlugin.ControllerManagementService = faceControllers;
+                if (Directory.Exists(sensor))
+                    Directory.Delete(sensor, true);
+            }
+        }
+
         // The finger or face signs the employee in where the mode makes it the sign-in (MultiControl: role mode Main);
         // elsewhere it is time control
         [Theory]

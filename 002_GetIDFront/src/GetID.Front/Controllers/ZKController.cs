@@ -81,6 +81,7 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
                 ConfigureControllerOnServer(apiClient, controller, orgUnit);
                 PatchControllerConnectionProperties(apiClient, controller);
 
+                _controllers = apiClient.GetControllers().Where(c => c.ControllerModel == ControllerModelEnum.ZK);
                 _controller = _controllers.FirstOrDefault(c=> JsonConvert.DeserializeObject<ZKControllerConnectionProperties>(Convert.ToString(c.ConnectionProperties)).SerialNumber == SerialNumber);
 
                 PluginContext.Log.Info("[ZKController:InitializeZK] FP engine initiated. Sensor SN: " + _ZK.SensorSN);
@@ -95,6 +96,11 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
         {
             PluginContext.Log.Info("[ZKController:TrySynchronize] ZK Sync started!");
             InitializeZK(_settings);
+            if (_ZK == null)
+            {
+                PluginContext.Log.Error("[ZKController:TrySynchronize] FP engine is not initiated, ZK synchronization skipped");
+                return;
+            }
             _zkDBHandle = _ZK.CreateFPCacheDB();
             var employees = _cacheProvider.GetEmployees().Where(e => !e.IsDeleted);
             foreach (Employee employee in employees)
