@@ -125,7 +125,10 @@ namespace LormeDor.iiko.Front.Biometric.BioWpf
                 BitmapFormat.GetBitmap(FPBuffer, iWidth, iHeight, ref stream);
                 var bmp = new Bitmap(stream);
                 PictureBoxFinger.SizeMode = PictureBoxSizeMode.Zoom;
+                PictureBoxFinger.Image?.Dispose();
                 PictureBoxFinger.Image = bmp;
+
+                if (!ActionResult) return;
 
                 if (_buttonNumber != -1) Enroll();
 
@@ -278,6 +281,11 @@ namespace LormeDor.iiko.Front.Biometric.BioWpf
                 PluginContext.Log.Info($"[{typeof(BioControlWpf).Name}:{nameof(DataBaseSend)}] Sending fingerprints {model}");
                 var response = _apiClient.TryPostFingerprint(model);
                 PluginContext.Log.Info($"[{typeof(BioControlWpf).Name}:{nameof(DataBaseSend)}] Sending fingerprints result - {response}");
+                if (!response)
+                {
+                    Info.Text = Properties.Resources.WentWrong;
+                    return;
+                }
                 GreenButton(fingerNumber);
             }
             catch (Exception ex)

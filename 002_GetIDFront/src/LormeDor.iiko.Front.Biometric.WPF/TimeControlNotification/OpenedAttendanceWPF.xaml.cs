@@ -101,7 +101,10 @@ namespace LormeDor.iiko.Front.Biometric.WPF
 
                 var currnetAttendance = new IikoAttendance();
 
-                AttendanceCache.Instance.Cache.TryGetById(employee.Id, out Tuple<IikoAttendance, bool> getAttendance);
+                if (!AttendanceCache.Instance.Cache.TryGetById(employee.Id, out Tuple<IikoAttendance, bool> getAttendance))
+                {
+                    return;
+                }
                 currnetAttendance = getAttendance.Item1;
                 currnetAttendance.DateTo = DateTime.Now;
 

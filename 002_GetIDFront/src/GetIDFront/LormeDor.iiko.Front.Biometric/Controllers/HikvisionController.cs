@@ -318,6 +318,7 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
             catch (HttpRequestException e)
             {
                 PluginContext.Log.Error($"[HikvisionController:RemoveDeletedFacesFromController] Error: {e}");
+                return;
             }
             PluginContext.Log.Info(
                 $"[HikvisionController:RemoveDeletedFacesFromController] The request to remove {deletedFaces.Count()} deleted faces from controller {_controllerSettings.Ip} was successfully executed");
