@@ -82,6 +82,25 @@ namespace GetID.Tests.Front
         }
 
         [Fact]
+        public void Synchronization_WhenTheTerminalAnswersEmptyPagesAndCountsUsersItDoesNotList_Completes()
+        {
+            _f.Terminal.EmptyListsInSearch = true;
+            _f.Terminal.UnlistedUsers = 1;
+            try
+            {
+                var syncs = _f.Host.Messages.Count(m => m.Text.StartsWith("Synchronization completed"));
+                BiometricPlugin.SynchronizationService.StartSynchronization();
+                FrontFixture.WaitFor(() => _f.Host.Messages.Count(m => m.Text.StartsWith("Synchronization completed")) > syncs, "synchronization");
+                Assert.Equal("Synchronization completed!", _f.Host.Messages.Last(m => m.Text.StartsWith("Synchronization completed")).Text);
+            }
+            finally
+            {
+                _f.Terminal.EmptyListsInSearch = false;
+                _f.Terminal.UnlistedUsers = 0;
+            }
+        }
+
+        [Fact]
         public void FaceCheckInAndCheckOut_OpenAndCloseTheAttendanceInIiko_WithNotificationsAndAcsEvents()
         {
             var events = _f.AcsEvents().Count;

@@ -26,9 +26,9 @@ namespace LormeDor.iiko.Front.Biometric.Services
             Controllers = new List<BaseController>();
 
             var client = new ApiClient(new Uri(SettingsLoader.Instance.Settings.ServerAddress), SettingsLoader.Instance.Settings.Timeout, SettingsLoader.Instance.Settings.Login, SettingsLoader.Instance.Settings.Pas);
-            int organizationId = client.GetOrganization().FirstOrDefault(o => o.ExtId == SettingsLoader.Instance.Settings.GuidOrg).Id;
+            int organizationId = client.GetOrganization().FirstOrDefault(o => o.ExtId == SettingsLoader.Instance.Settings.GuidOrg)?.Id ?? 0;
             _orgUnit = client.GetOrgUnit().FirstOrDefault(o => o.Org == organizationId);
-            _controllers = client.GetControllers().Where(c => c.OrgUnit == _orgUnit.Id);
+            _controllers = client.GetControllers().Where(c => c.OrgUnit == _orgUnit?.Id);
 
             if (Properties.Settings.Default.FingerMain || 
                 Properties.Settings.Default.TimeControl || 

@@ -460,7 +460,7 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
                 };
 
                 var response = client.SearchEmployee(request);
-                if (response == null || response.UserInfoSearch == null || response.UserInfoSearch.UserInfo == null)
+                if (response == null || response.UserInfoSearch == null || response.UserInfoSearch.UserInfo == null || response.UserInfoSearch.NumOfMatches == 0)
                 {
                     break;
                 }
@@ -498,7 +498,7 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
                 };
 
                 var faceResponse = client.GetImg(preInfo);
-                if (faceResponse == null || faceResponse.MatchList == null)
+                if (faceResponse == null || faceResponse.MatchList == null || faceResponse.MatchList.Count == 0)
                 {
                     continue;
                 }
