@@ -13,10 +13,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
 {
     public class MonitoringUserControl : UserControl
     {
-        protected static DataGridView _grid;
-        protected static FlowLayoutPanel _panel;
-        protected static TextBox _searchBox;
-        protected static ComboBox _departmentCombo;        
+        protected DataGridView _grid;
+        protected FlowLayoutPanel _panel;
+        protected TextBox _searchBox;
+        protected ComboBox _departmentCombo;        
         string orgName;
         int orgNumber;
         public MonitoringUserControl()
@@ -210,25 +210,37 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
             }
             catch (Exception ex)
             {
-                _grid.Rows[4].Cells["Status"].Value = "Error";
-                _grid.Rows[4].Cells["Status"].Style.ForeColor = Color.Red;
-                _grid.Rows[0].Cells["Status"].Value = "Error";
-                _grid.Rows[0].Cells["Status"].Style.ForeColor = Color.Red;
-                var apifacep = WebRequest.CreateHttp(new Uri(SettingsLoader.Instance.IikoServerAddress + "resto/api/licence/info?moduleId=36029602"));
-                apifacep.Method = "GET";
-                apifacep.ContentType = "application/json";
-                apifacep.Timeout = 10000;
-                var responceapifacep = (HttpWebResponse)apifacep.GetResponse();
-                var resultapifacep = new StreamReader(responceapifacep.GetResponseStream()).ReadToEnd();
-                _grid.Rows[2].Cells["Status"].Value = Convert.ToInt32(resultapifacep);
+                NLogger.Log.Error($"[MonitoringUserControl:FillMonitoring] Error: {ex}");
+                // the organizations count is filled by the last biometric server call: a later failure comes from the iiko server
+                if (_grid.Rows[6].Cells["Status"].Value == null)
+                {
+                    _grid.Rows[4].Cells["Status"].Value = "Error";
+                    _grid.Rows[4].Cells["Status"].Style.ForeColor = Color.Red;
+                    _grid.Rows[0].Cells["Status"].Value = "Error";
+                    _grid.Rows[0].Cells["Status"].Style.ForeColor = Color.Red;
+                }
+                try
+                {
+                    var apifacep = WebRequest.CreateHttp(new Uri(SettingsLoader.Instance.IikoServerAddress + "resto/api/licence/info?moduleId=36029602"));
+                    apifacep.Method = "GET";
+                    apifacep.ContentType = "application/json";
+                    apifacep.Timeout = 10000;
+                    var responceapifacep = (HttpWebResponse)apifacep.GetResponse();
+                    var resultapifacep = new StreamReader(responceapifacep.GetResponseStream()).ReadToEnd();
+                    _grid.Rows[2].Cells["Status"].Value = Convert.ToInt32(resultapifacep);
 
-                var apilic = WebRequest.CreateHttp(new Uri(SettingsLoader.Instance.IikoServerAddress + "resto/api/licence/info?moduleId=36029701"));
-                apilic.Method = "GET";
-                apilic.ContentType = "application/json";
-                apilic.Timeout = 10000;
-                var responseapilic = (HttpWebResponse)apilic.GetResponse();
-                var resultapilic = new StreamReader(responseapilic.GetResponseStream()).ReadToEnd();
-                _grid.Rows[1].Cells["Status"].Value = Convert.ToInt32(resultapilic);
+                    var apilic = WebRequest.CreateHttp(new Uri(SettingsLoader.Instance.IikoServerAddress + "resto/api/licence/info?moduleId=36029701"));
+                    apilic.Method = "GET";
+                    apilic.ContentType = "application/json";
+                    apilic.Timeout = 10000;
+                    var responseapilic = (HttpWebResponse)apilic.GetResponse();
+                    var resultapilic = new StreamReader(responseapilic.GetResponseStream()).ReadToEnd();
+                    _grid.Rows[1].Cells["Status"].Value = Convert.ToInt32(resultapilic);
+                }
+                catch (Exception e)
+                {
+                    NLogger.Log.Error($"[MonitoringUserControl:FillMonitoring] Error: {e}");
+                }
             }
         }
 

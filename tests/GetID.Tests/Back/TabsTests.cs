@@ -88,5 +88,27 @@ namespace GetID.Tests.Back
             Assert.Equal(new object[] { "OK", 0, 0, 0, "OK", "admin", 1 }, rows.Take(7));
             Assert.Contains("'RetryCount' from '5' to '6'", (string)rows[7]);
         }
+
+        [Fact]
+        public void MonitoringWithIikoServerDownKeepsBiometricChecksAndRefreshes()
+        {
+            var settings = SettingsLoader.Instance.Settings;
+            var iikoServerAddress = settings.IikoServerAddress;
+            settings.IikoServerAddress = "http://127.0.0.1:1/";
+            try
+            {
+                var monitoring = new MonitoringUserControl();
+                var rows = Grid(monitoring).Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Status"].Value).ToList();
+                Assert.Equal(new object[] { "OK", "OK" }, new[] { rows[0], rows[4] });
+
+                var refresh = monitoring.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().First();
+                typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(refresh, new object[] { EventArgs.Empty });
+                Assert.Equal("OK", Grid(monitoring).Rows[4].Cells["Status"].Value);
+            }
+            finally
+            {
+                settings.IikoServerAddress = iikoServerAddress;
+            }
+        }
     }
 }

@@ -7,6 +7,7 @@ using LormeDor.iiko.Back.Plugins.Biometric;
 using LormeDor.iiko.Back.Plugins.Biometric.ExtraSettings;
 using LormeDor.iiko.Back.Plugins.Biometric.Mods;
 using LormeDor.iiko.Back.Plugins.Biometric.Properties;
+using LormeDor.iiko.Back.Plugins.Biometric.Registration;
 using LormeDor.iiko.Back.Plugins.Biometric.Settings;
 using Newtonsoft.Json;
 using Resto.Common;
@@ -55,6 +56,29 @@ namespace GetID.Tests.BackTabs
             Ui.Field<TextBox>(first, "RetryCount").Text = "6";
             Assert.Empty(Ui.Messages(() => Ui.Call(first, "CheckApplyData")));
             Assert.Equal(6, SettingsOnAcs().RetryCount);
+        }
+
+        [Fact]
+        public void SaveThatFailsLeavesOneSetOfControls()
+        {
+            var control = new CoreSettingsUserControl();
+            var submit = Ui.Field<Button>(control, "SubmitButton");
+            Ui.Field<TextBox>(control, "Threshold").Text = "abc";
+
+            Assert.Single(Ui.Messages(() => Ui.Call(control, "CheckApplyData")));
+
+            Assert.Single(control.Controls.Cast<Control>(), c => c.Name == "SubmitButton");
+            Assert.True(submit.IsDisposed);
+        }
+
+        [Fact]
+        public void ChainDialogClosedLeavesSettingsPageOfRegisteredServer()
+        {
+            var control = new CoreSettingsUserControl();
+
+            Ui.Answering(f => f is ChainForRegServersInputBox, f => f.Close(), () => Ui.Call(control, "AddInChain"));
+
+            Assert.Contains(Ui.Field<Button>(control, "SubmitButton"), control.Controls.Cast<Control>());
         }
 
         [Fact]

@@ -87,6 +87,19 @@ namespace GetID.Tests.BackTabs
         }
 
         [Fact]
+        public void RejectedChainLoginIsReported()
+        {
+            Ui.Staff<UserModel>("POST", "user/", new { username = "chain-rejected", password = "chain#test" });
+            var box = new ChainForRegServersInputBox();
+            Ui.Field<System.Windows.Forms.TextBox>(box, "LoginBox").Text = "chain-rejected";
+            Ui.Field<System.Windows.Forms.TextBox>(box, "PasBox").Text = "wrong#test";
+
+            var messages = Ui.Messages(() => Ui.Call(box, "CheckApplyData"));
+
+            Assert.Equal(new[] { Resources.ErrorAddChainServer }, messages);
+        }
+
+        [Fact]
         public void UnknownChainUserIsRefused()
         {
             var messages = Ui.Messages(() => ChainLoader.AddInChain("nobody", "nobody#test"));

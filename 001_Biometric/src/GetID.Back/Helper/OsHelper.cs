@@ -34,7 +34,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Helpers
         {
             try
             {
-                bool  is64Bit = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"));
+                bool  is64Bit = Environment.Is64BitOperatingSystem;
                 if (is64Bit)
                     return OSHelper.OSType.x64;
                 return OSHelper.OSType.x32;

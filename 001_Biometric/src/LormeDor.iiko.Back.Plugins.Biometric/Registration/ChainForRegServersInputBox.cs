@@ -150,6 +150,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
             catch (Exception error)
             {
                 NLogger.Log.Error($"[ChainForRegServersInputBox:CheckApplyData] Error: {error}");
+                MessageBox.Show(Resources.ErrorAddChainServer, Resources.ProductName);
             }
             this.Close();
         }

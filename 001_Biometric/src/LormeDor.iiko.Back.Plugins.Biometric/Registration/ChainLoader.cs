@@ -220,7 +220,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
 
                     apiClientNoLog.TryPostOrgAccess(accessUser);
                 }
-                else
+                else if (!apiClient.TryPostOrgAccess(new OrgAccess { AccessLevel = 2, Org = org.Id, User = user.Id }))
                 {
                     MessageBox.Show(Properties.Resources.ErrorAddChainServer ?? "", Properties.Resources.ProductName);
                     apiClient.TryDeleteOrganization(org.Id);
@@ -257,7 +257,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
                 {
                     configuration = JsonConvert.DeserializeObject<ChainData>(data);
                 }
-                catch (InvalidOperationException)
+                catch (JsonException)
                 {
                     data = data.Substring(1, data.Length - 2).Replace("\\", "");
                     configuration = JsonConvert.DeserializeObject<ChainData>(data);

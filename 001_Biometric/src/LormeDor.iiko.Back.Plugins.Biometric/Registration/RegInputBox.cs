@@ -122,6 +122,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
             // 
             this.PasswordBox.Location = new System.Drawing.Point(12, 113);
             this.PasswordBox.Name = "PasswordBox";
+            this.PasswordBox.PasswordChar = '*';
             this.PasswordBox.Size = new System.Drawing.Size(254, 26);
             this.PasswordBox.TabIndex = 29;
             // 

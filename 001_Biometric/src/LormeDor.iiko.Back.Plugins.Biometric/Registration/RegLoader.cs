@@ -88,7 +88,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
                     Threshold = 65,
                     Version = Assembly.GetExecutingAssembly().GetName().Version.ToString()
                 };
-                SettingsLoader.Instance.TrySaveSettingsToAcs(settings);
+                if (!SettingsLoader.Instance.TrySaveSettingsToAcs(settings))
+                {
+                    throw new Exception($"Failed to save settings of server {iikoServerAddress}");
+                }
                 SettingsLoader.Instance.LoadSettings();
 
                 NLogger.Log.Info($"[RegLoader:RegisterServer] Server {iikoServerAddress} was registred with user {acsLogin}");

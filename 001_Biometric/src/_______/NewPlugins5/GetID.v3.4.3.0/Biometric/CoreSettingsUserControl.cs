@@ -753,10 +753,14 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
 
             AddInChain.ShowDialog();
 
-            Controls.Clear();
             NewServer.Hide();
             ServerNotRegistrdTitle.Hide();
             AddChain.Hide();
+            while (Controls.Count > 0)
+            {
+                Controls[0].Dispose();
+            }
+            InitializeComponent();
             UpdatePage();
             
         }
@@ -771,11 +775,15 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
 
             Reg.ShowDialog();
 
-            Controls.Clear();
             NewServer.Hide();
             ServerNotRegistrdTitle.Hide();
             AddChain.Hide();
             isServerReg = Helper.IsServerRegistred();
+            while (Controls.Count > 0)
+            {
+                Controls[0].Dispose();
+            }
+            InitializeComponent();
             UpdatePage();
         }
         /// <summary>
@@ -1000,7 +1008,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
                 {
                     // составляю сообщение лога только с теми изменениями, которые внес пользователь
                     string recentLog = GetSettingsChangedByUser(DataForSave);
-                    if (recentLog != null)
+                    if (!string.IsNullOrEmpty(recentLog))
                     {
                         NLogger.Log.Info(recentLog);
                         SettingsChanges.RecentLog = recentLog;
@@ -1010,8 +1018,6 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
                 {
                     NLogger.Log.Error(ex);
                 }
-
-                Controls.Clear();
 
                 SettingsLoader.Instance.TrySaveSettingsToAcs(DataForSave);
 
@@ -1023,6 +1029,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
             }
             Thread.Sleep(200);
 
+            while (Controls.Count > 0)
+            {
+                Controls[0].Dispose();
+            }
             InitializeComponent();
             UpdatePage();
             // обновление сервиса чтоб подхватил новые параметры в Application Settings
