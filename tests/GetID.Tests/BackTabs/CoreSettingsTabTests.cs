@@ -124,5 +124,21 @@ namespace GetID.Tests.BackTabs
                 SettingsLoader.Instance.TrySaveSettingsToAcs(settings);
             }
         }
+
+        [Fact]
+        public void ExtraSettingsNotSavedAreReported()
+        {
+            var settings = LormeDor.iiko.Back.Plugins.Biometric.Properties.Settings.Default;
+            var address = settings.BiometricServerAddress;
+            settings["BiometricServerAddress"] = "http://127.0.0.1:1/api/0/";
+            try
+            {
+                Assert.Equal(new[] { Resources.FailApi }, Ui.Messages(() => Ui.Call(new ExtraSettingsBox(), "SaveSettings")));
+            }
+            finally
+            {
+                settings["BiometricServerAddress"] = address;
+            }
+        }
     }
 }

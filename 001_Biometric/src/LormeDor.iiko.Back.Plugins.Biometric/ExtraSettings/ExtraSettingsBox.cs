@@ -115,7 +115,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.ExtraSettings
                 settings.UseAuthUserByFP = UseAuthUserByFP.Checked;
                 settings.IsAdmin = IsAdmin.Checked;
 
-                SettingsLoader.Instance.TrySaveSettingsToAcs(settings);
+                if (!SettingsLoader.Instance.TrySaveSettingsToAcs(settings))
+                {
+                    throw new Exception("Failed to save settings to acs server");
+                }
                 SettingsLoader.Instance.LoadSettings();
                 NLogger.Log.Info($"[ExtraSettingsBox:SaveSettings] UseAuthUserByFP: {settings.UseAuthUserByFP}, IsAdmin: {settings.IsAdmin}");
                 MessageBox.Show(Resources.SettingsApplied, Resources.ProductName);
@@ -123,6 +126,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.ExtraSettings
             catch (Exception e)
             {
                 NLogger.Log.Error($"[ExtraSettingsBox:SaveSettings] Error: {e}");
+                MessageBox.Show(Resources.FailApi, Resources.ProductName);
             }
             this.Close();
         }

@@ -1019,7 +1019,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
                     NLogger.Log.Error(ex);
                 }
 
-                SettingsLoader.Instance.TrySaveSettingsToAcs(DataForSave);
+                if (!SettingsLoader.Instance.TrySaveSettingsToAcs(DataForSave))
+                {
+                    throw new Exception("Failed to save settings to acs server");
+                }
 
                 SettingsLoader.Instance.LoadSettings();
             }
