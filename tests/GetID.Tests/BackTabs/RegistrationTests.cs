@@ -35,6 +35,12 @@ namespace GetID.Tests.BackTabs
         }
 
         [Fact]
+        public void RegistrationPasswordIsMasked()
+        {
+            Assert.Equal('*', Ui.Field<System.Windows.Forms.TextBox>(new RegInputBox(), "PasswordBox").PasswordChar);
+        }
+
+        [Fact]
         public void AddInChainOfUnregisteredServerRegistersItUpToLicenceRefusal()
         {
             var url = ServerSession.CurrentSession.ServerUrl;
