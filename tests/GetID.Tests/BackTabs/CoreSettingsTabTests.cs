@@ -7,6 +7,7 @@ using LormeDor.iiko.Back.Plugins.Biometric;
 using LormeDor.iiko.Back.Plugins.Biometric.ExtraSettings;
 using LormeDor.iiko.Back.Plugins.Biometric.Mods;
 using LormeDor.iiko.Back.Plugins.Biometric.Properties;
+using LormeDor.iiko.Back.Plugins.Biometric.Registration;
 using LormeDor.iiko.Back.Plugins.Biometric.Settings;
 using Newtonsoft.Json;
 using Resto.Common;
@@ -58,6 +59,29 @@ namespace GetID.Tests.BackTabs
         }
 
         [Fact]
+        public void SaveThatFailsLeavesOneSetOfControls()
+        {
+            var control = new CoreSettingsUserControl();
+            var submit = Ui.Field<Button>(control, "SubmitButton");
+            Ui.Field<TextBox>(control, "Threshold").Text = "abc";
+
+            Assert.Single(Ui.Messages(() => Ui.Call(control, "CheckApplyData")));
+
+            Assert.Single(control.Controls.Cast<Control>(), c => c.Name == "SubmitButton");
+            Assert.True(submit.IsDisposed);
+        }
+
+        [Fact]
+        public void ChainDialogClosedLeavesSettingsPageOfRegisteredServer()
+        {
+            var control = new CoreSettingsUserControl();
+
+            Ui.Answering(f => f is ChainForRegServersInputBox, f => f.Close(), () => Ui.Call(control, "AddInChain"));
+
+            Assert.Contains(Ui.Field<Button>(control, "SubmitButton"), control.Controls.Cast<Control>());
+        }
+
+        [Fact]
         public void UnregisteredServerOffersRegistrationAndChain()
         {
             var url = ServerSession.CurrentSession.ServerUrl;
@@ -98,6 +122,22 @@ namespace GetID.Tests.BackTabs
                 var settings = SettingsLoader.Instance.Settings;
                 settings.UseAuthUserByFP = settings.IsAdmin = false;
                 SettingsLoader.Instance.TrySaveSettingsToAcs(settings);
+            }
+        }
+
+        [Fact]
+        public void ExtraSettingsNotSavedAreReported()
+        {
+            var settings = LormeDor.iiko.Back.Plugins.Biometric.Properties.Settings.Default;
+            var address = settings.BiometricServerAddress;
+            settings["BiometricServerAddress"] = "http://127.0.0.1:1/api/0/";
+            try
+            {
+                Assert.Equal(new[] { Resources.FailApi }, Ui.Messages(() => Ui.Call(new ExtraSettingsBox(), "SaveSettings")));
+            }
+            finally
+            {
+                settings["BiometricServerAddress"] = address;
             }
         }
     }

@@ -35,6 +35,12 @@ namespace GetID.Tests.BackTabs
         }
 
         [Fact]
+        public void RegistrationPasswordIsMasked()
+        {
+            Assert.Equal('*', Ui.Field<System.Windows.Forms.TextBox>(new RegInputBox(), "PasswordBox").PasswordChar);
+        }
+
+        [Fact]
         public void AddInChainOfUnregisteredServerRegistersItUpToLicenceRefusal()
         {
             var url = ServerSession.CurrentSession.ServerUrl;
@@ -84,6 +90,19 @@ namespace GetID.Tests.BackTabs
             {
                 (settings.Login, settings.Pas) = (login, pas);
             }
+        }
+
+        [Fact]
+        public void RejectedChainLoginIsReported()
+        {
+            Ui.Staff<UserModel>("POST", "user/", new { username = "chain-rejected", password = "chain#test" });
+            var box = new ChainForRegServersInputBox();
+            Ui.Field<System.Windows.Forms.TextBox>(box, "LoginBox").Text = "chain-rejected";
+            Ui.Field<System.Windows.Forms.TextBox>(box, "PasBox").Text = "wrong#test";
+
+            var messages = Ui.Messages(() => Ui.Call(box, "CheckApplyData"));
+
+            Assert.Equal(new[] { Resources.ErrorAddChainServer }, messages);
         }
 
         [Fact]
