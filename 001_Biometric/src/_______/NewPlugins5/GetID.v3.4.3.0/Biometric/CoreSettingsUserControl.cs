@@ -123,6 +123,19 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
             UpdatePage();
         }
 
+        /// <summary>
+        /// Disposes the page's controls and builds the page anew
+        /// </summary>
+        private void RebuildPage()
+        {
+            while (Controls.Count > 0)
+            {
+                Controls[0].Dispose();
+            }
+            InitializeComponent();
+            UpdatePage();
+        }
+
         private void UpdatePage()
         {
             isServerReg = Helper.IsServerRegistred();
@@ -756,12 +769,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
             NewServer.Hide();
             ServerNotRegistrdTitle.Hide();
             AddChain.Hide();
-            while (Controls.Count > 0)
-            {
-                Controls[0].Dispose();
-            }
-            InitializeComponent();
-            UpdatePage();
+            RebuildPage();
             
         }
         /// <summary>
@@ -779,12 +787,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
             ServerNotRegistrdTitle.Hide();
             AddChain.Hide();
             isServerReg = Helper.IsServerRegistred();
-            while (Controls.Count > 0)
-            {
-                Controls[0].Dispose();
-            }
-            InitializeComponent();
-            UpdatePage();
+            RebuildPage();
         }
         /// <summary>
         /// Checks ACS Server Connection
@@ -1032,12 +1035,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
             }
             Thread.Sleep(200);
 
-            while (Controls.Count > 0)
-            {
-                Controls[0].Dispose();
-            }
-            InitializeComponent();
-            UpdatePage();
+            RebuildPage();
             // обновление сервиса чтоб подхватил новые параметры в Application Settings
             BiometricPlugin.LimitAttendanceDurationService.Start();
         }
