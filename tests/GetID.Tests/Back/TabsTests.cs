@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using LormeDor.iiko.Back.Plugins.Biometric.Controllers;
 using LormeDor.iiko.Back.Plugins.Biometric.Mods;
@@ -50,6 +51,35 @@ namespace GetID.Tests.Back
             Assert.Equal(new[] { "Deleting" }, titles);
             Assert.DoesNotContain(api.GetControllers(), c => c.Id == added.Id);
             Assert.Equal(1, grid.Rows.Count - 1);
+        }
+
+        /// <summary>A UI thread busy elsewhere: what is posted to it waits until the test runs it.</summary>
+        class BusyUiContext : SynchronizationContext
+        {
+            public readonly List<Action> Posted = new List<Action>();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                lock (Posted)
+                    Posted.Add(() => callback(state));
+            }
+        }
+
+        [Fact]
+        public void DevicesSavedAgainBeforeTheOnlineStatesArriveShowsTheStatesOfTheNewRows()
+        {
+            var devices = new ControllersUserControl();
+            var grid = Grid(devices);
+            var ui = new BusyUiContext();
+            typeof(ControllersUserControl).GetField("_uiContext", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(devices, ui);
+            var controllers = grid.Rows.Count - 1;
+
+            ClickCell(grid, 0, "SaveBtn");
+            ClickCell(grid, 0, "SaveBtn");
+            Assert.True(BackFixture.WaitFor(() => { lock (ui.Posted) return ui.Posted.Count == 2 * controllers; }));
+
+            ui.Posted.ForEach(update => update());
+            Assert.Equal(Color.Green, grid.Rows[0].Cells["Online"].Style.ForeColor);
         }
 
         [Fact]

@@ -119,6 +119,9 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
 
             _uiContext.Post(state =>
             {
+                // грид перезаполнен, пока шёл пинг: строки уже нет
+                if (cells[0].OwningRow.DataGridView == null)
+                    return;
                 cells["Online"].Value = "◉";
                 cells["Online"].Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
                 cells["Online"].Style.ForeColor = isAvailable ? Color.Green : Color.Red;
