@@ -97,8 +97,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
             _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "ControllerModel", HeaderText = "Model", ReadOnly = true});
             _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "title", HeaderText = Properties.Resources.Title });
             _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "ip", HeaderText = Properties.Resources.Ip });
-            _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "WebProt", HeaderText = "Web port" });
-            _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "APIProt", HeaderText = "API port" });
+            _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "WebPort", HeaderText = "Web port" });
+            _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "APIPort", HeaderText = "API port" });
             _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "login", HeaderText = Properties.Resources.Login });
             _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "pass", HeaderText = Properties.Resources.Password });
             _grid.Columns.Add(new DataGridViewButtonColumn() { Name = "DeleteBtn", HeaderText = Properties.Resources.Delete, Text = "❌", UseColumnTextForButtonValue = true });
@@ -112,7 +112,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
             Dock = DockStyle.Fill;
         }
 
-        void UpdateDiveceStatus(DataGridViewCellCollection cells, string ip, int port, string login, string pass)
+        void UpdateDeviceStatus(DataGridViewCellCollection cells, string ip, int port, string login, string pass)
         { 
             var client = new Client(ip, port, login, pass);
             var isAvailable = client.PingScanner();
@@ -139,13 +139,13 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
                 _grid.Rows.Clear();
                 var organizations = _apiClient.GetOrganization();
 
-                var filtredOrganizations =
+                var filteredOrganizations =
                     CompanySetup.IsChain
                         ? organizations
                         : organizations.Where(o => o.ExtId == SettingsLoader.Instance.GuidOrg);
 
                 var units = _apiClient.GetOrgUnit()
-                    .Where(u => filtredOrganizations.Any(o => o.Id == u.Org));
+                    .Where(u => filteredOrganizations.Any(o => o.Id == u.Org));
 
                 _controllers = _apiClient.GetControllers()
                     .Where(c => units.Any(u => u.Id == c.OrgUnit));
@@ -154,8 +154,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
 
                 foreach (var controller in _controllers)
                 {
-                    string controllerSerialized = Convert.ToString(controller.ConnectionProperties);
-                    var connection = JsonConvert.DeserializeObject<HikvisonControllerConnectionProperties>(controllerSerialized);
+                    var connection = JsonConvert.DeserializeObject<HikvisonControllerConnectionProperties>(Convert.ToString(controller.ConnectionProperties));
 
                     var index = _grid.Rows.Add(controller.ControllerModel, controller.Title, connection.Ip, connection.WebPort, connection.ApiPort, connection.Login, connection.Pass);
                     _controllerIndexMap.Add(index, controller.Id);
@@ -165,7 +164,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
 
                     var cells = _grid.Rows[index].Cells;
                     Task.Run(() => 
-                        UpdateDiveceStatus(cells, connection.Ip, connection.WebPort, connection.Login, connection.Pass));
+                        UpdateDeviceStatus(cells, connection.Ip, connection.WebPort, connection.Login, connection.Pass));
                 }
 
                 NLogger.Log.Info($"[ControllersUserControl:FillGrid] Grid filled with {_controllers.Count()} controllers");
@@ -196,9 +195,9 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
 
             try
             {
-                HikvisonControllerConnectionProperties _connection;
+                HikvisonControllerConnectionProperties connection;
 
-                _connection = new HikvisonControllerConnectionProperties
+                connection = new HikvisonControllerConnectionProperties
                 {
                     Ip = _grid.Rows[e.RowIndex].Cells[2].Value.ToString(),
                     WebPort = Convert.ToInt32(_grid.Rows[e.RowIndex].Cells[3].Value),
@@ -206,11 +205,11 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Controllers
                     Login = _grid.Rows[e.RowIndex].Cells[5].Value.ToString(),
                     Pass = _grid.Rows[e.RowIndex].Cells[6].Value.ToString()
                 };
-                _connection.WebPort = _connection.WebPort == 0 ? 80 : _connection.WebPort;
-                _connection.ApiPort = _connection.ApiPort == 0 ? 8000 : _connection.ApiPort;
+                connection.WebPort = connection.WebPort == 0 ? 80 : connection.WebPort;
+                connection.ApiPort = connection.ApiPort == 0 ? 8000 : connection.ApiPort;
 
-                var connectionString = JsonConvert.SerializeObject(_connection);
-                NLogger.Log.Info($"[ControllersUserControl:ClickOnControllerGrid] Selected controller with connection porperties: ip {_connection.Ip}, web port {_connection.WebPort}, api port {_connection.ApiPort}, login {_connection.Login}");
+                var connectionString = JsonConvert.SerializeObject(connection);
+                NLogger.Log.Info($"[ControllersUserControl:ClickOnControllerGrid] Selected controller with connection porperties: ip {connection.Ip}, web port {connection.WebPort}, api port {connection.ApiPort}, login {connection.Login}");
 
                 int controllerId = 0;
                 if(_controllerIndexMap.ContainsKey(e.RowIndex))
