@@ -68,12 +68,12 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
                     FlowDirection = FlowDirection.LeftToRight,
                 };
 
-                var btnSaveBtn = new Button()
+                var saveButton = new Button()
                 {
                     Text = "🖫"
                 };
 
-                btnSaveBtn.Click += ClickOnSaveButton;
+                saveButton.Click += ClickOnSaveButton;
 
                 _grid = new DataGridView()
                 {
@@ -85,11 +85,11 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
                 };
 
                 _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "Role", HeaderText = Resources.Position, ReadOnly = true });
-                _grid.Columns.Add(new DataGridViewComboBoxColumn() { Name = "Mode", HeaderText = Resources.Mode, DataSource = Enum.GetNames(typeof(Mode)).ToArray() });
+                _grid.Columns.Add(new DataGridViewComboBoxColumn() { Name = "Mode", HeaderText = Resources.Mode, DataSource = Enum.GetNames(typeof(Mode)) });
                 _grid.Columns.Add(new DataGridViewCheckBoxColumn() { Name = "UseLimitAttendanceDuration", HeaderText = Resources.UseLimitAttendanceDuration });
                 _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "MaximumAttndanceDuration", HeaderText = Resources.MaximumAttndanceDuration });
 
-                _panel.Controls.Add(btnSaveBtn);
+                _panel.Controls.Add(saveButton);
                 Controls.Add(_grid);
                 Controls.Add(_panel);
                 Dock = DockStyle.Fill;            
@@ -111,10 +111,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
 
                 var roles = EntityManager.INSTANCE.GetAll<Role>().Where(u => !u.Deleted);            
 
-                int rowIkndex = 0;
-                while (rowIkndex < _grid.Rows.Count)
+                int rowIndex = 0;
+                while (rowIndex < _grid.Rows.Count)
                 {
-                    var row = _grid.Rows[rowIkndex];
+                    var row = _grid.Rows[rowIndex];
                     var roleId = _rolesMap[row];
                     var serverRole = serverApiRoles.FirstOrDefault(r => r.ExtId == roleId);
                     var modeCell = (DataGridViewComboBoxCell)row.Cells["Mode"];
@@ -137,7 +137,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
                     else
                         NLogger.Log.Info($"[ModsUserControl:ClickOnSaveButton] Role with id {updatedRole.ExtId} was updated!");
 
-                    rowIkndex++;
+                    rowIndex++;
                 }
                 NLogger.Log.Info("[ModsUserControl:ClickOnSaveButton] Changes saved!");
                 MessageBox.Show(Resources.SettingsApplied);

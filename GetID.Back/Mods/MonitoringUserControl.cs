@@ -21,8 +21,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
         int orgNumber;
         public MonitoringUserControl()
         {
-            var IsServerRegistred = Helper.IsServerRegistred();
-            if (!IsServerRegistred)
+            var isServerRegistred = Helper.IsServerRegistred();
+            if (!isServerRegistred)
             {
                 NLogger.Log.Error("[EmployeeTabControl] Server is not registred on biometric server");
                 MessageBox.Show(Resources.ServerNotReg, Resources.ProductName);
@@ -84,7 +84,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
 
 
 
-                _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "Сheck", HeaderText = Resources.Сheck, ReadOnly = true, AutoSizeMode = DataGridViewAutoSizeColumnMode.AllCellsExceptHeader  });
+                _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "Check", HeaderText = Resources.Сheck, ReadOnly = true, AutoSizeMode = DataGridViewAutoSizeColumnMode.AllCellsExceptHeader  });
                 _grid.Columns.Add(new DataGridViewTextBoxColumn() { Name = "Status", HeaderText = Resources.Status, ReadOnly = true, Width = 370, DefaultCellStyle = new DataGridViewCellStyle { WrapMode = DataGridViewTriState.True }});
 
                 Controls.Add(_grid);                
@@ -128,14 +128,14 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
             {
                 _grid.Rows.Clear();
                 _grid.Rows.Add(8);
-                _grid.Rows[0].Cells["Сheck"].Value = Resources.Registration;
-                _grid.Rows[1].Cells["Сheck"].Value = Resources.LicenseFront;
-                _grid.Rows[2].Cells["Сheck"].Value = Resources.LicenseBack;
-                _grid.Rows[4].Cells["Сheck"].Value = Resources.ServerСonnection;
-                _grid.Rows[5].Cells["Сheck"].Value = Resources.IikoLoginRegistation;
-                _grid.Rows[6].Cells["Сheck"].Value = Resources.ChainNumber;
-                _grid.Rows[7].Cells["Сheck"].Value = Resources.RecentChanges;
-                _grid.Rows[3].Cells["Сheck"].Value = Resources.LicenseFace;
+                _grid.Rows[0].Cells["Check"].Value = Resources.Registration;
+                _grid.Rows[1].Cells["Check"].Value = Resources.LicenseFront;
+                _grid.Rows[2].Cells["Check"].Value = Resources.LicenseBack;
+                _grid.Rows[4].Cells["Check"].Value = Resources.ServerСonnection;
+                _grid.Rows[5].Cells["Check"].Value = Resources.IikoLoginRegistation;
+                _grid.Rows[6].Cells["Check"].Value = Resources.ChainNumber;
+                _grid.Rows[7].Cells["Check"].Value = Resources.RecentChanges;
+                _grid.Rows[3].Cells["Check"].Value = Resources.LicenseFace;
                 _grid.Rows[7].Cells["Status"].Value = SettingsChanges.RecentLog;
                 var settings = SettingsLoader.Instance.Settings;
 
@@ -154,15 +154,15 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Mods
                 
 
                 string serverIP = settings.IikoServerAddress.ToString();
-                int countport = 0, orgNo = 0;
+                int colonCount = 0, orgNo = 0;
 
                 for (int i = 0; i < serverIP.Length; i++)
                 {
                     if (serverIP[i] == ':')
                     {
                        
-                        countport++;
-                        if (countport == 2)
+                        colonCount++;
+                        if (colonCount == 2)
                         {
                             serverIP = serverIP.Substring(0, i);
                             break;
