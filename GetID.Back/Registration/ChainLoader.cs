@@ -119,12 +119,12 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
 
                     if (isPost)
                     {
-                        var userListDel = apiClientUser.GetUserId(SettingsLoader.Instance.Login);
-                        apiClientUser.TryDeleteUser(userListDel.Id);
+                        var userToDelete = apiClientUser.GetUserId(SettingsLoader.Instance.Login);
+                        apiClientUser.TryDeleteUser(userToDelete.Id);
                         foreach (var employee in employees)
                         {
-                           var delete= employeesParent.FirstOrDefault(x => x.Card == employee.Card);
-                           if (delete!=null) { apiClientUser.TryDeleteEmployee(delete.Id); }
+                           var employeeToDelete= employeesParent.FirstOrDefault(x => x.Card == employee.Card);
+                           if (employeeToDelete!=null) { apiClientUser.TryDeleteEmployee(employeeToDelete.Id); }
                         }
 
                     }
@@ -132,12 +132,12 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
             }
             else
             {
-                RegisteerServer();
+                RegisterServer();
             }
         }
 
 
-        public static void RegisteerServer()
+        public static void RegisterServer()
         {
             int idOrgServer = 0;
             try
@@ -166,7 +166,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
                     Org = org.Id
                 };
                 idOrgServer = org.Id;
-                var _ = apiClient.TryPostServer(server);
+                apiClient.TryPostServer(server);
 
                 var zone = new Zone
                 {
@@ -176,7 +176,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
 
 
 
-                var _1 = apiClient.TryPostZone(zone);
+                apiClient.TryPostZone(zone);
 
                 var licenseDto = new TokenLicense
                 {
@@ -202,7 +202,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
                     Org = org.Id,
                     Title = config.OrgNameReg
                 };
-               var x= apiClient.TryPostOrgUnit(orgUnitParent);
+               apiClient.TryPostOrgUnit(orgUnitParent);
 
                 var user = apiClient.PostСreateUser(createUser, tokenResponse.Token);
                 if (user == null)//создаём обычного пользователя если у главного не получилось

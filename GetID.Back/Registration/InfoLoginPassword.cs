@@ -56,7 +56,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
             this.SaveToFileButton.TabIndex = 0;
             this.SaveToFileButton.Text = global::LormeDor.iiko.Back.Plugins.Biometric.Properties.Resources.Save;
             this.SaveToFileButton.UseVisualStyleBackColor = true;
-            this.SaveToFileButton.Click += new System.EventHandler(this.SaveSettings);
+            this.SaveToFileButton.Click += new System.EventHandler(this.SaveToFile);
             // 
             // RegistrationStatusInfo
             // 
@@ -107,7 +107,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
 
 
 
-        private void SaveSettings(object s, EventArgs a)
+        private void SaveToFile(object s, EventArgs a)
         {
             try
             {
@@ -120,7 +120,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
             }
             catch (Exception e)
             {
-                NLogger.Log.Error($"[InfoLoginPassword:SaveSettingsToIiko] Error: {e}");
+                NLogger.Log.Error($"[InfoLoginPassword:SaveToFile] Error: {e}");
             }
         }
 

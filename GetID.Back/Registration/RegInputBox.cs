@@ -31,7 +31,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
         {
         }
 
-        private void Label1_Click(object sender, EventArgs e)
+        private void TitleLabel_Click(object sender, EventArgs e)
         {
         }
 
@@ -89,7 +89,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
             this.TitleLabel.Size = new System.Drawing.Size(280, 29);
             this.TitleLabel.TabIndex = 6;
             this.TitleLabel.Text = global::LormeDor.iiko.Back.Plugins.Biometric.Properties.Resources.RegisteringNewServer;
-            this.TitleLabel.Click += new System.EventHandler(this.Label1_Click);
+            this.TitleLabel.Click += new System.EventHandler(this.TitleLabel_Click);
             // 
             // LoginLabel
             // 
@@ -182,8 +182,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
             {
                 try
                 {
-                    bool t = RegLoader.RegisterServer(LoginIikoReg.Text, PasswordBox.Text);
-                    if (!t) return;
+                    bool isRegistered = RegLoader.RegisterServer(LoginIikoReg.Text, PasswordBox.Text);
+                    if (!isRegistered) return;
                     InfoLoginPassword info = new InfoLoginPassword(SettingsLoader.Instance.Settings.Login, SettingsLoader.Instance.Settings.Pas, SettingsLoader.Instance.Settings.IikoServerAddress.ToString());
                     info.ShowDialog();
                 }
