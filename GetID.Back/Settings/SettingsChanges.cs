@@ -60,10 +60,9 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Settings
 
             List<Setting> settings = PluginSettingsService.Deserialize(pluginSettings.RawValue);
             var changesSetting = settings.FirstOrDefault(s => s.Key == "SettingsChanges");
-            var changes = ((Setting<string>)(changesSetting as TextBox)).Value;
-            var recentEntriesStr = JsonConvert.DeserializeObject<List<string>>(changes);
+            var changesJson = (changesSetting as TextBox).Value;
 
-            return recentEntriesStr;
+            return JsonConvert.DeserializeObject<List<string>>(changesJson);
         }
 
         static void Save(List<string> changes)
@@ -71,15 +70,15 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Settings
             var settings = new List<Setting>();
 
             //  UI elements of settings
-            var SettingsChanges = new TextBox();
+            var changesTextBox = new TextBox();
 
-            SettingsChanges.LabelText = "SettingsChanges";
-            SettingsChanges.Key = "SettingsChanges";
-            SettingsChanges.IsReadonly = false;
-            SettingsChanges.Value = JsonConvert.SerializeObject(changes);
+            changesTextBox.LabelText = "SettingsChanges";
+            changesTextBox.Key = "SettingsChanges";
+            changesTextBox.IsReadonly = false;
+            changesTextBox.Value = JsonConvert.SerializeObject(changes);
 
 
-            settings.Add(SettingsChanges);
+            settings.Add(changesTextBox);
 
 
 
