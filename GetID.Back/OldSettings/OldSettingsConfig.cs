@@ -40,7 +40,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
 
         public static bool Exit;
 
-        public static string ServerToken
+        public static string NameServerBD
         {
             get { return instance != null ? instance.NameServerBD : null; }
         }
@@ -90,26 +90,26 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
         {
             var config = GetCurrentConfig();
 
-            var gettingClient = new api(config.NameServerBD);
+            var gettingClient = new OldServerApiClient(config.NameServerBD);
             var emps = gettingClient.GetEmployees();
-            var tokens = gettingClient.Token();
+            gettingClient.Token();
             var deps = EntityManager.INSTANCE.GetAll<Department>();
             var depsId = deps.Select(s => s.Id).ToList();
 
             var defaultDep = depsId[0];
 
 
-            foreach (var exe in emps)
+            foreach (var oldEmployee in emps)
             {
                 //настройка клиента
 
-                string card = exe.Card;
-                var empId = exe.EmployeeId;
+                string card = oldEmployee.Card;
+                var empId = oldEmployee.EmployeeId;
 
                 List<int> AllowedZones = new List<int>() { 1 };
                 List<int> AllowedUnits = new List<int>() { 20 };
 
-                var ap = new LormeDor.Biometric.ApiClient.Models.Employee()
+                var employee = new LormeDor.Biometric.ApiClient.Models.Employee()
                 {
                     Card = card,
                     ExtId = empId,
@@ -121,33 +121,33 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
                 };
 
                 var apiClient = new ApiClient(ServerAddress, 10000, SettingsLoader.Instance.Login, SettingsLoader.Instance.Pas);
-                apiClient.TryPostEmployee(ap);
+                apiClient.TryPostEmployee(employee);
             }
 
             var updClient = new ApiClient(ServerAddress, 10000, SettingsLoader.Instance.Login, SettingsLoader.Instance.Pas);
             var emplNew = updClient.GetEmployee(false);
-            var finger = gettingClient.GetFingerprints();
+            var oldFingerprints = gettingClient.GetFingerprints();
             var fingerTemplates = new List<string>();
             var fingerNumbers = new List<int>();
-            var CarIdnew = emplNew.Select(info => info.Card).ToList();
+            var CardIdnew = emplNew.Select(info => info.Card).ToList();
             var EmpIdnew = new List<int>();
             try
             {
-                foreach (var fin in finger)
+                foreach (var oldFingerprint in oldFingerprints)
                 {
-                    var IdEmpl = emplNew.Select(gui => gui.ExtId).ToList();
+                    var IdEmpl = emplNew.Select(info => info.ExtId).ToList();
                     for (int i = 0; i < IdEmpl.Count; i++)
                     {
-                        var depnew = emplNew.Select(dkd => dkd.DefaultUnitId).ToList();
-                        var Zon = emplNew.Select(info => info.Id).ToList();
-                        var FinDep = deps.FirstOrDefault(le => le.Id == depnew[i]);
+                        var depnew = emplNew.Select(info => info.DefaultUnitId).ToList();
+                        var employeeIds = emplNew.Select(info => info.Id).ToList();
+                        var FinDep = deps.FirstOrDefault(d => d.Id == depnew[i]);
                         if (FinDep != null)
                         {
-                            if (fin.EmployeeId == IdEmpl[i])
+                            if (oldFingerprint.EmployeeId == IdEmpl[i])
                             {
-                                EmpIdnew.Add(Zon[i]);
-                                fingerTemplates.Add(fin.Fingerprint);
-                                fingerNumbers.Add(fin.Number);
+                                EmpIdnew.Add(employeeIds[i]);
+                                fingerTemplates.Add(oldFingerprint.Fingerprint);
+                                fingerNumbers.Add(oldFingerprint.Number);
                                 break;
                             }
                         }
@@ -160,14 +160,14 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
             }
             for (int i = 0; i < EmpIdnew.Count; i++)
             {
-                var la = new LormeDor.Biometric.ApiClient.Models.FingerprintModel()
+                var fingerprint = new LormeDor.Biometric.ApiClient.Models.FingerprintModel()
                 {
                     Number = fingerNumbers[i],
                     Fingerprint = fingerTemplates[i],
                     Owner = EmpIdnew[i],
 
                 };
-                updClient.TryPostFingerprint(la);
+                updClient.TryPostFingerprint(fingerprint);
             }
         }
 

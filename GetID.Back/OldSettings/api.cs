@@ -11,17 +11,17 @@ using Newtonsoft.Json;
 
 namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
 {
-    class api
+    class OldServerApiClient
     {
 
 
-        public delegate void _mesHandler(string message);
+        public delegate void MessageHandler(string message);
 
         private readonly Uri _serverAddress;
         private readonly int _timeout;
         private readonly string _token;
 
-        public api(string serverAddress, string token="123", int timeout = 10000)
+        public OldServerApiClient(string serverAddress, string token="123", int timeout = 10000)
         {
             _serverAddress = new Uri(serverAddress);
             _token = token;
@@ -32,8 +32,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
         {
             var result = GetRequest<List<EmployeeModel>>("user/all");
 
-            var all = result.Where(e => TryParseCard(e.Card, out int crd)).ToList();
-            return all;
+            return result.Where(e => TryParseCard(e.Card, out _)).ToList();
         }
 
         public List<EmployeeModel> GetEmployeesWithFingerprints()
@@ -109,16 +108,16 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
             var results = GetRequest<List<FingerprintModel>>("finger/all");
 
             var fingerprints = new List<FingerprintModel>(results.Count);
-            int test = 0;
+            int id = 0;
             foreach (var result in results)
             {
                 var finger = new FingerprintModel();
                 finger.Fingerprint = result.Fingerprint;
                 finger.Number = result.Number;
                 finger.EmployeeId = result.EmployeeId;
-                finger.Id = test;
+                finger.Id = id;
                 fingerprints.Add(finger);
-                test++;
+                id++;
             }
             return fingerprints;
         }
@@ -160,11 +159,11 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.OldSettings
             if (int.TryParse(card, out result) && result >= 0)
                 return true;
 
-            var regex = System.Text.RegularExpressions.Regex.Matches(card ?? string.Empty, @"^(\d{3}),(\d{5})$");
-            if (regex.Count == 1 && regex[0].Groups.Count == 3)
+            var matches = System.Text.RegularExpressions.Regex.Matches(card ?? string.Empty, @"^(\d{3}),(\d{5})$");
+            if (matches.Count == 1 && matches[0].Groups.Count == 3)
             {
-                var org = int.Parse(regex[0].Groups[1].Value);
-                var fct = int.Parse(regex[0].Groups[2].Value);
+                var org = int.Parse(matches[0].Groups[1].Value);
+                var fct = int.Parse(matches[0].Groups[2].Value);
 
                 if (org >= 0 && org <= 255 && fct >= 0 && fct <= ushort.MaxValue)
                 {
