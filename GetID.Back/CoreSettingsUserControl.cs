@@ -458,7 +458,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
             this.passIgnore.TabIndex = 25;
             this.passIgnore.Text = Properties.Resources.IgnorePassword;
             this.passIgnore.UseVisualStyleBackColor = true;
-            this.passIgnore.CheckedChanged += new System.EventHandler(this.checkBox1_CheckedChanged);
+            this.passIgnore.CheckedChanged += new System.EventHandler(this.passIgnore_CheckedChanged);
             // 
             // StripLine1
             // 
@@ -762,9 +762,9 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
         /// <param name="a">Arguments</param>
         private void AddInChain(object s, EventArgs a)
         {
-            ChainForRegServersInputBox AddInChain = new ChainForRegServersInputBox();
+            ChainForRegServersInputBox chainInputBox = new ChainForRegServersInputBox();
 
-            AddInChain.ShowDialog();
+            chainInputBox.ShowDialog();
 
             NewServer.Hide();
             ServerNotRegistrdTitle.Hide();
@@ -779,9 +779,9 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
         /// <param name="a">Arguments</param>
         private void Reg(object s, EventArgs a)
         {
-            RegInputBox Reg = new RegInputBox();
+            RegInputBox regInputBox = new RegInputBox();
 
-            Reg.ShowDialog();
+            regInputBox.ShowDialog();
 
             NewServer.Hide();
             ServerNotRegistrdTitle.Hide();
@@ -841,7 +841,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
                 {
                     NLogger.Log.Info("Trying to check connection with iiko server");
                     IikoApiClient iikoClient = new IikoApiClient();
-                    User user1 = EntityManager.INSTANCE.GetAll<User>(x => x.LoginName == "admin").FirstOrDefault();
+                    User adminUser = EntityManager.INSTANCE.GetAll<User>(x => x.LoginName == "admin").FirstOrDefault();
                     User user = EntityManager.INSTANCE.GetAll<User>(x => x.LoginName == UserName.Text && !x.Deleted).FirstOrDefault();
                     string passwordToCheck;
                     string iikoServerAddress = AttendanceToSendServerAddress.Text;
@@ -863,13 +863,13 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
                     }
 
                     NLogger.Log.Info(string.Format("User: {0} Is admin: {1} Role: {2}", user.LoginName, user.IsAdministrator, user.Role));
-                    List<string> list = new List<string>();
+                    List<string> userRoleNames = new List<string>();
                     foreach (Role role in user.Roles)
                     {
-                        list.Add(role.NameLocal);
+                        userRoleNames.Add(role.NameLocal);
                     }
 
-                    if (!list.Contains(user1.MainRole.NameLocal))
+                    if (!userRoleNames.Contains(adminUser.MainRole.NameLocal))
                     {
                         iikoConnectionStatus = ConnectionStatus.Error;
                         ChangeConnectionStatus(IikoServerConnectionStatus, iikoConnectionStatus);
@@ -1111,7 +1111,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric
             }
         }
 
-        private void checkBox1_CheckedChanged(object sender, EventArgs e)
+        private void passIgnore_CheckedChanged(object sender, EventArgs e)
         {
             Password.Enabled = !Password.Enabled;
         }
