@@ -59,8 +59,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
 
                 using (var response = (HttpWebResponse)req.GetResponse())
                 {
-                    var responseStream = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                    _token = responseStream;
+                    _token = new StreamReader(response.GetResponseStream()).ReadToEnd();
                 }
             }
             catch (WebException ex)
@@ -115,8 +114,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
 
                 using (var response = (HttpWebResponse)req.GetResponse())
                 {
-                    var responseStream = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                    _token = null; NLogger.Log.Info(responseStream ?? "");
+                    var responseBody = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    _token = null; NLogger.Log.Info(responseBody ?? "");
                 }
             }
             catch (WebException ex)
@@ -209,9 +208,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
 
                 if (code == HttpStatusCode.Conflict && SettingsLoader.Instance.TimeControlCheck)
                 {
-                    var res = ConflictRequest(attendance.EmployeeId, responseBody, attendance, out var a);
-                    result = a;
-                    return res;
+                    return ConflictRequest(attendance.EmployeeId, responseBody, attendance, out result);
                 }
                 Logout(false);
                 return false;
@@ -252,29 +249,29 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
 
                 XmlSerializer serializer = new XmlSerializer(typeof(Attendances));
 
-                Attendances res = new Attendances();
+                Attendances attendances = new Attendances();
 
                 using (var reader = new StringReader(responseContent))
                 {
-                    res = (Attendances) serializer.Deserialize(reader);
+                    attendances = (Attendances) serializer.Deserialize(reader);
                 }
 
                 var deleted = false;
-                if (res.Attendance.Count != 0)
+                if (attendances.Attendance.Count != 0)
                 {
-                    foreach (var r in res.Attendance)
+                    foreach (var existing in attendances.Attendance)
                     {
-                        if (r.DateTo > now)
+                        if (existing.DateTo > now)
                         {
-                            var a = new IikoAttendance
+                            var conflicting = new IikoAttendance
                             {
-                                Id = r.Id.ToString(),
-                                EmployeeId = r.EmployeeId,
-                                DepartmentId = r.DepartmentId,
-                                DateFrom = r.DateFrom,
-                                DateTo = r.DateTo
+                                Id = existing.Id.ToString(),
+                                EmployeeId = existing.EmployeeId,
+                                DepartmentId = existing.DepartmentId,
+                                DateFrom = existing.DateFrom,
+                                DateTo = existing.DateTo
                             };
-                            deleted |= DeleteAttendance(a);
+                            deleted |= DeleteAttendance(conflicting);
                         }
                     }
                 }
@@ -282,9 +279,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.iikoApi
                 // open again only when a conflicting attendance was removed, else the server answers conflict again
                 if (deleted)
                 {
-                    var res2 = OpenAttendance(attendance, out var b, _token == null);
-                    resultOpening = b;
-                    return res2;
+                    return OpenAttendance(attendance, out resultOpening, _token == null);
                 }
 
                 resultOpening = null;
