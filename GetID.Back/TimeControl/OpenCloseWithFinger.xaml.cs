@@ -158,11 +158,11 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
 
                 NLogger.Log.Info("Open succ");
 
-                List<FingerprintModel> GetFin = _apiClient.GetFingerprint(false);
-                foreach (FingerprintModel fp in GetFin)
+                List<FingerprintModel> fingerprints = _apiClient.GetFingerprint(false);
+                foreach (FingerprintModel fp in fingerprints)
                 {
-                    byte[] list = Convert.FromBase64String(fp.Fingerprint);
-                    libzkfpcsharp.zkfp2.DBAdd(mDBHandle, fp.Id, list);
+                    byte[] template = Convert.FromBase64String(fp.Fingerprint);
+                    libzkfpcsharp.zkfp2.DBAdd(mDBHandle, fp.Id, template);
                 }
             }
             catch (Exception ex)
@@ -377,11 +377,11 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
 
                 NLogger.Log.Info("Open succ");
 
-                List<FingerprintModel> GetFin = _apiClient.GetFingerprint(false);
-                foreach (FingerprintModel fp in GetFin)
+                List<FingerprintModel> fingerprints = _apiClient.GetFingerprint(false);
+                foreach (FingerprintModel fp in fingerprints)
                 {
-                    byte[] list = Convert.FromBase64String(fp.Fingerprint);
-                    libzkfpcsharp.zkfp2.DBAdd(mDBHandle, fp.Id, list);
+                    byte[] template = Convert.FromBase64String(fp.Fingerprint);
+                    libzkfpcsharp.zkfp2.DBAdd(mDBHandle, fp.Id, template);
                 }
             }
             catch (Exception ex)
@@ -444,7 +444,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
 
 
 
-        public void TimeControl(Employee emplo)
+        public void TimeControl(Employee employee)
         {
             try
             {
@@ -452,7 +452,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
                                                 && !u.PluginUser && u.Code != string.Empty).ToList();
                 foreach (User item in allUsers)
                 {
-                    user = allUsers.FirstOrDefault(u => u.AuthCard.Slip.ToString() == emplo.Card);
+                    user = allUsers.FirstOrDefault(u => u.AuthCard.Slip.ToString() == employee.Card);
                 }
 
 
@@ -488,11 +488,11 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
 
                     if (openAttendance)
                     {
-                        var open_ = iikoApiClient.OpenAttendance(iikoAttendance, out External.ExternalModels.IikoAttendance CorporateFinal_, true);
-                        NLogger.Log.Info(string.Format("Attendance was created (opened: {0})", open_));
-                        if (open_)
+                        var opened = iikoApiClient.OpenAttendance(iikoAttendance, out External.ExternalModels.IikoAttendance openedAttendance, true);
+                        NLogger.Log.Info(string.Format("Attendance was created (opened: {0})", opened));
+                        if (opened)
                         {
-                            Cache.AttendanceCache.Instance.Cache.AddOrUpdate(user.Id, new Tuple<External.ExternalModels.IikoAttendance, bool>(CorporateFinal_, open_));
+                            Cache.AttendanceCache.Instance.Cache.AddOrUpdate(user.Id, new Tuple<External.ExternalModels.IikoAttendance, bool>(openedAttendance, opened));
                             OpenClose.Content = Properties.Resources.OpenedAttendanceText;
                         }
                         else
@@ -512,13 +512,13 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
                     External.ExternalModels.IikoAttendance iikoAttendance = attendance.Item1;
                     iikoAttendance.DateTo = DateTime.Now;
                     iikoAttendance.Comment = "Closeed with Biometric";
-                    var roles = _apiClient.GetRoles(false).FirstOrDefault(rm => rm.ExtId == user.Roles.FirstOrDefault(r => r.NameLocal != "ACS")?.Id);
-                    if (roles != null && roles.IsDeleted == false && roles.LimitAttendanceDuration == true
-                        && roles.MaxAttendanceDuration != 0)
+                    var role = _apiClient.GetRoles(false).FirstOrDefault(rm => rm.ExtId == user.Roles.FirstOrDefault(r => r.NameLocal != "ACS")?.Id);
+                    if (role != null && role.IsDeleted == false && role.LimitAttendanceDuration == true
+                        && role.MaxAttendanceDuration != 0)
                     {
-                        if (iikoAttendance.DateTo - iikoAttendance.DateFrom > TimeSpan.FromHours(roles.MaxAttendanceDuration))
+                        if (iikoAttendance.DateTo - iikoAttendance.DateFrom > TimeSpan.FromHours(role.MaxAttendanceDuration))
                         {
-                            iikoAttendance.DateTo = iikoAttendance.DateFrom + TimeSpan.FromHours(roles.MaxAttendanceDuration);
+                            iikoAttendance.DateTo = iikoAttendance.DateFrom + TimeSpan.FromHours(role.MaxAttendanceDuration);
                         }
                     }
                     //Если открывали
@@ -528,9 +528,9 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
                         {
                             OpenClose.Content = Properties.Resources.CloseAttendanceText;
                             // Закрытие смены
-                            var open = iikoApiClient.CloseAttendance(iikoAttendance, true);
-                            NLogger.Log.Info(string.Format("Attendance was changed (closed: {0})", open));
-                            if (open)
+                            var closed = iikoApiClient.CloseAttendance(iikoAttendance, true);
+                            NLogger.Log.Info(string.Format("Attendance was changed (closed: {0})", closed));
+                            if (closed)
                             {
                                 OpenClose.Content = Properties.Resources.AttendanceClosed;
                             }
@@ -540,7 +540,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
                             }
                             Cache.AttendanceCache.Instance.Cache.Delete(user.Id);
 
-                            if (!open)
+                            if (!closed)
                             {
                                 Cache.AttendanceToSendCache.Instance.Cache.Add(attendance);
                             }
@@ -548,10 +548,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
                     }
                     else
                     {
-                        var open = iikoApiClient.CreateAttendanceFinal(iikoAttendance, true);
-                        NLogger.Log.Info(string.Format("Attendance was created (closed: {0})", open));
+                        var closed = iikoApiClient.CreateAttendanceFinal(iikoAttendance, true);
+                        NLogger.Log.Info(string.Format("Attendance was created (closed: {0})", closed));
                         Cache.AttendanceCache.Instance.Cache.Delete(user.Id);
-                        if (!open)
+                        if (!closed)
                         {
                             Cache.AttendanceToSendCache.Instance.Cache.Add(attendance);
                         }

@@ -145,8 +145,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
                 // Need return in case empty card. Happens with simplified attendance (user pin)
                 if (string.IsNullOrEmpty(cardNumber)) return;
 
-                var isChecIn = GetLastEventFromController(cardNumber);
-                CardRolled?.Invoke(cardNumber, isChecIn);
+                var isCheckIn = GetLastEventFromController(cardNumber);
+                CardRolled?.Invoke(cardNumber, isCheckIn);
             }
             catch (Exception ex)
             {
@@ -157,9 +157,9 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
 
         private bool GetLastEventFromController(string card)
         {
-            Client seserClient = new Client(_deviceSetting.Ip, _deviceSetting.WebPort, _deviceSetting.Login, _deviceSetting.Pass);
+            Client client = new Client(_deviceSetting.Ip, _deviceSetting.WebPort, _deviceSetting.Login, _deviceSetting.Pass);
 
-            var con = new AcsEvent {AcsEventCond = new AcsEventCond()
+            var eventQuery = new AcsEvent {AcsEventCond = new AcsEventCond()
             {
                 SearchID = Guid.NewGuid().ToString(),
                 SearchResultPosition = 0,
@@ -168,21 +168,21 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
                 MaxResults = 10
             }};
 
-            con.AcsEventCond.StartTime = DateTimeOffset.Now.AddSeconds(-10).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss''K");
-            con.AcsEventCond.EndTime = DateTimeOffset.Now.AddSeconds(10).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss''K");
-            con.AcsEventCond.CardNo = card ?? "";
+            eventQuery.AcsEventCond.StartTime = DateTimeOffset.Now.AddSeconds(-10).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss''K");
+            eventQuery.AcsEventCond.EndTime = DateTimeOffset.Now.AddSeconds(10).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss''K");
+            eventQuery.AcsEventCond.CardNo = card ?? "";
 
-            var test = JsonConvert.SerializeObject(con);
-            NLogger.Log.Info($"[ScannerWorker:GetLastEventFromController] Sending AcsEvent request to scanner -\n {test}");
+            var eventQueryJson = JsonConvert.SerializeObject(eventQuery);
+            NLogger.Log.Info($"[ScannerWorker:GetLastEventFromController] Sending AcsEvent request to scanner -\n {eventQueryJson}");
 
-            AcsEventResponse respAuthor = seserClient.GetEvent(test);
+            AcsEventResponse eventResponse = client.GetEvent(eventQueryJson);
 
-            NLogger.Log.Info($"[ScannerWorker:GetLastEventFromController] AcsEvent response: -\n{JsonConvert.SerializeObject(respAuthor.AcsEvent.InfoList)}");
+            NLogger.Log.Info($"[ScannerWorker:GetLastEventFromController] AcsEvent response: -\n{JsonConvert.SerializeObject(eventResponse.AcsEvent.InfoList)}");
 
             var isCheckIn = false;
             try
             {
-                isCheckIn = respAuthor.AcsEvent.InfoList.Last().AttendanceStatus == "checkIn";
+                isCheckIn = eventResponse.AcsEvent.InfoList.Last().AttendanceStatus == "checkIn";
             }
             catch (Exception ex)
             {

@@ -88,10 +88,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
                 DepartmentId = departmentId,
             };
 
-            var opened = client.OpenAttendance(attendance, out var attendanceFromCache, true);
+            var opened = client.OpenAttendance(attendance, out var openedAttendance, true);
             if (opened)
             {
-                AttendanceCache.Instance.Cache.AddOrUpdate(user.Id, Tuple.Create(attendanceFromCache, opened));
+                AttendanceCache.Instance.Cache.AddOrUpdate(user.Id, Tuple.Create(openedAttendance, opened));
                 NLogger.Log.Info($"[TimeControlService:OpenAttendance] Attendance was opened for user {user.NameLocal} with card {user.AuthCard.Slip}");
                 BiometricPlugin.NotificationService.Notify(Resources.OpenedAttendanceText);
             }

@@ -428,12 +428,12 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl {
         /// <summary>
         /// Проверяет соединение с выбранным контроллером
         /// </summary>
-        /// <param name="deviceMain"></param>
-        private void CheckConnectionWithSelectedController(string deviceMain)
+        /// <param name="controllerItem"></param>
+        private void CheckConnectionWithSelectedController(string controllerItem)
         {
             try
             {
-                var controller = _controllers.FirstOrDefault(c => c.Title == deviceMain.Substring(0, deviceMain.LastIndexOf(';')));
+                var controller = _controllers.FirstOrDefault(c => c.Title == controllerItem.Substring(0, controllerItem.LastIndexOf(';')));
                 string connectionStringJson = Convert.ToString(controller.ConnectionProperties);
                 var connectionData = JsonConvert.DeserializeObject<HikvisonControllerConnectionProperties>(connectionStringJson);
 
@@ -516,10 +516,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl {
 
             UiDispatcher.DispatcherCallback(() =>
             {
-                var agentWindow = new OpenCloseWithFinger(true) { AllowsTransparency = true };
-                agentWindow.Topmost = true;
-                agentWindow.Owner = null;
-                agentWindow.ShowDialog();
+                var fingerWindow = new OpenCloseWithFinger(true) { AllowsTransparency = true };
+                fingerWindow.Topmost = true;
+                fingerWindow.Owner = null;
+                fingerWindow.ShowDialog();
             });
 
             Invoke((Action)UpdateOpenedAttendancesGrid);
@@ -544,10 +544,10 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl {
 
             UiDispatcher.DispatcherCallback(() =>
             {
-                var agentWindow = new OpenCloseWithFinger(false) { AllowsTransparency = true };
-                agentWindow.Topmost = true;
-                agentWindow.Owner = null;
-                agentWindow.ShowDialog();
+                var fingerWindow = new OpenCloseWithFinger(false) { AllowsTransparency = true };
+                fingerWindow.Topmost = true;
+                fingerWindow.Owner = null;
+                fingerWindow.ShowDialog();
             });
 
             Invoke((Action)UpdateOpenedAttendancesGrid);
