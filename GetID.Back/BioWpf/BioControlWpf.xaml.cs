@@ -135,7 +135,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
 
                 cbRegTmp = 0;
                 iFid = 1;
-                for (var i = 0; i < 3; i++)
+                for (var i = 0; i < REGISTER_FINGER_COUNT; i++)
                 {
                     RegTmps[i] = new byte[2048];
                 }
@@ -219,7 +219,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
 
                 cbRegTmp = 0;
                 iFid = 1;
-                for (var i = 0; i < 3; i++)
+                for (var i = 0; i < REGISTER_FINGER_COUNT; i++)
                 {
                     RegTmps[i] = new byte[2048];
                 }
@@ -307,7 +307,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
             return CloseWpf;
         }
 
-        private void ChengeVisible(object sender, RoutedEventArgs e)
+        private void ChangeVisible(object sender, RoutedEventArgs e)
         {
             var button = (Button)e.OriginalSource;
             
@@ -361,7 +361,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
         {
             try
             {
-                var flag = false;
+                var fingerprintSent = false;
                 if (finger != null && fingerNumber != -1)
                 {
                     CheckOldCard();
@@ -374,21 +374,20 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.BioWpf
                     {
                         if (employee.ExtId == _guidEmployee)
                         {
-                            int idEmployee = employee.Id;                            
                             var fpModel = new FingerprintModel
                             {
                                 Number = fingerNumber,
                                 Fingerprint = finger,
-                                Owner = idEmployee
+                                Owner = employee.Id
                             };
                             _apiClient.TryPostFingerprint(fpModel);
                             NLogger.Log.Info($" Отправка отпечатка сотрудника на сервер {fpModel.Owner}");
-                            flag = true;
+                            fingerprintSent = true;
                             GreenButton(fingerNumber);
                         }
                     }
 
-                    if (!flag)
+                    if (!fingerprintSent)
                     {
                         Info.Text = Properties.Resources.ErrorRegister;
                     }
