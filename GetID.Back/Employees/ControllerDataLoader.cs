@@ -120,15 +120,15 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
                     FDID = "1",
                     FPID = employee.Card
                 };
-                var imgRez = client.GetImg(img);
-                if (imgRez == null || imgRez.MatchList == null || imgRez.MatchList.Count == 0)
+                var imgResult = client.GetImg(img);
+                if (imgResult == null || imgResult.MatchList == null || imgResult.MatchList.Count == 0)
                     continue;
                 NLogger.Log.Info("[ControllerDataLoader:GetFacesFromController] Found image for employee with card " + employee.Card);
-                var imgBase64 = client.DownloadImg(imgRez.MatchList[0].FaceURL);
+                var imgBase64 = client.DownloadImg(imgResult.MatchList[0].FaceURL);
                 var faceImg = FaceHelper.HelperScaner.EncryptString(imgBase64, employee.Card);
                 var faceModel = new FaceModel
                 {
-                    Face = imgRez.MatchList[0].ModelData,
+                    Face = imgResult.MatchList[0].ModelData,
                     Owner = employee.Id,
                     FaceImg = faceImg
                 };
@@ -150,8 +150,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
             {
                 var connection = JsonConvert.DeserializeObject<HikvisonControllerConnectionProperties>(Convert.ToString(controller.ConnectionProperties));
 
-                var employeeFromController = GetEmployeeCardsFromController(connection);
-                employeeCards = employeeCards.Concat(employeeFromController);
+                var cardsFromController = GetEmployeeCardsFromController(connection);
+                employeeCards = employeeCards.Concat(cardsFromController);
             }
             return employeeCards;
         }
@@ -173,7 +173,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
             int maxResults = 30;
             int searchResultPosition = 0;
             int totalMatches = 0;
-            var employeesFromController = new List<string>();
+            var cardsFromController = new List<string>();
 
             // Будем собирать all from controller with employees по 30 штук пакетами пока не наберём полный комплект.
             do
@@ -194,14 +194,14 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
                 searchResultPosition += result.UserInfoSearch.NumOfMatches;
                 totalMatches = result.UserInfoSearch.TotalMatches;
 
-                var employees = result.UserInfoSearch.UserInfo.Select(r => r.EmployeeNo);
-                NLogger.Log.Info($"[ControllerDataLoader:GetEmployeesFromController] Collected cards from controller: {employees.Count()}, searchPosition: {searchResultPosition}, totalMatches: {totalMatches}");
-                employeesFromController = employeesFromController.Concat(employees).ToList();
+                var cards = result.UserInfoSearch.UserInfo.Select(r => r.EmployeeNo);
+                NLogger.Log.Info($"[ControllerDataLoader:GetEmployeesFromController] Collected cards from controller: {cards.Count()}, searchPosition: {searchResultPosition}, totalMatches: {totalMatches}");
+                cardsFromController = cardsFromController.Concat(cards).ToList();
             }
-            while (employeesFromController.Count() < totalMatches);
+            while (cardsFromController.Count() < totalMatches);
 
-            NLogger.Log.Info($"[ControllerDataLoader:GetEmployeesFromController] Total collected cards from controller: {employeesFromController.Count()}");
-            return employeesFromController;
+            NLogger.Log.Info($"[ControllerDataLoader:GetEmployeesFromController] Total collected cards from controller: {cardsFromController.Count()}");
+            return cardsFromController;
         }
     }
 }

@@ -47,8 +47,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
 
         public static void AddAllEmployeesList(List<DepartmentEmployees> departmentsEmployees)
         {
-            var allEmployeeLists = new DepartmentEmployees();
-            departmentsEmployees.Insert(0, allEmployeeLists);
+            departmentsEmployees.Insert(0, new DepartmentEmployees());
         }
     }
 }

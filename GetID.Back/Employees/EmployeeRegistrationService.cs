@@ -56,8 +56,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
 					continue;
 				}
 
-				var notify = BiometricPlugin.NotificationService;
-				notify.Notify($"{user.NameLocal} {Properties.Resources.EmployeeInScaner}");
+				BiometricPlugin.NotificationService.Notify($"{user.NameLocal} {Properties.Resources.EmployeeInScaner}");
 				markUserAsCreated?.Invoke();
 			}
 
@@ -188,24 +187,24 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
 		/// <summary>
 		/// Удаляет сотрудника с биометрического сервера и биометрического контроллера.
 		/// </summary>
-		public void DeleteEmployeeWithFace(Action markUserAsCreated, User user)
+		public void DeleteEmployeeWithFace(Action markUserAsDeleted, User user)
 		{
 			// Удаление с биометрического контроллера
 			var controllersOnServer =
 				_apiClient.GetControllers().Where(c => c.ControllerModel == ControllerModelEnum.DS_K1T804Series);
 
-			foreach (var cotroller in controllersOnServer)
+			foreach (var controller in controllersOnServer)
 			{
-				var isDeletedController = TryDeleteEmployeeFromOnlineController(cotroller, user);
+				var isDeletedController = TryDeleteEmployeeFromOnlineController(controller, user);
 
 				if (isDeletedController)
 				{
 					NLogger.Log.Info(
-						$"[EmployeeRegistrationService:DeleteEmployeeWithFace] Employee with card {user.AuthCard.Slip} was deleted from controller {cotroller.Title}!");
+						$"[EmployeeRegistrationService:DeleteEmployeeWithFace] Employee with card {user.AuthCard.Slip} was deleted from controller {controller.Title}!");
 					continue;
 				}
 				NLogger.Log.Error(
-					$"[EmployeeRegistrationService:DeleteEmployeeWithFace] Failed to delete employee with card {user.AuthCard.Slip} from controller {cotroller.Title}!");
+					$"[EmployeeRegistrationService:DeleteEmployeeWithFace] Failed to delete employee with card {user.AuthCard.Slip} from controller {controller.Title}!");
 			}
 
 			// Удаление с биометрического сервера
@@ -254,7 +253,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
 				{
 					NLogger.Log.Info(
 						$"[EmployeeRegistrationService:DeleteEmployeeWithFace] Employee with card {user.AuthCard.Slip} was deleted from biometric server!");
-					markUserAsCreated?.Invoke();
+					markUserAsDeleted?.Invoke();
 				}
 				else
 				{
@@ -303,8 +302,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees
 
 		public void Dispose()
 		{
-			NLog.Logger log = NLogger.Log;
-			log.Info("[EmployeeRegistrationService] Disposed");
+			NLogger.Log.Info("[EmployeeRegistrationService] Disposed");
 		}
 	}
 }

@@ -88,8 +88,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees {
             var openExtraSettingsButton = new Button() { Text = "⚙" };
             openExtraSettingsButton.Click += ExtraSettingsBox.ChangeExternally;
             _searchBox = new System.Windows.Forms.TextBox() { Anchor = AnchorStyles.Bottom, };
-            var _isWhiteListExist = BiometricPlugin.IsAllDepartments;
-            if (_isWhiteListExist)
+            if (BiometricPlugin.IsAllDepartments)
                 _departmentCombo = new System.Windows.Forms.ComboBox() {
                     DataSource = _departments.ToList(), DisplayMember = "Name", ValueMember = "Id",
                     Anchor = AnchorStyles.Bottom
@@ -261,18 +260,18 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees {
                     bool isNoDepartmentPreference = _departmentCombo.SelectedItem.ToString() == Resources.WithoutBinding;
                     Guid departmentId = (Guid)_departmentCombo.SelectedValue;
                     List<Task> tasks = new List<Task>();
-                    DepartmentEmployees dependentEmployees = null;
+                    DepartmentEmployees selectedDepartmentEmployees = null;
 
                     if (isNoDepartmentPreference) {
-                        dependentEmployees = _departmentsEmployees.First(d => d.DepartmentName == "NoDepartmentPreference");
+                        selectedDepartmentEmployees = _departmentsEmployees.First(d => d.DepartmentName == "NoDepartmentPreference");
                     }
                     else {
-                        dependentEmployees = _departmentsEmployees.First(d => d.DepartmentId == departmentId);
+                        selectedDepartmentEmployees = _departmentsEmployees.First(d => d.DepartmentId == departmentId);
                     }
 
                     LockTab();
                     _grid.Rows.Clear();
-                    foreach (var employee in dependentEmployees.Employees) {
+                    foreach (var employee in selectedDepartmentEmployees.Employees) {
                         var shouldBeVisible = employee.ToString().ToLower().Contains(searchString.ToLower());
                         if (shouldBeVisible) {
                             var index = _grid.Rows.Add(employee);
@@ -310,8 +309,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees {
                     LockTab();
 
                     if (isFPBtn) {
-                        var dataGrid = _grid.Rows[e.RowIndex].Cells;
-                        employee.RegisterFingerprints(employee, card, dataGrid);
+                        employee.RegisterFingerprints(employee, card, _grid.Rows[e.RowIndex].Cells);
                     } else if (isDeleteBtn && employee.IsOnServer) {
                         var dialogResult = System.Windows.Forms.MessageBox.Show(
                             new Form() { TopMost = true }, $"{Resources.DeleteEmployeeFP} {employee}?", Resources.Deleting, System.Windows.Forms.MessageBoxButtons.YesNo);
@@ -396,7 +394,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees {
             }
         }
 
-        public void RegisterFingerprints(NewEmployee employee, object card, DataGridViewCellCollection dataGrid) {
+        public void RegisterFingerprints(NewEmployee employee, object card, DataGridViewCellCollection rowCells) {
             try {
                 if (string.IsNullOrEmpty(_employee.Card)) {
                     Helper.NewCardNumber(_user);
@@ -413,15 +411,15 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Employees {
 
                 EmployeeDataLoader.Instance.UpdateAll();
 
-                var _findEU =
+                var foundEmployee =
                         EmployeeDataLoader.Instance.Employees.FirstOrDefault(
                             e => !e.IsDeleted && e.Card == card.ToString());
 
-                if (_findEU != null) {
+                if (foundEmployee != null) {
 
-                    _employee = _findEU;
+                    _employee = foundEmployee;
 
-                    EmployeesUserControl.FillRow(dataGrid);
+                    EmployeesUserControl.FillRow(rowCells);
                 }
             } catch (Exception ex) {
                 NLogger.Log.Error(string.Format("{0}", ex));
