@@ -60,25 +60,25 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Helpers
                     // Сравнение внешнего гуида ресторана с гуидом организации из базы Асс
                     if (SettingsLoader.Instance.GuidOrg == organization.ExtId)
                     {
-                        foreach (Zone allZone in allZones)
+                        foreach (Zone zone in allZones)
                         {
-                            if (organization.Id == allZone.Org)
+                            if (organization.Id == zone.Org)
                             {
 
                                 List<Employee> allEmployees = _apiClient.GetEmployee(false);
                                 Employee employee = allEmployees.FirstOrDefault(ch => ch.Card == card.ToString());
 
                                 List<OrgUnit> allOrgUnits = _apiClient.GetOrgUnit();
-                                var orgUnits = allOrgUnits.FirstOrDefault(x => x.Org == organization.Id);
+                                var existingOrgUnit = allOrgUnits.FirstOrDefault(x => x.Org == organization.Id);
 
                                 // если сотрудника нет в телекарте 
                                 if (employee == null)
                                 {
                                     // и есть такой филиал в телекарте
-                                    if (orgUnits != null)
+                                    if (existingOrgUnit != null)
                                     {
-                                        List<int> allowedZonesForEmployee = new List<int> { allZone.Id };
-                                        List<int> allowedUnitsForEmployee = new List<int> { orgUnits.Id };
+                                        List<int> allowedZonesForEmployee = new List<int> { zone.Id };
+                                        List<int> allowedUnitsForEmployee = new List<int> { existingOrgUnit.Id };
 
                                         Employee employeeSent = new Employee
                                         {
@@ -96,7 +96,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Helpers
                                     // и нет такого филиала в телекарте
                                     else
                                     {
-                                        List<int> allowedZonesForEmployee = new List<int> { allZone.Id };
+                                        List<int> allowedZonesForEmployee = new List<int> { zone.Id };
                                         List<int> allowedUnitsForEmployee = new List<int> { 20 };
 
                                         Employee employeeSent = new Employee
@@ -141,8 +141,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Helpers
         {
             try
             {
-                var tempAddres = ServerSession.CurrentSession.ServerUrl;
-                return tempAddres.Remove(tempAddres.ToString().Length - 5);
+                var serverUrl = ServerSession.CurrentSession.ServerUrl;
+                return serverUrl.Remove(serverUrl.Length - 5);
             }
             catch (Exception)
             {

@@ -50,8 +50,8 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Helpers
         {
             BinaryType binaryType;
 
-            bool succsess = GetBinaryType(ExeFilePath, out binaryType);
-            if (!succsess) return false;
+            bool success = GetBinaryType(ExeFilePath, out binaryType);
+            if (!success) return false;
 
             switch (binaryType)
             {
