@@ -82,8 +82,8 @@ namespace LormeDor.iiko.Front.Biometric
             {
                 _subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(RegEmp, UiRegEmployees));
                 Log.Info($"[BiometricPlugin] System type: {OSHelper.Check()}");
-                var t = new Dll();
-                Log.Info($"[BiometricPlugin] dll: {t.СheckZKOnline()}, {t.СheckZKOnline_ocx()}, {t.СheckZKFPEngX_Control()}, {t.СheckZKOnline_key()}");
+                var dll = new Dll();
+                Log.Info($"[BiometricPlugin] dll: {dll.CheckZKOnline()}, {dll.CheckZKOnline_ocx()}, {dll.CheckZKFPEngX_Control()}, {dll.CheckZKOnline_key()}");
                 var comProcessor = new ComProcessor();
                 Log.Info($"[BiometricPlugin] IsComExist: {comProcessor.IsComObjectsExist}");
                 Log.Info($"[BiometricPlugin] IsZKObjects: {comProcessor.IsZKObjects()}");

@@ -104,7 +104,7 @@ namespace LormeDor.iiko.Front.Biometric.Helpers
 		/// <summary>
 		/// Проверка: существует ли в реестре CLSID объекта zkemkeeper.ZKEM
 		/// </summary>
-		public bool СheckZKOnline()
+		public bool CheckZKOnline()
 		{
 			using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Default))
 			{
@@ -123,7 +123,7 @@ namespace LormeDor.iiko.Front.Biometric.Helpers
 		/// <summary>
 		/// Проверка: существует ли в реестре TypeLib объекта zkonline.AFXOnlineMain(.ocx)
 		/// </summary>
-		public bool СheckZKOnline_ocx()
+		public bool CheckZKOnline_ocx()
 		{
 			using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Default))
 			{
@@ -141,7 +141,7 @@ namespace LormeDor.iiko.Front.Biometric.Helpers
 		/// <summary>
 		/// Проверка: существует ли в реестре TypeLib объекта zkonline.AFXOnlineMain(.key)
 		/// </summary>
-		public bool СheckZKOnline_key()
+		public bool CheckZKOnline_key()
 		{
 			using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Default))
 			{
@@ -159,7 +159,7 @@ namespace LormeDor.iiko.Front.Biometric.Helpers
 		/// <summary>
 		/// Проверка: существует ли в реестре CLSID объекта ZKFPEngXControl.ZKFPEngX
 		/// </summary>
-		public bool СheckZKFPEngX_Control()
+		public bool CheckZKFPEngX_Control()
 		{
 			using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Default))
 			{
