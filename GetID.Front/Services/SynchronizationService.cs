@@ -98,13 +98,13 @@ namespace LormeDor.iiko.Front.Biometric.Services
             var apiClient = new ApiClient(new Uri(_settings.ServerAddress), _settings.Timeout, _settings.Login, _settings.Pas);
             var controllers = apiClient.GetControllers();
             var organization = apiClient.GetOrganization().FirstOrDefault(o => o.ExtId == _settings.GuidOrg);
-            var orgUint = apiClient.GetOrgUnit().FirstOrDefault(o => o.Org == organization?.Id);
-            if (orgUint == null)
+            var orgUnit = apiClient.GetOrgUnit().FirstOrDefault(o => o.Org == organization?.Id);
+            if (orgUnit == null)
             {
                 PluginContext.Log.Error("[SynchronizationService:SyncControllers] Failed to update controllers in cache! Failed to get org unit of organization with external id " + _settings.GuidOrg);
                 return;
             }
-            controllers = controllers.Where(c => c.OrgUnit == orgUint.Id).ToList();
+            controllers = controllers.Where(c => c.OrgUnit == orgUnit.Id).ToList();
             PluginContext.Log.Info($"[SynchronizationService:SyncControllers] Collected {controllers?.Count} controllers");
             _dataCache.SetDevices(controllers != null ? controllers.ToList() : null);
             PluginContext.Log.Info("[SynchronizationService:SyncControllers] Controllers succsessfully pushed to cache!");
