@@ -53,7 +53,7 @@ namespace LormeDor.iiko.Front.Biometric.Settings
 
         private string[] versioninfo;
         private string versionMajor;
-        private string vesrionMinor;
+        private string versionMinor;
 
         /// <summary>
         /// Create instance of loader
@@ -115,9 +115,7 @@ namespace LormeDor.iiko.Front.Biometric.Settings
                         loggedSettings[secret] = "***";
                 PluginContext.Log.Info(String.Format("[SettingsLoader:LoadSettingsFromAcs] PluginSettings loaded from biometric server: {0}", loggedSettings.ToString(Formatting.None)));
 
-                dynamic jsonSettings = JsonConvert.DeserializeObject<SettingsDTO>(server.PluginSettings);
-
-                result = jsonSettings;
+                result = JsonConvert.DeserializeObject<SettingsDTO>(server.PluginSettings);
             }
             catch (Exception e)
             {
@@ -129,11 +127,11 @@ namespace LormeDor.iiko.Front.Biometric.Settings
 
         private SettingsDTO LoadSettingsFromIiko()
         {
-            IPluginSettings temp = PluginContext.Integration.GetPluginSettings(SettingId);
+            IPluginSettings pluginSettings = PluginContext.Integration.GetPluginSettings(SettingId);
 
-            IList<ISetting> p = temp.GetSettings();
+            IList<ISetting> settingList = pluginSettings.GetSettings();
 
-            TextBox textbox = p.FirstOrDefault() as TextBox;
+            TextBox textbox = settingList.FirstOrDefault() as TextBox;
 
             SettingsDTO settings = null;
             try
@@ -163,15 +161,15 @@ namespace LormeDor.iiko.Front.Biometric.Settings
         {
             versioninfo = Version.Split('.');
             versionMajor = versioninfo[0];
-            vesrionMinor = versioninfo[1];
-            if (!(Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() == versionMajor) || !(Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString() == vesrionMinor))
+            versionMinor = versioninfo[1];
+            if (!(Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() == versionMajor) || !(Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString() == versionMinor))
             {
-                PluginContext.Log.Error("BiometricPlugin: Versions are not equal: front version: " + Assembly.GetExecutingAssembly().GetName().Version.ToString() + ", version from settings:  " + versionMajor + "." + vesrionMinor);
+                PluginContext.Log.Error("BiometricPlugin: Versions are not equal: front version: " + Assembly.GetExecutingAssembly().GetName().Version.ToString() + ", version from settings:  " + versionMajor + "." + versionMinor);
                 return false;
             }
             else
             {
-                PluginContext.Log.Info("BiometricPlugin: Versions are equal: front version: " + Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString() + ", version from settings:" + versionMajor + "." + vesrionMinor);
+                PluginContext.Log.Info("BiometricPlugin: Versions are equal: front version: " + Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString() + ", version from settings:" + versionMajor + "." + versionMinor);
                 return true;
             }
         }
