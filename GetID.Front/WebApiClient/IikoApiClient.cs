@@ -204,7 +204,7 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				PluginContext.Log.Info("ContentType: " + httpRequestGetEmployees.ContentType);
 				PluginContext.Log.Info("========================================");
 
-				var responseGetEmployees = (WebResponse)httpRequestGetEmployees.GetResponse();
+				var responseGetEmployees = httpRequestGetEmployees.GetResponse();
 				var streamEmployees = responseGetEmployees.GetResponseStream();
 				var readerEmployees = new StreamReader(streamEmployees, Encoding.UTF8);
 				var resultEmployees = readerEmployees.ReadToEnd();
@@ -255,7 +255,7 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				PluginContext.Log.Info("ContentType: " + httpRequestGetDepartment.ContentType);
 				PluginContext.Log.Info("========================================");
 
-				var responseGetDepartment = (WebResponse)httpRequestGetDepartment.GetResponse();
+				var responseGetDepartment = httpRequestGetDepartment.GetResponse();
 				var streamDepartment = responseGetDepartment.GetResponseStream();
 				var readerDepartment = new StreamReader(streamDepartment, Encoding.UTF8);
 				var resultDepartment = readerDepartment.ReadToEnd();
@@ -302,14 +302,14 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 
 				var serializerCreateAttendance = new XmlSerializer(typeof(IikoAttendance));
 
-				string str;
+				string attendanceXml;
 				using (var writer = new Utf8StringWriter())
 				{
 					serializerCreateAttendance.Serialize(writer, attendance);
-					str = writer.ToString();
+					attendanceXml = writer.ToString();
 				}
 
-				var body = Encoding.UTF8.GetBytes(str);
+				var body = Encoding.UTF8.GetBytes(attendanceXml);
 				using (var stream = httpRequestCreateAttendance.GetRequestStream())
 				{
 					stream.Write(body, 0, body.Length);
@@ -319,12 +319,12 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				PluginContext.Log.Info("Method: " + httpRequestCreateAttendance.Method);
 				PluginContext.Log.Info($"Timeout: {httpRequestCreateAttendance.Timeout}");
 				PluginContext.Log.Info("ContentType: " + httpRequestCreateAttendance.ContentType);
-				PluginContext.Log.Info("Request body: " + str);
+				PluginContext.Log.Info("Request body: " + attendanceXml);
 				PluginContext.Log.Info("========================================");
 
 				var responseCreateAttendance = (HttpWebResponse)httpRequestCreateAttendance.GetResponse();
-				var stream1 = responseCreateAttendance.GetResponseStream();
-				result = (IikoAttendance)serializerCreateAttendance.Deserialize(stream1);
+				var responseStream = responseCreateAttendance.GetResponseStream();
+				result = (IikoAttendance)serializerCreateAttendance.Deserialize(responseStream);
 				PluginContext.Log.Info("[iikoApiClient:OpenAttendance] Got result: " + result.Id);
 				return true;
 			}
@@ -451,7 +451,7 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				PluginContext.Log.Info("========================================");
 
 				var responseDeleteAttendance = (HttpWebResponse)httpRequestDeleteAttendance.GetResponse();
-				var stream1 = responseDeleteAttendance.GetResponseStream();
+				var responseStream = responseDeleteAttendance.GetResponseStream();
 
 				return true;
 			}
@@ -494,15 +494,15 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 
 				var serializerCreateAttendance = new XmlSerializer(typeof(IikoAttendance));
 
-				string str;
+				string attendanceXml;
 
 				using (var writer = new Utf8StringWriter())
 				{
 					serializerCreateAttendance.Serialize(writer, attendance);
-					str = writer.ToString();
+					attendanceXml = writer.ToString();
 				}
 
-				var body = Encoding.UTF8.GetBytes(str);
+				var body = Encoding.UTF8.GetBytes(attendanceXml);
 				using (var stream = httpRequestCreateAttendance.GetRequestStream())
 				{
 					stream.Write(body, 0, body.Length);
@@ -513,12 +513,12 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				PluginContext.Log.Info("Method: " + httpRequestCreateAttendance.Method);
 				PluginContext.Log.Info($"Timeout: {httpRequestCreateAttendance.Timeout}");
 				PluginContext.Log.Info("ContentType: " + httpRequestCreateAttendance.ContentType);
-				PluginContext.Log.Info("RequestBody: " + str);
+				PluginContext.Log.Info("RequestBody: " + attendanceXml);
 				PluginContext.Log.Info("========================================");
 
 				var responseCreateAttendance = (HttpWebResponse)httpRequestCreateAttendance.GetResponse();
-				var stream1 = responseCreateAttendance.GetResponseStream();
-				var result1 = new StreamReader(stream1).ReadToEnd();
+				var responseStream = responseCreateAttendance.GetResponseStream();
+				var responseBody = new StreamReader(responseStream).ReadToEnd();
 
 				return true;
 			}
@@ -559,14 +559,14 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 
 				var serializerCreateAttendance = new XmlSerializer(typeof(IikoAttendance));
 
-				string str;
+				string attendanceXml;
 				using (var writer = new Utf8StringWriter())
 				{
 					serializerCreateAttendance.Serialize(writer, attendance);
-					str = writer.ToString();
+					attendanceXml = writer.ToString();
 				}
 
-				var body = Encoding.UTF8.GetBytes(str);
+				var body = Encoding.UTF8.GetBytes(attendanceXml);
 				using (var stream = httpRequestCreateAttendance.GetRequestStream())
 				{
 					stream.Write(body, 0, body.Length);
@@ -577,12 +577,12 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				PluginContext.Log.Info("Method: " + httpRequestCreateAttendance.Method);
 				PluginContext.Log.Info($"Timeout: {httpRequestCreateAttendance.Timeout}");
 				PluginContext.Log.Info("ContentType: " + httpRequestCreateAttendance.ContentType);
-				PluginContext.Log.Info("RequestBody: " + str);
+				PluginContext.Log.Info("RequestBody: " + attendanceXml);
 				PluginContext.Log.Info("========================================");
 
 				var responseCreateAttendance = (HttpWebResponse)httpRequestCreateAttendance.GetResponse();
-				var stream1 = responseCreateAttendance.GetResponseStream();
-				var result1 = new StreamReader(stream1).ReadToEnd();
+				var responseStream = responseCreateAttendance.GetResponseStream();
+				var responseBody = new StreamReader(responseStream).ReadToEnd();
 
 				return true;
 			}
