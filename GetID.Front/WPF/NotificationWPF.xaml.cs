@@ -27,7 +27,7 @@ namespace LormeDor.iiko.Front.Biometric.WPF
 
             TimeSpan time = TimeSpan.FromSeconds(10);
 
-            _dispatcherTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Normal, (a, c) =>
+            _dispatcherTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Normal, (sender, e) =>
             {
                 if (time == TimeSpan.Zero)
                 {

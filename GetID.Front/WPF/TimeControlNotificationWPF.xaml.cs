@@ -60,21 +60,21 @@ namespace LormeDor.iiko.Front.Biometric.WPF
 
             MainBorder.Background = new SolidColorBrush(statusColor);
 
-            var hardcoreInCsSettings = TimeSpan.FromSeconds(Properties.Settings.Default.TimeOutTimeControl);
+            var remainingTime = TimeSpan.FromSeconds(Properties.Settings.Default.TimeOutTimeControl);
 
             _dispatcherTimer = new DispatcherTimer(
                TimeSpan.FromSeconds(1),
                DispatcherPriority.Normal,
-               (s1, e1) =>
+               (sender, e) =>
                {
-                   AdditionalMessage.Content = Properties.Resources.Scan + ' ' + hardcoreInCsSettings.ToString(@"ss");
-                   if (hardcoreInCsSettings == TimeSpan.Zero)
+                   AdditionalMessage.Content = Properties.Resources.Scan + ' ' + remainingTime.ToString(@"ss");
+                   if (remainingTime == TimeSpan.Zero)
                    {
                        _dispatcherTimer.Stop();
                        Close();
                        PluginContext.Log.Info("[TimeControlNotificationWPF] WPF closed");
                    }
-                   hardcoreInCsSettings = hardcoreInCsSettings.Add(TimeSpan.FromSeconds(-1));
+                   remainingTime = remainingTime.Add(TimeSpan.FromSeconds(-1));
                },
                Application.Current.Dispatcher);
 
