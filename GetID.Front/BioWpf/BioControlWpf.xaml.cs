@@ -48,9 +48,9 @@ namespace LormeDor.iiko.Front.Biometric.BioWpf
             Topmost = true;
 
             images = new List<System.Windows.Controls.Image> { Finger1, Finger2, Finger3, Finger4, Finger5, Finger6, Finger7, Finger8, Finger9, Finger10 };
-            foreach (var t in images)
+            foreach (var image in images)
             {
-                t.Visibility = Visibility.Hidden;
+                image.Visibility = Visibility.Hidden;
             }
 
             Finger1Green.Visibility = Visibility.Hidden;
@@ -159,8 +159,8 @@ namespace LormeDor.iiko.Front.Biometric.BioWpf
                     }
                     else
                     {
-                        Info.Text = Properties.Resources.Press1 + $" {3 - RegisterCount} " + Properties.Resources.Press2;
-                        PluginContext.Log.Info($"[{typeof(BioControlWpf).Name}:{nameof(DoCapture)}] You need to press the {3 - RegisterCount} times fingerprint");
+                        Info.Text = Properties.Resources.Press1 + $" {REGISTER_FINGER_COUNT - RegisterCount} " + Properties.Resources.Press2;
+                        PluginContext.Log.Info($"[{typeof(BioControlWpf).Name}:{nameof(DoCapture)}] You need to press the {REGISTER_FINGER_COUNT - RegisterCount} times fingerprint");
 
                         Button1.Visibility = Visibility.Hidden;
                         Button2.Visibility = Visibility.Hidden;
@@ -244,7 +244,7 @@ namespace LormeDor.iiko.Front.Biometric.BioWpf
 
                 if (!BiometricPlugin.CacheProvider.Cache.Employees.Any(e => e.ExtId == UserIiko.Id && !e.IsDeleted))
                 {
-                    var employee1 = new Employee
+                    var newEmployee = new Employee
                     {
                         Card = UserIiko.Card,
                         ExtId = UserIiko.Id,
@@ -254,19 +254,19 @@ namespace LormeDor.iiko.Front.Biometric.BioWpf
                         AllowedUnits = units.Select(u => u.Id).ToList(),
                         AllowedZones = zones.Select(u => u.Id).ToList()
                     };
-                    var response1 = _apiClient.TryPostEmployee(employee1);
-                    if (!response1)
+                    var isEmployeeSent = _apiClient.TryPostEmployee(newEmployee);
+                    if (!isEmployeeSent)
                     {
-                        PluginContext.Log.Error($"[{typeof(BioControlWpf).Name}:{nameof(DataBaseSend)}] Failed to sent employee " + JsonConvert.SerializeObject(employee1) + " to acs");
+                        PluginContext.Log.Error($"[{typeof(BioControlWpf).Name}:{nameof(DataBaseSend)}] Failed to sent employee " + JsonConvert.SerializeObject(newEmployee) + " to acs");
                         return;
                     }
 
-                    PluginContext.Log.Info($"[{typeof(BioControlWpf).Name}:{nameof(DataBaseSend)}] Employee with card " + employee1.Card + " was sent to acs");
+                    PluginContext.Log.Info($"[{typeof(BioControlWpf).Name}:{nameof(DataBaseSend)}] Employee with card " + newEmployee.Card + " was sent to acs");
                 }
 
-                var aemployee = _apiClient.GetEmployee().FirstOrDefault(e => e.ExtId == UserIiko.Id && !e.IsDeleted);
+                var acsEmployee = _apiClient.GetEmployee().FirstOrDefault(e => e.ExtId == UserIiko.Id && !e.IsDeleted);
 
-                if (aemployee == null)
+                if (acsEmployee == null)
                 {
                     PluginContext.Log.Error($"[{typeof(BioControlWpf).Name}:{nameof(DataBaseSend)}] Failed to find employee with external id {UserIiko.Id} for user {UserIiko.Name}");
                     return;
@@ -276,7 +276,7 @@ namespace LormeDor.iiko.Front.Biometric.BioWpf
                 {
                     Number = fingerNumber,
                     Fingerprint = finger,
-                    Owner = aemployee.Id
+                    Owner = acsEmployee.Id
                 };
                 PluginContext.Log.Info($"[{typeof(BioControlWpf).Name}:{nameof(DataBaseSend)}] Sending fingerprints {model}");
                 var response = _apiClient.TryPostFingerprint(model);
