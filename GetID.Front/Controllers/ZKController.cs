@@ -34,7 +34,7 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
             this.InitializeZK(settings);
 
             Listener = new ZKControllerListener(this, _cacheProvider.Cache);
-            ((ZKControllerListener)Listener).Reconnect();
+            Listener.Reconnect();
 
             PluginContext.Log.Info("[ZKController] Created");
         }
@@ -131,7 +131,7 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
                     }
                 }
             }
-            ((ZKControllerListener)Listener).Reconnect();
+            Listener.Reconnect();
             _ZK.BeginCapture();
             PluginContext.Log.Info("[ZKController:TrySynchronize] ZK synchronization complete!");
         }
