@@ -241,7 +241,7 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
                     var base64 = LormeDor.Biometric.External.FaceHelper.HelperScaner.DecryptString(face.FaceImg, employee.Card);
                     var preInfo = new LormeDor.Biometric.DeviceClient.Models.PutFace() { FaceLibType = "blackFD", FDID = "1", FPID = employee.Card };
                     var preInfoString = JsonConvert.SerializeObject(preInfo);
-                    var str = client.SendEmployeeFace(base64, preInfoString);
+                    var response = client.SendEmployeeFace(base64, preInfoString);
                     PluginContext.Log.Info($"[HikvisionController:PushFacesFromAcsToController] Face of employee with card {employee.Card} from org with id {employee.Org} was successfully sent to controller {_controllerSettings.Ip}");
                     facesSent++;
                 }
