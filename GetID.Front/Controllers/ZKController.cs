@@ -168,8 +168,7 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
                     ConnectionProperties = jsonProperties
                 };
 
-                var res = apiClient.TryPostControllers(newController);
-                if (!res)
+                if (!apiClient.TryPostControllers(newController))
                 {
                     throw new Exception("Failed to create controller with serial number " + properties.SerialNumber);
                 }
@@ -208,9 +207,8 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
                 };
                 string changedConnectionProperties = JsonConvert.SerializeObject(changedProperties);
                 changedController.ConnectionProperties = changedConnectionProperties;
-                var res = apiClient.TryPutControllers(controller.Id, changedController);
 
-                if (!res)
+                if (!apiClient.TryPutControllers(controller.Id, changedController))
                 {
                     throw new Exception("Failed to update controller (" + SerialNumber + ") connection properties");
                 }

@@ -211,8 +211,7 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				var xml = new XmlDocument();
 				xml.LoadXml(resultEmployees);
 				var employeesString = JsonConvert.SerializeXmlNode(xml);
-				var res = JsonConvert.DeserializeObject<MainXml>(employeesString);
-				return res;
+				return JsonConvert.DeserializeObject<MainXml>(employeesString);
 			}
 			catch (WebException ex)
 			{
