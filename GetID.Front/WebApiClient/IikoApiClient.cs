@@ -204,15 +204,14 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				PluginContext.Log.Info("ContentType: " + httpRequestGetEmployees.ContentType);
 				PluginContext.Log.Info("========================================");
 
-				var responseGetEmployees = (WebResponse)httpRequestGetEmployees.GetResponse();
+				var responseGetEmployees = httpRequestGetEmployees.GetResponse();
 				var streamEmployees = responseGetEmployees.GetResponseStream();
 				var readerEmployees = new StreamReader(streamEmployees, Encoding.UTF8);
 				var resultEmployees = readerEmployees.ReadToEnd();
 				var xml = new XmlDocument();
 				xml.LoadXml(resultEmployees);
 				var employeesString = JsonConvert.SerializeXmlNode(xml);
-				var res = JsonConvert.DeserializeObject<MainXml>(employeesString);
-				return res;
+				return JsonConvert.DeserializeObject<MainXml>(employeesString);
 			}
 			catch (WebException ex)
 			{
@@ -255,7 +254,7 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				PluginContext.Log.Info("ContentType: " + httpRequestGetDepartment.ContentType);
 				PluginContext.Log.Info("========================================");
 
-				var responseGetDepartment = (WebResponse)httpRequestGetDepartment.GetResponse();
+				var responseGetDepartment = httpRequestGetDepartment.GetResponse();
 				var streamDepartment = responseGetDepartment.GetResponseStream();
 				var readerDepartment = new StreamReader(streamDepartment, Encoding.UTF8);
 				var resultDepartment = readerDepartment.ReadToEnd();
@@ -302,14 +301,14 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 
 				var serializerCreateAttendance = new XmlSerializer(typeof(IikoAttendance));
 
-				string str;
+				string attendanceXml;
 				using (var writer = new Utf8StringWriter())
 				{
 					serializerCreateAttendance.Serialize(writer, attendance);
-					str = writer.ToString();
+					attendanceXml = writer.ToString();
 				}
 
-				var body = Encoding.UTF8.GetBytes(str);
+				var body = Encoding.UTF8.GetBytes(attendanceXml);
 				using (var stream = httpRequestCreateAttendance.GetRequestStream())
 				{
 					stream.Write(body, 0, body.Length);
@@ -319,12 +318,12 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				PluginContext.Log.Info("Method: " + httpRequestCreateAttendance.Method);
 				PluginContext.Log.Info($"Timeout: {httpRequestCreateAttendance.Timeout}");
 				PluginContext.Log.Info("ContentType: " + httpRequestCreateAttendance.ContentType);
-				PluginContext.Log.Info("Request body: " + str);
+				PluginContext.Log.Info("Request body: " + attendanceXml);
 				PluginContext.Log.Info("========================================");
 
 				var responseCreateAttendance = (HttpWebResponse)httpRequestCreateAttendance.GetResponse();
-				var stream1 = responseCreateAttendance.GetResponseStream();
-				result = (IikoAttendance)serializerCreateAttendance.Deserialize(stream1);
+				var responseStream = responseCreateAttendance.GetResponseStream();
+				result = (IikoAttendance)serializerCreateAttendance.Deserialize(responseStream);
 				PluginContext.Log.Info("[iikoApiClient:OpenAttendance] Got result: " + result.Id);
 				return true;
 			}
@@ -451,7 +450,7 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				PluginContext.Log.Info("========================================");
 
 				var responseDeleteAttendance = (HttpWebResponse)httpRequestDeleteAttendance.GetResponse();
-				var stream1 = responseDeleteAttendance.GetResponseStream();
+				var responseStream = responseDeleteAttendance.GetResponseStream();
 
 				return true;
 			}
@@ -494,15 +493,15 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 
 				var serializerCreateAttendance = new XmlSerializer(typeof(IikoAttendance));
 
-				string str;
+				string attendanceXml;
 
 				using (var writer = new Utf8StringWriter())
 				{
 					serializerCreateAttendance.Serialize(writer, attendance);
-					str = writer.ToString();
+					attendanceXml = writer.ToString();
 				}
 
-				var body = Encoding.UTF8.GetBytes(str);
+				var body = Encoding.UTF8.GetBytes(attendanceXml);
 				using (var stream = httpRequestCreateAttendance.GetRequestStream())
 				{
 					stream.Write(body, 0, body.Length);
@@ -513,12 +512,12 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				PluginContext.Log.Info("Method: " + httpRequestCreateAttendance.Method);
 				PluginContext.Log.Info($"Timeout: {httpRequestCreateAttendance.Timeout}");
 				PluginContext.Log.Info("ContentType: " + httpRequestCreateAttendance.ContentType);
-				PluginContext.Log.Info("RequestBody: " + str);
+				PluginContext.Log.Info("RequestBody: " + attendanceXml);
 				PluginContext.Log.Info("========================================");
 
 				var responseCreateAttendance = (HttpWebResponse)httpRequestCreateAttendance.GetResponse();
-				var stream1 = responseCreateAttendance.GetResponseStream();
-				var result1 = new StreamReader(stream1).ReadToEnd();
+				var responseStream = responseCreateAttendance.GetResponseStream();
+				var responseBody = new StreamReader(responseStream).ReadToEnd();
 
 				return true;
 			}
@@ -559,14 +558,14 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 
 				var serializerCreateAttendance = new XmlSerializer(typeof(IikoAttendance));
 
-				string str;
+				string attendanceXml;
 				using (var writer = new Utf8StringWriter())
 				{
 					serializerCreateAttendance.Serialize(writer, attendance);
-					str = writer.ToString();
+					attendanceXml = writer.ToString();
 				}
 
-				var body = Encoding.UTF8.GetBytes(str);
+				var body = Encoding.UTF8.GetBytes(attendanceXml);
 				using (var stream = httpRequestCreateAttendance.GetRequestStream())
 				{
 					stream.Write(body, 0, body.Length);
@@ -577,12 +576,12 @@ namespace LormeDor.iiko.Front.Biometric.WebApiClient
 				PluginContext.Log.Info("Method: " + httpRequestCreateAttendance.Method);
 				PluginContext.Log.Info($"Timeout: {httpRequestCreateAttendance.Timeout}");
 				PluginContext.Log.Info("ContentType: " + httpRequestCreateAttendance.ContentType);
-				PluginContext.Log.Info("RequestBody: " + str);
+				PluginContext.Log.Info("RequestBody: " + attendanceXml);
 				PluginContext.Log.Info("========================================");
 
 				var responseCreateAttendance = (HttpWebResponse)httpRequestCreateAttendance.GetResponse();
-				var stream1 = responseCreateAttendance.GetResponseStream();
-				var result1 = new StreamReader(stream1).ReadToEnd();
+				var responseStream = responseCreateAttendance.GetResponseStream();
+				var responseBody = new StreamReader(responseStream).ReadToEnd();
 
 				return true;
 			}
