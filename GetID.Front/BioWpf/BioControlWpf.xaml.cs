@@ -181,11 +181,11 @@ namespace LormeDor.iiko.Front.Biometric.BioWpf
             }
         }
 
-        private void ChengeVisible(object sender, RoutedEventArgs e)
+        private void ChangeVisible(object sender, RoutedEventArgs e)
         {
             System.Windows.Controls.Button button = (System.Windows.Controls.Button)e.OriginalSource;
 
-            PluginContext.Log.Info($"[{typeof(BioControlWpf).Name}:{nameof(ChengeVisible)}] Clicked on finger number {button.TabIndex}");
+            PluginContext.Log.Info($"[{typeof(BioControlWpf).Name}:{nameof(ChangeVisible)}] Clicked on finger number {button.TabIndex}");
 
             for (var i = 0; i < images.Count; i++)
             {
@@ -193,7 +193,7 @@ namespace LormeDor.iiko.Front.Biometric.BioWpf
 
                 if (button.TabIndex == i + 1)
                 {
-                    PluginContext.Log.Info($"[{typeof(BioControlWpf).Name}:{nameof(ChengeVisible)}] Button for finger number {button.TabIndex} marked as pressed");
+                    PluginContext.Log.Info($"[{typeof(BioControlWpf).Name}:{nameof(ChangeVisible)}] Button for finger number {button.TabIndex} marked as pressed");
                     images[i].Visibility = Visibility.Visible;
                     _buttonNumber = i;
                 }
