@@ -204,7 +204,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
                 };
                apiClient.TryPostOrgUnit(orgUnitParent);
 
-                var user = apiClient.PostСreateUser(createUser, tokenResponse.Token);
+                var user = apiClient.PostCreateUser(createUser, tokenResponse.Token);
                 if (user == null)//создаём обычного пользователя если у главного не получилось
                 {
                     var apiClientNoLog = new ApiClient(SettingsLoader.Instance.ServerAddress, SettingsLoader.Instance.Timeout,

@@ -65,7 +65,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.Registration
 
                 var acsLogin = Helper.CreateLogin();
                 var acsPassword = Helper.CreatePassword();
-                var user = apiClient.PostСreateUser(new CreateUser { UserName = acsLogin, Password = acsPassword }, tokenResponse.Token);
+                var user = apiClient.PostCreateUser(new CreateUser { UserName = acsLogin, Password = acsPassword }, tokenResponse.Token);
                 if (user == null)
                 {
                     throw new Exception($"Failed to create user {acsLogin}");

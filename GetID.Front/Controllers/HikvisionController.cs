@@ -59,7 +59,7 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
             try
             {
                 client.SyncTime();
-                client.SetTimeControllButtonSetting();
+                client.SetTimeControlButtonSetting();
                 SetCheckInConfig(client);
                 RemoveDeletedEmployeesFromController(client, cardsOnController);
                 RemoveDeletedFacesFromController(client);

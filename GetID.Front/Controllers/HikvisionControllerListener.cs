@@ -187,7 +187,7 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
                         HttpAuthenticationMethod = string.Empty }
             };
 
-            bool status = client.SetNotififcationListener(notificationListener);
+            bool status = client.SetNotificationListener(notificationListener);
 
             if (!status)
             {
@@ -195,7 +195,7 @@ namespace LormeDor.iiko.Front.Biometric.Controllers
                 return;
             }
             
-            status = client.CheckNotififcationListenerConnection(notificationListener);
+            status = client.CheckNotificationListenerConnection(notificationListener);
 
             if (!status)
             {

@@ -129,7 +129,7 @@ namespace LormeDor.Biometric.ApiClient
         public TokenObtainPair GetToken(string login, string password) => Deserialize<TokenObtainPair>(Request("POST", "token/", new { username = login, password = password }, null, false));
 
         // Creates a user under a licence token; null when the server refuses
-        public UserModel PostСreateUser(CreateUser createUser, string licenseToken)
+        public UserModel PostCreateUser(CreateUser createUser, string licenseToken)
         {
             try
             {
@@ -137,7 +137,7 @@ namespace LormeDor.Biometric.ApiClient
             }
             catch (Exception ex)
             {
-                Notify($"[ApiClient:PostСreateUser] Error: {ex.Message}", LogMessageType.Error);
+                Notify($"[ApiClient:PostCreateUser] Error: {ex.Message}", LogMessageType.Error);
                 return null;
             }
         }

@@ -91,7 +91,7 @@ namespace LormeDor.Biometric.DeviceClient
         /// <summary>
         /// Режим учёта рабочего времени: сотрудник сам выбирает на экране приход или уход
         /// </summary>
-        public bool SetTimeControllButtonSetting()
+        public bool SetTimeControlButtonSetting()
         {
             var body = JsonConvert.SerializeObject(new { AttendanceMode = new { mode = "manual", reqAttendanceStatus = true } });
             return SendJson("PUT", "ISAPI/AccessControl/AttendanceMode?format=json", body, out _) == HttpStatusCode.OK;
@@ -217,7 +217,7 @@ namespace LormeDor.Biometric.DeviceClient
         /// <summary>
         /// Задаёт сервер, на который терминал отправляет события
         /// </summary>
-        public bool SetNotififcationListener(XmlNotificationListenerRoot notificationListener)
+        public bool SetNotificationListener(XmlNotificationListenerRoot notificationListener)
         {
             try
             {
@@ -232,7 +232,7 @@ namespace LormeDor.Biometric.DeviceClient
         /// <summary>
         /// Просит терминал проверить связь с сервером уведомлений
         /// </summary>
-        public bool CheckNotififcationListenerConnection(XmlNotificationListenerRoot notificationListener)
+        public bool CheckNotificationListenerConnection(XmlNotificationListenerRoot notificationListener)
         {
             try
             {

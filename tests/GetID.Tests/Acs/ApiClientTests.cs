@@ -96,7 +96,7 @@ namespace GetID.Tests.Acs
             var client = Client("service-admin", "<PASSWORD>");
 
             Assert.Throws<WebException>(() => client.TokenByLicense(new TokenLicense { Address = "127.0.0.1", Port = 18080, Codes = new[] { "36029602" } }));
-            Assert.Null(client.PostСreateUser(new CreateUser { UserName = "new", Password = "new" }, "forged"));
+            Assert.Null(client.PostCreateUser(new CreateUser { UserName = "new", Password = "new" }, "forged"));
             Assert.False(client.TryUpdateLicenses(1));
             Assert.All(client.GetDeviceLicense(), l => Assert.Equal(0, l.Total));
         }
