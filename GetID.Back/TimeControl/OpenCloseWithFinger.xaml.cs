@@ -158,16 +158,24 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
 
                 NLogger.Log.Info("Open succ");
 
-                List<FingerprintModel> fingerprints = _apiClient.GetFingerprint(false);
-                foreach (FingerprintModel fp in fingerprints)
-                {
-                    byte[] template = Convert.FromBase64String(fp.Fingerprint);
-                    libzkfpcsharp.zkfp2.DBAdd(mDBHandle, fp.Id, template);
-                }
+                LoadFingerprints();
             }
             catch (Exception ex)
             {
                 NLogger.Log.Error($"[TimeControlUserControl:OpenCloseWithFinger] Error: {ex}");
+            }
+        }
+
+        /// <summary>
+        /// Загружает отпечатки с сервера в кэш алгоритма для идентификации
+        /// </summary>
+        private void LoadFingerprints()
+        {
+            List<FingerprintModel> fingerprints = _apiClient.GetFingerprint(false);
+            foreach (FingerprintModel fp in fingerprints)
+            {
+                byte[] template = Convert.FromBase64String(fp.Fingerprint);
+                libzkfpcsharp.zkfp2.DBAdd(mDBHandle, fp.Id, template);
             }
         }
 
@@ -377,12 +385,7 @@ namespace LormeDor.iiko.Back.Plugins.Biometric.TimeControl
 
                 NLogger.Log.Info("Open succ");
 
-                List<FingerprintModel> fingerprints = _apiClient.GetFingerprint(false);
-                foreach (FingerprintModel fp in fingerprints)
-                {
-                    byte[] template = Convert.FromBase64String(fp.Fingerprint);
-                    libzkfpcsharp.zkfp2.DBAdd(mDBHandle, fp.Id, template);
-                }
+                LoadFingerprints();
             }
             catch (Exception ex)
             {
