@@ -197,8 +197,7 @@ namespace LormeDor.Biometric.DeviceClient
                 throw new HttpRequestException(e.Message, e);
             }
 
-            if (status != HttpStatusCode.OK)
-                throw new HttpRequestException($"Response status code does not indicate success: {(int)status} ({status}).");
+            EnsureSuccess(status);
             return true;
         }
 
@@ -209,8 +208,7 @@ namespace LormeDor.Biometric.DeviceClient
         public AcsEventResponse GetEvent(string json)
         {
             var status = SendJson("POST", "ISAPI/AccessControl/AcsEvent?format=json", json, out var answer);
-            if (status != HttpStatusCode.OK)
-                throw new HttpRequestException($"Response status code does not indicate success: {(int)status} ({status}).");
+            EnsureSuccess(status);
             return JsonConvert.DeserializeObject<AcsEventResponse>(answer);
         }
 
@@ -247,6 +245,12 @@ namespace LormeDor.Biometric.DeviceClient
             {
                 return false;
             }
+        }
+
+        private static void EnsureSuccess(HttpStatusCode status)
+        {
+            if (status != HttpStatusCode.OK)
+                throw new HttpRequestException($"Response status code does not indicate success: {(int)status} ({status}).");
         }
 
         private static string ToXml<T>(T value)
